@@ -12,9 +12,7 @@ using Intel.DAL.Services.Trace.Utils;
 using System.Diagnostics;
 using Intel.DAL.Services.Trace.ServiceConfiguration;
 using log4net;
-using Intel.DAL.Services.Trace.Command;
 using Intel.DAL.Services.Trace.Exceptions;
-using Intel.DAL.Services.Trace.ServiceRegistrationCollection;
 using Ionic.Zip;
 using Intel.DAL.Services.Trace;
 

@@ -5,12 +5,9 @@ using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.Trace;
 using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
-using Intel.DAL.Services.Trace.Data;
 using Intel.DAL.Services.Trace.Exceptions;
-using Intel.DAL.Services.Trace.Private.QueryHit;
 using Intel.DAL.Services.Trace.Private.ServiceConfig;
 using Intel.DAL.Services.Trace.ServiceConfiguration;
-using Intel.DAL.Services.Trace.ServiceRegistrationCollection;
 using Intel.DAL.Services.Trace.Utils;
 using log4net;
 using System;
@@ -84,7 +81,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                     // Checked only after data is seen, so an ASAP stop does not end the loop while
                     // the stream is idle.
-                    if (_stopProcessing && _stopProcessingMode == EStopProcessingMode.ASAP)
+                    if (_stopProcessing && _stopProcessingMode == ECollectionStopMode.ForceStop)
                     {
                         // Stop as soon as possible, dump whatever is collected.
                         break;
@@ -95,7 +92,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     if (firstTime)
                     {
                         firstTime = false;
-                        _processorStatus.SetCollectionStatusNoError(ETraceStatus.Running);
+                        _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                         _PublishEvent();
                     }
 
@@ -127,7 +124,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             
                     // With circular buffering or offline mode, nothing is forwarded live; circular
                     // data is replayed from the capture file after the loop ends.
-                    if (_eCircularBufferMode != ECircularBufferMode.EnableCircularBuffer && !_bOfflineMode)
+                    if (_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                     {
                         if (_bFileMode == true)
                         {
@@ -143,7 +140,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                     // The byte limit is ignored in circular mode, which keeps collecting until the
                     // stream ends or an ASAP stop occurs.
-                    if (_eCircularBufferMode != ECircularBufferMode.EnableCircularBuffer)
+                    if (_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS)
                     {
                         if (_processorStatus.CollectedBytes >= _collectionLimit)
                         {
@@ -161,7 +158,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 // Replays the saved capture file in 120 KB chunks so the output receives the
                 // circular capture in order.
-                if (_eCircularBufferMode == ECircularBufferMode.EnableCircularBuffer && !_bOfflineMode)
+                if (_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                 {
                     byte[] filetempUINTBuf = new byte[PTI_BUFFER_SIZE * 120];
                     _captureFileStream = new FileStream(_captureFileName, FileMode.Open, FileAccess.Read);
@@ -197,7 +194,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_stopProcessing)
                 {
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.AbortedByUser);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
                 }
                 else
                 {
@@ -205,12 +202,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     // Executing or Ready.
                     if (null != _executionReceipt)
                     {
-                        if (_executionReceipt.Status == EExecutionStatus.Executing || _executionReceipt.Status == EExecutionStatus.Ready)
+                        if (_executionReceipt.Status == EExecutionStatus.RUNNING || _executionReceipt.Status == EExecutionStatus.QUEUED)
                         {
                             _executionReceipt.CancelJob();
                         }
                     }
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.AvailableForUse);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 }
                 _PublishEvent();
                 if (_logger.IsInfoEnabled)
@@ -293,7 +290,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
 
                 _processorStatus.RemainingBytes = _fileReader.Length;
-                _processorStatus.SetCollectionStatusNoError(ETraceStatus.Running);
+                _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                 _PublishEvent();
                 byte[] dataBuffer = new byte[4096];
                 int numBytesRead = 0;
@@ -349,14 +346,14 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_stopProcessing)
                 {
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.AbortedByUser);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
                 }
                 else
                 {
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.AvailableForUse);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 }
 
-                // An aborted run skips this publish; the AbortedByUser status is set but not
+                // An aborted run skips this publish; the STOPPED status is set but not
                 // announced.
                 if (!_stopProcessing)
                 {

@@ -22,7 +22,6 @@ using Intel.DAL.Services.Trace.Utils;
 
 using Intel.DAL.Services.TargetHooks;
 using Intel.DAL.Builders.TargetHooks;
-using Intel.DAL.Builders.PodHooks;
 using Intel.DAL.Builders.DfxHooks;
 
 using Ionic.Zip;
@@ -47,7 +46,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         protected ITraceHeaderValidator _headerValidator;
         // Characteristics of a device
         protected string _deviceType = null;
-        protected ETraceSource _traceChannel = ETraceSource.Obs;
+        protected ETraceSource _traceChannel = ETraceSource.DCI_IC;
         protected ETraceProtocolType _traceProtocol;
         // Stream to which data will be written continously after being processed
         protected IDataStream _outputStream;
@@ -140,7 +139,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
             _deviceNode = deviceNode;
             // Takes the first enabled uncore. The list must not be empty, or this throws.
-            _deviceUncore = _deviceNode.FindRelatedLNodeUncores(EEnabledType.True)[0];
+            _deviceUncore = _deviceNode.FindRelatedLNodeUncores(EEnabledType.Enabled)[0];
             _sessionManager = sessionManager;
             _DeviceNodeList = sessionManager.DeviceNodeList;
             _deviceType = deviceNode.DeviceType;
@@ -165,7 +164,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             // again for the same device reuses it and resets it instead of adding a second entry.
             if (!sessionManager.GetCollectionStatus(deviceNode, out _processorStatus))
             {
-                _processorStatus = new TraceCollectionStatus(_sessionManager, deviceNode, ETraceStatus.NeverStarted,
+                _processorStatus = new TraceCollectionStatus(_sessionManager, deviceNode, ETraceStatus.NOT_STARTED,
                     null, "Collection not started", 0, 0);
                 sessionManager.AddCollectionStatus(deviceNode, _processorStatus);
             }
@@ -179,9 +178,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             // Publishing event
             IEventBroker eventBroker = _serviceRegistry.GetService<IEventBroker>();
 
-            // ForceCollectionToStop selects NORMAL, in which StopProcessing blocks until the
-            // worker thread exits. Otherwise GRACEFUL returns without waiting.
-            _stopProcessingMode = _traceServiceConfiguration.ForceCollectionToStop ? ECollectionStopMode.NORMAL : ECollectionStopMode.GRACEFUL;
+            // ForceCollectionToStop selects ForceStop, in which StopProcessing blocks until the
+            // worker thread exits. Otherwise WaitStop returns without waiting.
+            _stopProcessingMode = _traceServiceConfiguration.ForceCollectionToStop ? ECollectionStopMode.ForceStop : ECollectionStopMode.WaitStop;
             if (_traceDiscriminator != null)
             {
                 _statusEvent = eventBroker.GetEventByDiscriminatorInstance<TraceCollectionStatusEvent, TraceDiscriminator>(_traceDiscriminator);
@@ -246,11 +245,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         public virtual void StopProcessing()
         {
             _stopProcessing = true;
-            _stopProcessingMode = _traceServiceConfiguration.ForceCollectionToStop ? ECollectionStopMode.NORMAL : ECollectionStopMode.GRACEFUL;
+            _stopProcessingMode = _traceServiceConfiguration.ForceCollectionToStop ? ECollectionStopMode.ForceStop : ECollectionStopMode.WaitStop;
             if (null != _executionReceipt)
             {
-                if (_executionReceipt.Status == EExecutionStatus.Running ||
-                    _executionReceipt.Status == EExecutionStatus.Unknown)
+                if (_executionReceipt.Status == EExecutionStatus.RUNNING ||
+                    _executionReceipt.Status == EExecutionStatus.QUEUED)
                 {
                     _executionReceipt.CancelJob();
                 }
@@ -259,7 +258,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
             // This busy-waits with 1 ms sleeps until the thread ends. Calling it from the worker
             // thread itself would never return.
-            if (null != _threadHandle && ECollectionStopMode.NORMAL == _stopProcessingMode)
+            if (null != _threadHandle && ECollectionStopMode.ForceStop == _stopProcessingMode)
             {
                 _logger.Info("Going for wait for thread to exit");
                 while (_threadHandle.IsAlive)
@@ -381,7 +380,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
 
             // Parse the serviceconfig xml for data streaming and or output file dump mode and extract important information from it
-            if( mode == ECollectionMode.DATA_STREAM)
+            if( mode == ECollectionMode.StreamOnly)
             {
                 _bDataStreamMode = true;
                 _bFileMode = false;
@@ -463,7 +462,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
             // With no circular buffer, or a limit of 0, the capture file grows without bound and
             // bytesWrittenToCaptureFile is not updated.
-            if (_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER && _collectionLimit > 0)
+            if (_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && _collectionLimit > 0)
             {
                 // A single block larger than the limit keeps only its last _collectionLimit
                 // whole-packet bytes. Those bytes become the "_1.bin" rollover file, and the live
@@ -552,19 +551,19 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 {
                     switch (this._traceChannel)
                     {
-                        case ETraceSource.Jtag:
+                        case ETraceSource.TARGET_MEMORY:
                             if (packOrCoreNode.Jtag.Equals(_processorStatus.Device.Jtag))
                                 correctDevice = true;
                             break;
-                        case ETraceSource.I2c:
+                        case ETraceSource.IO_SPC:
                             if (packOrCoreNode.I2c.Equals(this._processorStatus.Device.I2c))
                                 correctDevice = true;
                             break;
-                        case ETraceSource.Obs:
+                        case ETraceSource.DCI_IC:
                             if (packOrCoreNode.Obs.Equals(this._processorStatus.Device.Obs))
                                 correctDevice = true;
                             break;
-                        case ETraceSource.System:
+                        case ETraceSource.OBS_ACCUMULATED:
                             if (packOrCoreNode.Obs.Equals(this._processorStatus.Device.Obs))
                                 correctDevice = true;
                             break;
@@ -582,8 +581,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         }
         protected void _TopoEventHandler(string eventInfo)
         {
-            if ((_processorStatus.CollectionStatus == ETraceStatus.InProgress) ||
-                ( _processorStatus.CollectionStatus == ETraceStatus.NeverStarted ))
+            if ((_processorStatus.CollectionStatus == ETraceStatus.INPROGRESS) ||
+                ( _processorStatus.CollectionStatus == ETraceStatus.NOT_STARTED ))
             {
                 // The event text is recorded as the message only when an error string is already
                 // set.
@@ -601,7 +600,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             // rebuilds one file holding the last _collectionLimit bytes: the tail of "_1.bin"
             // followed by the whole packets of the live file. A live file that already reached the
             // limit is kept as it is, and "_1.bin" is deleted.
-            if (_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER)
+            if (_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS)
             {
                 if (File.Exists(_captureFileName + "_1.bin"))
                 {
@@ -664,8 +663,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
             if (null != _executionReceipt)
             {
-                if (_executionReceipt.Status == EExecutionStatus.Running ||
-                    _executionReceipt.Status == EExecutionStatus.Unknown)
+                if (_executionReceipt.Status == EExecutionStatus.RUNNING ||
+                    _executionReceipt.Status == EExecutionStatus.QUEUED)
                 {
                     // Unlike StopProcessing, this waits for the cancelled job to finish before the
                     // capture file and reader are closed.

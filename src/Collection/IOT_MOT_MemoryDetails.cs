@@ -12,9 +12,7 @@ using Intel.DAL.Services.TargetHooks;
 using Intel.DAL.Services.DfxHooks;
 using Intel.DAL.Builders;
 using Intel.DAL.Builders.DfxHooks;
-using TraceDlmIterators;
 using log4net;
-using Intel.DAL.Services.Trace.Private.DLMIterator;
 using System.IO;
 using Intel.DAL.Services.Trace.Private.Configuration;
 using Intel.DAL.Services.Trace.Configuration;
@@ -70,7 +68,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             {
                 _jobService = _serviceRegistry.GetService<IJobService>();
                 _topology = _serviceRegistry.GetService<IServiceTargetTopology>();
-                List<LNodeUncore> uncores = _topology.LogicalRoot.FindRelatedLNodeUncores(EEnabledType.Preferred);
+                List<LNodeUncore> uncores = _topology.LogicalRoot.FindRelatedLNodeUncores(EEnabledType.Enabled);
                 _deviceUncore = uncores[0];
                 _serviceDfxHooks = _deviceUncore.GetService<IServiceDfxHooks>();
             }            
@@ -545,7 +543,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             IJob dfxJob1 = _jobService.CreateJob("WriteDfx");
             IBuilderDfxHooks builder1 = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob1.Main);
             // The VCU hook list is requested before Find looks up AbortDump.
-            _serviceDfxHooks.GetSupportedDfxHooks(EClass.VCU);
+            _serviceDfxHooks.GetSupportedDfxHooks(EClass.Collect);
             // Abort failures during execution are only logged and not rethrown, so callers can
             // continue cleanup.
             IDfxHook dfxHookVCU = _serviceDfxHooks.Find("IOT.Extraction.AbortDump");
@@ -600,7 +598,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             IJobService jsKAST = _serviceRegistry.GetService<IJobService>();
             IJob dfxJob = jsKAST.CreateJob("WriteDfx");
             //Get Thread Node so that job can be scheduled on thread node
-            LNode _deviceThread = _serviceRegistry.GetService<IServiceTargetTopology>().LogicalRoot.FindRelatedLNodeThreads(EEnabledType.Preferred)[0];
+            LNode _deviceThread = _serviceRegistry.GetService<IServiceTargetTopology>().LogicalRoot.FindRelatedLNodeThreads(EEnabledType.Enabled)[0];
             IBuilderDfxHooks builder = jsKAST.GetBuilder<IBuilderDfxHooks>(dfxJob.Main);
 
             builder.RequestDfxHook("Kast");
@@ -644,7 +642,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         {
             string jobName = "TRACE_COLLECTION_IOT_CACHE";
             IJob dfxJob = _jobService.CreateJob(jobName);
-            LNode uncoreNode = pkgNode.FindDescendants<LNodeUncore>(EEnabledType.Preferred)[0];
+            LNode uncoreNode = pkgNode.FindDescendants<LNodeUncore>(EEnabledType.Enabled)[0];
             
             try
             {

@@ -5,7 +5,6 @@ using Intel.DAL.Services.Job;
 using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.Trace.Private.ServiceConfig;
 using System.Collections.Generic;
-using Intel.DAL.Builders.Obs;
 
 namespace Intel.DAL.Services.Trace.Private.Collection
 {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading;
-using Intel.Dal.DfxHooks;
 using Intel.DAL.Builders;
 using Intel.DAL.Services.TargetTopology;
 using log4net;
@@ -98,7 +97,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 while (!_dataStream.IsEndOfStream)
                 {
-                    if (_stopProcessing && _stopProcessingMode == StopProcessingMode.STOP_NOW) break;
+                    if (_stopProcessing && _stopProcessingMode == ECollectionStopMode.ForceStop) break;
 
                     uint[] buffer = _dataStream != null ? _dataStream.Read() : null;
                     if (buffer != null)
@@ -106,7 +105,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         if (bCollecting)
                         {
                             bCollecting = false;
-                            _processorStatus.SetCollectionStatusNoError(ETraceStatus.COLLECTING);
+                            _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                             _PublishEvent();
                         }
                         // Reverse each DW byte order
@@ -156,7 +155,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             _WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD, buf, ref captureCounter);
                         }
 
-                        if (_eCircularBufferMode != ECircularBufferMode.ENABLE_POST_COLLECTION)
+                        if (_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS)
                         {
                             if (!_bOfflineMode)
                             {
@@ -181,7 +180,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                         // The collection limit is not applied in post-collection circular mode,
                         // where the whole stream is captured and decoded afterwards.
-                        if ((_eCircularBufferMode != ECircularBufferMode.ENABLE_POST_COLLECTION) && (_processorStatus.CollectedBytes >= (long)_collectionLimit ) )
+                        if ((_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS) && (_processorStatus.CollectedBytes >= (long)_collectionLimit ) )
                         {
                             break;
                         }
@@ -195,7 +194,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // Post-collection mode decodes the closed capture file in fixed blocks. 110592 is
                 // 9 × 12288, so each full block splits evenly into 9-byte blocks. The same
                 // PDMStartIndex offset is applied to every block read.
-                if(_eCircularBufferMode == ECircularBufferMode.ENABLE_POST_COLLECTION && !_bOfflineMode)
+                if(_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                 {
                     int data_block_size = 110592;
                     byte[] buffer = new byte[data_block_size];
@@ -212,7 +211,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_stopProcessing )
                 {
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.CANCELLED);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
                 }
                 else if (_processorStatus.CollectedBytes > 0 && !fadeFound)
                 {
@@ -224,10 +223,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 {
                     if (_executionReceipt != null)
                     {
-                        if (_executionReceipt.Status == EExecutionStatus.RUNNING || _executionReceipt.Status == EExecutionStatus.CREATED)
+                        if (_executionReceipt.Status == EExecutionStatus.RUNNING || _executionReceipt.Status == EExecutionStatus.QUEUED)
                             _executionReceipt.CancelJob();
                     }
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 }
 
                 _PublishEvent();
@@ -302,7 +301,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
                 
                 _processorStatus.RemainingBytes = _fileReader.Length;
-                _processorStatus.SetCollectionStatusNoError(ETraceStatus.COLLECTING);
+                _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                 _PublishEvent();
 
                 bool fadeFound = false;
@@ -368,7 +367,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_stopProcessing)
                 {
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.CANCELLED);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
                 }
                 else if (_processorStatus.CollectedBytes > 0 && !fadeFound)
                 {
@@ -378,7 +377,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
                 else
                 {
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 }
 
                 // A cancelled run does not publish its final status here.

@@ -95,7 +95,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
 				while (!_dataStream.IsEndOfStream)
 				{
-					if (_stopProcessing && _stopProcessingMode == ETraceProcessorStopMode.INSTANTLY) break;
+					if (_stopProcessing && _stopProcessingMode == ECollectionStopMode.ForceStop) break;
 
 					uint[] uintArray = _dataStream != null ? _dataStream.Read() : null;
 
@@ -104,7 +104,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 						if (firstPacket)
 						{
 							firstPacket = false;
-							_processorStatus.SetCollectionStatusNoError(ETraceStatus.STARTED);
+							_processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
 							if (_userlogger.IsInfoEnabled)
 							{
 								_userlogger.InfoFormat("Status for Package :\n{0}  ", _processorStatus.ToString());
@@ -154,9 +154,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 							_WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD, byteArray, ref writtenByte);	// write a full payload
 						}
 
-						// In SAVE_AND_STOP mode nothing is decoded live. Decoding happens from the
+						// In CIRCULAR_BUFFER_MODE_CONTINUOUS mode nothing is decoded live. Decoding happens from the
 						// capture file once collection ends.
-						if (_eCircularBufferMode != ECircularBufferMode.SAVE_AND_STOP && !_bOfflineMode)
+						if (_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
 						{
 							uint[] outputUintArray;
 
@@ -165,9 +165,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 							_WriteOutputDataStream(outputUintArray, outputUintArray.Length);
 						}
 
-						// The limit only ends collection when not in SAVE_AND_STOP mode. In that
+						// The limit only ends collection when not in CIRCULAR_BUFFER_MODE_CONTINUOUS mode. In that
 						// mode reading goes on until the stream ends or a stop request comes.
-						if ((_eCircularBufferMode != ECircularBufferMode.SAVE_AND_STOP) && (_processorStatus.CollectedBytes >= _collectionLimit))
+						if ((_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS) && (_processorStatus.CollectedBytes >= _collectionLimit))
 						{
 							break;
 						}
@@ -182,7 +182,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 				}
 
 				// Read captured data and post process, only in case of save and stop mode!
-				if (_eCircularBufferMode == ECircularBufferMode.SAVE_AND_STOP && !_bOfflineMode)
+				if (_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
 				{
 					#region POST_PROCESSING
 					uint[] data;
@@ -207,7 +207,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 				#region Capture Done
 				if (_stopProcessing)
 				{ 
-					_processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED_BY_USER);
+					_processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
 				}
 				else
 				{
@@ -216,7 +216,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 						// A job still RUNNING or WAITING at normal completion gets cancelled.
 						// Nothing in this method assigns the receipt after it is cleared above.
 						if(_executionReceipt.Status == EExecutionStatus.RUNNING
-								|| _executionReceipt.Status == EExecutionStatus.WAITING)
+								|| _executionReceipt.Status == EExecutionStatus.QUEUED)
 						{
 							_executionReceipt.CancelJob();
 						}
@@ -307,7 +307,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 				// RemainingBytes starts at the file length and goes down by each read. It reaches
 				// zero only if the whole file is read.
 				_processorStatus.RemainingBytes = _fileReader.Length;
-				_processorStatus.SetCollectionStatusNoError(ETraceStatus.STARTED);
+				_processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
 				_PublishEvent();
 
 				byte[] buffer = new byte[122880];
@@ -373,7 +373,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
 				if (_stopProcessing)
 				{
-					_processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED_BY_USER);
+					_processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
 				}
 				else
 				{

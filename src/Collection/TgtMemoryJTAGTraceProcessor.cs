@@ -1,7 +1,6 @@
 namespace Intel.DAL.Services.Trace.Private.Collection
 {
     using Intel.DAL.Builders;
-    using Intel.Dal.DfxHooks;
     using Intel.DAL.Services.Job;
     using Intel.DAL.Services.TargetTopology;
     using Intel.DAL.Services.Trace.Common;
@@ -59,8 +58,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     {
                         _captureFileStream.Close();
                     }
-                    _UpdateCollectionStatusNoError(ETraceStatus.COLLECTING);
-                    _UpdateCollectionStatusNoError(ETraceStatus.STOPPED);
+                    _UpdateCollectionStatusNoError(ETraceStatus.INPROGRESS);
+                    _UpdateCollectionStatusNoError(ETraceStatus.COMPLETED);
                     _CleanUp();
                 }
             }
@@ -102,12 +101,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // the data is streamed straight through.
                 switch(this._traceProtocol)
                 {
-                    case ETraceProtocolType.IO_TRACE_PROTOCOL:
+                    case ETraceProtocolType.IOT:
                         if(_tgtMemDetails.IOTBufferWrap)
                             _IsBufferWrap = true;
                         break;
 
-                    case ETraceProtocolType.MO_TRACE_PROTOCOL:
+                    case ETraceProtocolType.MOTDATA:
                         if(_tgtMemDetails.MOTBufferWrap)
                             _IsBufferWrap = true;
                         break;
@@ -121,7 +120,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     channel = _deviceNode;
                 else
                 {
-                    List<LNodeThread> channels = _deviceNode.FindRelatedLNodeThreads(EEnabledType.ENABLED);
+                    List<LNodeThread> channels = _deviceNode.FindRelatedLNodeThreads(EEnabledType.Enabled);
                     if (channels.Count > 0)
                     {
                         channel = channels[0];
@@ -158,7 +157,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     if (bCollecting)
                     {
                         bCollecting = false;
-                        _UpdateCollectionStatusNoError(ETraceStatus.COLLECTING);
+                        _UpdateCollectionStatusNoError(ETraceStatus.INPROGRESS);
                     }
 
                     // The last partial chunk takes whatever is left, and the length drops to 0 so
@@ -229,11 +228,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_stopProcessing)
                 {
-                    _UpdateCollectionStatusNoError(ETraceStatus.CANCELLED);
+                    _UpdateCollectionStatusNoError(ETraceStatus.STOPPED);
                 }
                 else
                 {
-                    _UpdateCollectionStatusNoError(ETraceStatus.STOPPED);
+                    _UpdateCollectionStatusNoError(ETraceStatus.COMPLETED);
                 }
 
             }

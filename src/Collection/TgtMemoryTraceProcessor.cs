@@ -1,7 +1,6 @@
 using Intel.DAL.Common.Utils;
 using Intel.DAL.Services.Job;
 using Intel.DAL.Services.TargetDefinitions;
-using Intel.DAL.Services.Trace.Data;
 using Intel.DAL.Services.Trace.Private.ServiceConfig;
 using Intel.DAL.Services.Trace.Protocol;
 using Intel.DAL.Services.TargetTopology;
@@ -12,7 +11,6 @@ using System.IO;
 using Intel.DAL.Services.Trace.Common;
 using Intel.DAL.Services.Trace.ServiceConfiguration;
 using log4net;
-using Intel.DAL.Services.Trace.ServiceRegistrationCollection;
 using Intel.DAL.Services.Trace.Utils;
 
 namespace Intel.DAL.Services.Trace.Private.Collection
@@ -73,7 +71,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 _outputBuffer = new uint[Convert.ToInt32(_traceServiceConfiguration.GetServiceConfig("WriteCombiningBufferLen"))];
 
                 _processorStatus.RemainingBytes = _fileReader.Length; //size will be given in bytes
-                _processorStatus.SetCollectionStatusNoError(ETraceStatus.Running);
+                _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                 _PublishEvent();
                 byte[] dataBuffer;
                 uint endDataPointer = 0;
@@ -121,11 +119,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_stopProcessing)
                 {
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.AbortedByUser);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
                 }
                 else
                 {
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.AvailableForUse);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 }
                 _PublishEvent();
                 if (_logger.IsInfoEnabled)
@@ -196,7 +194,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         break;
                     }
 
-                case ETraceProtocolType.MOT:
+                case ETraceProtocolType.MOTDATA:
                     {
                         startAddress = 0;
                         // MOT and PSMI are never unwrapped; the whole start-to-end span is read

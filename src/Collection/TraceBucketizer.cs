@@ -8,9 +8,6 @@ using Ionic.Zip;
 using Intel.Composite.Interface;
 using Intel.DAL.Builders;
 using Intel.DAL.Builders.DfxHooks;
-using Intel.DAL.Builders.MemAddr;
-using Intel.DAL.Builders.Obs;
-using Intel.DAL.Builders.PodHooks;
 using Intel.DAL.Builders.TargetHooks;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Common.IState;
@@ -68,7 +65,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             _deviceNode = deviceNode;
             _serviceRegistry = serviceRegistry;
 
-            _bucketizerStatus = ETraceStatus.TRACE_FINALIZING;
+            _bucketizerStatus = ETraceStatus.NO_COLLECTION_STARTED;
 
             _ObsStartEvent = new AutoResetEvent(false);
             // This looks up the OBS session shared by the packages on this device's debug port.
@@ -106,13 +103,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         /// </summary>
         public void Start()
         {
-            if (_bucketizerStatus != ETraceStatus.TRACE_RUNNING)
+            if (_bucketizerStatus != ETraceStatus.INPROGRESS)
             {
                 _ObsDataStreamArray = new IDataStream[2];
                 // Setting the flag to true makes the first OpenTraceWindow start an OBS job, since
                 // no job exists yet.
                 _ObsCancelInProgress = true;
-                _bucketizerStatus = ETraceStatus.TRACE_STARTING;
+                _bucketizerStatus = ETraceStatus.NOT_STARTED;
                 _LiveObsBucketizerThread = new Thread(_LiveObsPkgBucketizerThread);
                 _LiveObsBucketizerThread.IsBackground = true;
                 _WaitingPackageMask = 0x0;
@@ -125,7 +122,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         /// </summary>
         public void Stop()
         {
-            if (_bucketizerStatus == ETraceStatus.TRACE_RUNNING)
+            if (_bucketizerStatus == ETraceStatus.INPROGRESS)
             {
                 _ObsBucketizerSession.StopProcessingFlag = true;
             }
@@ -155,8 +152,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 {
                     if (_ObsBucketizerSession.executionReceipt != null)
                     {
-                        if (_ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.REQUEST_IN_PROGRESS || 
-                            _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.REQUEST_ENQUEUED)
+                        if (_ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.RUNNING || 
+                            _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.QUEUED)
                         {
                             _ObsBucketizerSession.executionReceipt.CancelJob();
                             _ObsCancelInProgress = true;
@@ -187,7 +184,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     while (_ObsBucketizerSession.executionReceipt != null)
                     {
                         if( _ObsBucketizerSession.executionReceipt.Status != EExecutionStatus.CANCELLED &&
-                            _ObsBucketizerSession.executionReceipt.Status != EExecutionStatus.FAILURE)
+                            _ObsBucketizerSession.executionReceipt.Status != EExecutionStatus.ERROR)
                         {                            
                             Thread.Sleep(10);                            
                         }
@@ -240,8 +237,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_GoldPackageMask == 0 && _ObsBucketizerSession.executionReceipt != null)
                 {
-                    if (_ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.REQUEST_IN_PROGRESS || 
-                        _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.REQUEST_ENQUEUED)
+                    if (_ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.RUNNING || 
+                        _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.QUEUED)
                     {
                         _ObsBucketizerSession.executionReceipt.CancelJob();
                     }
@@ -293,14 +290,14 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 // ForceCollectionToStop makes the inner loop leave as soon as StopProcessingFlag
                 // is set. In the other mode the current stream is read until it ends.
-                ECollectionStopMode mode = _traceServiceConfiguration.ForceCollectionToStop ? ECollectionStopMode.ECOLLECTIONSTOPMODE_STOP_COMMAND : ECollectionStopMode.ECOLLECTIONSTOPMODE_PACKRAT_CRASH;
+                ECollectionStopMode mode = _traceServiceConfiguration.ForceCollectionToStop ? ECollectionStopMode.ForceStop : ECollectionStopMode.WaitStop;
                 // LiveCollectionLimit is in bytes and is turned into dwords here. For example, a
                 // limit of 4096 allows 1024 dwords.
                 int maxAllowedData = (int)(_traceServiceConfiguration.LiveCollectionLimit / 4);     // 4: Dword
-                isCircularCollection = (_traceServiceConfiguration.TraceCollectionCfg.CircularBufferMode == ECircularBufferMode.ECIRCULARBUFFERMODE_OFF ? false : true);
+                isCircularCollection = (_traceServiceConfiguration.TraceCollectionCfg.CircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS ? false : true);
 
-                _ObsBucketizerSession.Status = ETraceStatus.TRACE_RUNNING;
-                _bucketizerStatus = ETraceStatus.TRACE_RUNNING;
+                _ObsBucketizerSession.Status = ETraceStatus.INPROGRESS;
+                _bucketizerStatus = ETraceStatus.INPROGRESS;
 
                 // The loop runs until every package is done or a stop is requested. The stream to
                 // read is taken from whichever of the two slots is still open.
@@ -322,7 +319,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         continue;
                     }
 
-                    while (!_obsDataStream.IsEndOfStream && !(_ObsBucketizerSession.StopProcessingFlag && mode == ECollectionStopMode.ECOLLECTIONSTOPMODE_STOP_COMMAND) && _GoldPackageMask != 0)
+                    while (!_obsDataStream.IsEndOfStream && !(_ObsBucketizerSession.StopProcessingFlag && mode == ECollectionStopMode.ForceStop) && _GoldPackageMask != 0)
                     {
                         //if we have previous data too the try and concatinate the data
                         dataTemp = _obsDataStream.Read();
@@ -428,8 +425,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // collection.
                 if (_ObsBucketizerSession.executionReceipt != null)
                 {
-                    if (_ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.REQUEST_IN_PROGRESS || 
-                        _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.REQUEST_ENQUEUED)
+                    if (_ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.RUNNING || 
+                        _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.QUEUED)
                     {
                         _ObsBucketizerSession.executionReceipt.CancelJob();
                     }
@@ -447,13 +444,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // reported as finished.
                 if (_ObsBucketizerSession.StopProcessingFlag)
                 {
-                    _bucketizerStatus = ETraceStatus.TRACE_CANCELLED;
-                    _ObsBucketizerSession.Status = ETraceStatus.TRACE_CANCELLED;
+                    _bucketizerStatus = ETraceStatus.STOPPED;
+                    _ObsBucketizerSession.Status = ETraceStatus.STOPPED;
                 }
                 else
                 {
-                    _bucketizerStatus = ETraceStatus.TRACE_FINISHED;
-                    _ObsBucketizerSession.Status = ETraceStatus.TRACE_FINISHED;
+                    _bucketizerStatus = ETraceStatus.COMPLETED;
+                    _ObsBucketizerSession.Status = ETraceStatus.COMPLETED;
                 }
 
                 _logger.DebugFormat("Total data collected in obs bucketizer {0} datawritten = {1}", TotalOBSDataCollected, (TotalDataWritten * 4));
@@ -473,7 +470,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     _sessionManager.DictInputStream.TryGetValue(lNode, out dataStream);
                     dataStream.Terminate();
                 }
-                _ObsBucketizerSession.Status = ETraceStatus.TRACE_ERROR;
+                _ObsBucketizerSession.Status = ETraceStatus.ERROR;
             }
             catch (Exception ex)
             {
@@ -488,7 +485,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     _sessionManager.DictInputStream.TryGetValue(lNode, out dataStream);
                     dataStream.Terminate();
                 }
-                _ObsBucketizerSession.Status = ETraceStatus.TRACE_ERROR;
+                _ObsBucketizerSession.Status = ETraceStatus.ERROR;
             }
             finally
             {
@@ -565,7 +562,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // and has not reported SUCCESS.
                 bool execStatus = receipt.WaitCompletion(5000);
 
-                if (!execStatus && receipt.Status != EExecutionStatus.SUCCESS)
+                if (!execStatus && receipt.Status != EExecutionStatus.COMPLETED)
                 {
                     _logger.ErrorFormat("Unable to complete {0} Procedure with {1} and Exception {2}", procedureName, receipt.Status, receipt.ExecutionException);
                     bResult = false;

@@ -115,7 +115,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             LNode dstLNode = device;
             if (device is LNodePkg)
             {
-                foreach (LNode possiblePkgUncore in device.FindDescendants<LNodeUncore>(EEnabledType.SelfAndDescendants))
+                foreach (LNode possiblePkgUncore in device.FindDescendants<LNodeUncore>(EEnabledType.Enabled))
                 {
                     if (_tdefs.GetTableNames(possiblePkgUncore.DeviceType).Contains(PROCESSER_FACTORY))
                     {
@@ -658,8 +658,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 ITraceServiceConfiguration theTraceServiceConfiguration = TraceServiceConfigurationFactory.GetTraceServiceConfiguration(localPayload.ObsSession.SiblingNodes[0], _serviceRegistry);
                 memoryExractMethod = Convert.ToInt16(theTraceServiceConfiguration.GetServiceConfig("TraceCollection_TargetMemory_Mode"));
                 collectionStopMode = theTraceServiceConfiguration.ForceCollectionToStop
-                    ? ECollectionStopMode.CollectionStopModeIsImmediate
-                    : ECollectionStopMode.CollectionStopModeIsGraceful;
+                    ? ECollectionStopMode.ForceStop
+                    : ECollectionStopMode.WaitStop;
                 // LiveCollectionLimit is configured in bytes; dividing by 4 gives words, so a
                 // limit of 4096 bytes stops at 1024 payload words.
                 long limit = Convert.ToInt64(theTraceServiceConfiguration.GetServiceConfig("LiveCollectionLimit")) / sizeof(uint);
@@ -668,7 +668,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 {
                     // Only immediate stop mode leaves the loop at once; in graceful mode the
                     // thread keeps reading until the input stream reaches its end.
-                    if (localPayload.ObsSession.StopProcessingFlag && collectionStopMode == ECollectionStopMode.CollectionStopModeIsImmediate)
+                    if (localPayload.ObsSession.StopProcessingFlag && collectionStopMode == ECollectionStopMode.ForceStop)
                     {
                         break;
                     }

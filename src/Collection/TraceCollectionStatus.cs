@@ -88,8 +88,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             CollectedBytes = 0;
             RemainingBytes = 0;
             ErrorInformation = null;
-            CollectionStatus = ETraceStatus.STATUS_IDLE;
-            ConsumptionStatus = ETraceStatus.STATUS_IDLE;
+            CollectionStatus = ETraceStatus.NOT_STARTED;
+            ConsumptionStatus = ETraceStatus.NOT_STARTED;
             DWordsWrittenToOutputStream = 0;
         }
 
@@ -123,13 +123,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         }
 
         /// <summary>
-        /// Any status except STATUS_ERROR is applied even when an earlier error is present; the
-        /// earlier error is only logged, never kept. Passing STATUS_ERROR here changes nothing but
+        /// Any status except ERROR is applied even when an earlier error is present; the
+        /// earlier error is only logged, never kept. Passing ERROR here changes nothing but
         /// Information.
         /// </summary>
         public void SetCollectionStatusNoError(ETraceStatus eCollectionStatus)
         {
-            if (eCollectionStatus == ETraceStatus.STATUS_COLLECTING)
+            if (eCollectionStatus == ETraceStatus.INPROGRESS)
             {
                 Information = @"Receiving data.. ";
             }
@@ -139,10 +139,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
 
             // We can't allow error to be set from this function
-            if (eCollectionStatus != ETraceStatus.STATUS_ERROR)
+            if (eCollectionStatus != ETraceStatus.ERROR)
             {
                 // Error stat should not be overwritten 
-                if (CollectionStatus == ETraceStatus.STATUS_ERROR)
+                if (CollectionStatus == ETraceStatus.ERROR)
                 {
                     if (_logger.IsErrorEnabled)
                     {
@@ -163,7 +163,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
          }
         /// <summary>
-        /// Null or empty messages are logged but still stored; the status becomes STATUS_ERROR
+        /// Null or empty messages are logged but still stored; the status becomes ERROR
         /// regardless of the message.
         /// </summary>
         public void SetCollectionStatusError(string errorInformation)
@@ -172,7 +172,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             {
                 _logger.Error(@"Specify a valid error message. null or empty string is not valid");
             }
-            CollectionStatus = ETraceStatus.STATUS_ERROR;
+            CollectionStatus = ETraceStatus.ERROR;
             ErrorInformation = errorInformation;
             Information = @"Error in collection... ";
             if (_userlogger.IsErrorEnabled)

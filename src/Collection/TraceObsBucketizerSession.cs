@@ -11,7 +11,6 @@ using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Builders.DfxHooks;
 using Intel.DAL.Services.Trace.Protocol;
 using Intel.DAL.Services.Trace.Collection;
-using Intel.DAL.Services.Trace.SourceStreams;
 using Intel.DAL.Services.Trace.Exceptions;
 using Intel.DAL.Services.Trace.Private.Collection;
 

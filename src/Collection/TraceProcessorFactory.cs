@@ -273,7 +273,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                         flag2 = true;
                                         // "Obs" sources have no extract-method level in the
                                         // tables, so the mode check applies only to the others.
-                                        if (nodeName != "Obs" )
+                                        if (nodeName != "DCI_IC" )
                                         {
                                             memCollectionMethodIter = protocolNavIter.Current.GetNextGenNodes();
                                             while (memCollectionMethodIter.MoveNext())
@@ -358,7 +358,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     {
                         if (protocolIterator.Current.Name == protocol.ToString())
                         {
-                            if (nodeName != "Obs")
+                            if (nodeName != "DCI_IC")
                             {
                                 memCollectionMethodIter = protocolIterator.Current.GetNextGenNodes();
                                 while (memCollectionMethodIter.MoveNext())

@@ -39,7 +39,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         //A dictionary to cache all session files paths. Should add, iterate, get and remove entries from it with a lock
         public  Dictionary<LNode, string> DataFileNameList;
         public IServiceRegistry ServiceRegistry { get; internal set; }
-        public Configuration.ITraceConfigurationManager ConfigurationManager { get; set; }
+        public Trace.Configuration.ITraceConfigurationManager ConfigurationManager { get; set; }
         public Common.ETraceStatus SessionStatus { get; set; }
         public ETraceSource TraceSource { get; private set; }
         public Protocol.ETraceProtocolType TraceProtocol { get; private set; }
@@ -84,19 +84,19 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (lookupNode != null)
                 {
-                    // The status key depends on the trace source: the Obs node for STH and
-                    // SbrAtom, the Jtag node for ETR and Punit, and the I2c node for Periodic.
+                    // The status key depends on the trace source: the Obs node for DCI_IC and
+                    // OBS_ACCUMULATED, the Jtag node for TARGET_MEMORY and JTAG, and the I2c node for IO_SPC.
                     switch (this.TraceSource)
                     {
-                        case ETraceSource.STH:
-                        case ETraceSource.SbrAtom:
+                        case ETraceSource.DCI_IC:
+                        case ETraceSource.OBS_ACCUMULATED:
                             res = this.DictTraceProcessorStatus.TryGetValue(lookupNode.Obs, out traceCollectionStatus);
                             break;
-                        case ETraceSource.ETR:
-                        case ETraceSource.Punit:
+                        case ETraceSource.TARGET_MEMORY:
+                        case ETraceSource.JTAG:
                             res = this.DictTraceProcessorStatus.TryGetValue(lookupNode.Jtag, out traceCollectionStatus);
                             break;
-                        case ETraceSource.Periodic:
+                        case ETraceSource.IO_SPC:
                             res = this.DictTraceProcessorStatus.TryGetValue(lookupNode.I2c, out traceCollectionStatus);
                             break;
                     }
@@ -123,17 +123,17 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 {
                     switch (this.TraceSource)
                     {
-                        case ETraceSource.STH:
-                        case ETraceSource.SbrAtom:
+                        case ETraceSource.DCI_IC:
+                        case ETraceSource.OBS_ACCUMULATED:
                             // Dictionary.Add throws if this key already has a status. Each source
                             // node may be registered only once per session.
                             this.DictTraceProcessorStatus.Add(lookupNode.Obs, traceCollectionStatus);
                             break;
-                        case ETraceSource.ETR:
-                        case ETraceSource.Punit:
+                        case ETraceSource.TARGET_MEMORY:
+                        case ETraceSource.JTAG:
                             this.DictTraceProcessorStatus.Add(lookupNode.Jtag, traceCollectionStatus);
                             break;
-                        case ETraceSource.Periodic:
+                        case ETraceSource.IO_SPC:
                             this.DictTraceProcessorStatus.Add(lookupNode.I2c, traceCollectionStatus);
                             break;
                     }
@@ -280,7 +280,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
             }
              
-            this.SessionStatus = Common.ETraceStatus.Stopped;
+            this.SessionStatus = Common.ETraceStatus.INPROGRESS;
             this.TraceDiscriminator = traceDiscriminator;
             this._disposed = false;
             this._closeSession = false;
@@ -309,7 +309,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 {
                     o = new TraceObsBucketizerSession();
                     o.SiblingNodes = new List<LNode>();
-                    o.Status = Common.ETraceStatus.NA; // if the Status value changes, "IsObsPortInUse" needs update.
+                    o.Status = Common.ETraceStatus.NO_COLLECTION_STARTED; // if the Status value changes, "IsObsPortInUse" needs update.
                     // The array holds one slot per package. It is indexed by PackageId, so any
                     // PackageId of 16 or more is out of range.
                     o.SiblingNodeStatus = new bool[MAX_PACKAGE_PER_DEBUGPORT];
@@ -353,7 +353,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             bool result = false;
             TraceObsBucketizerSession oSession;
             DictObsDebugPortSession.TryGetValue(dbgPort, out oSession);
-            if (oSession.Status == Common.ETraceStatus.Stopped || oSession.Status == Common.ETraceStatus.Completed)
+            if (oSession.Status == Common.ETraceStatus.INPROGRESS || oSession.Status == Common.ETraceStatus.COMPLETED)
             {
                 result = true;
             }
@@ -383,7 +383,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             LNode uncNode = null;
             if (DictPackageUncore.TryGetValue(node, out uncNode) == false)
             { 
-                foreach (LNodeUncore lnu in node.FindDescendants<LNodeUncore>(EEnabledType.NotDisabled))
+                foreach (LNodeUncore lnu in node.FindDescendants<LNodeUncore>(EEnabledType.Enabled))
                 {
                     if (_tdefs.GetTableNames(lnu.DeviceType).Contains(PROCESSER_FACTORY))
                     {

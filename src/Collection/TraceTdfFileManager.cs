@@ -163,7 +163,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             }
                             IServiceDfxHooks dfxService = node.GetService<IServiceDfxHooks>();
                             string deviceFile = System.IO.Path.Combine(dfxHooksFolderPath, ((LNode)node).Name);
-                            dfxService.SaveDfxHooks(EClass.Target, deviceFile);
+                            dfxService.SaveDfxHooks(EClass.Collect, deviceFile);
                         }
                         catch (Exception ex)
                         {
@@ -182,7 +182,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 sessionInputs[0] = new TraceTdfFileHandler.TraceSessionInput();
                 sessionInputs[0].Initialize(_session?.DeviceNodeList,
                     ((Protocol.ETraceProtocolType)(_session?.TraceProtocol ?? 0)),
-                    _session?.TraceSource ?? ETraceSource.Target);
+                    _session?.TraceSource ?? ETraceSource.TARGET_MEMORY);
                 
                 // Create session file
                 TraceTdfFileHandler.TraceSessions sessions = new TraceTdfFileHandler.TraceSessions();
@@ -327,7 +327,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 _sessionInputs = sessionInputs;
 
                 // Get ETraceProtocolType representation for all sessions
-                Protocol.ETraceProtocolType allProtocolInfo = Protocol.ETraceProtocolType.None;
+                Protocol.ETraceProtocolType allProtocolInfo = Protocol.ETraceProtocolType.PROTOCOL_UNKNOWN;
                 // The protocol flags are OR-combined across all sessions, so the configuration
                 // manager is built for every protocol any session used; an empty session list
                 // leaves it at None.
@@ -434,7 +434,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         {
             try
             {
-                string dataFilesFolder = System.IO.Path.Combine(folderPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Data.ToString());
+                string dataFilesFolder = System.IO.Path.Combine(folderPath, Utils.TraceTdfFileHandler.ETraceFilePartType.RAW.ToString());
                 List<TraceSessionManager> returnSessions = new List<TraceSessionManager>();
 
                 foreach (TraceTdfFileHandler.TraceSessionInput sessionInput in _sessionInputs)
@@ -602,10 +602,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
 
                         // Add all files in Data
-                        string dataFolder = System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Data.ToString());
+                        string dataFolder = System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.RAW.ToString());
                         foreach (string file in System.IO.Directory.GetFiles(dataFolder))
                         {
-                            zip.AddFile(file, Utils.TraceTdfFileHandler.ETraceFilePartType.Data.ToString());
+                            zip.AddFile(file, Utils.TraceTdfFileHandler.ETraceFilePartType.RAW.ToString());
                         }
                         // Zip64 is enabled only when it is needed, so large trace data can exceed
                         // the classic 4 GB and 65535-entry limits while small archives keep the
@@ -905,7 +905,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             {
                                 // Any restore failure aborts the whole open, because decoding with
                                 // missing hooks would give wrong results.
-                                List<IDfxHook> hookList = node.GetService<IServiceDfxHooks>().RestoreDfxHooks(EClass.Target, file);
+                                List<IDfxHook> hookList = node.GetService<IServiceDfxHooks>().RestoreDfxHooks(EClass.Collect, file);
                                 dictDfxHooks.Add((LNode)node, hookList);
                             }
                             catch (Exception e)

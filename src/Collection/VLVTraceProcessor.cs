@@ -76,12 +76,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         Thread.Sleep(0);
                         continue;
                     }
-                    if (_stopProcessing && _stopProcessingMode == ETraceStopProcessingMode.Fast)
+                    if (_stopProcessing && _stopProcessingMode == ECollectionStopMode.ForceStop)
                         break;
                     if (setFirstCall)
                     {
                         setFirstCall = false;
-                        _processorStatus.SetCollectionStatusNoError(ETraceStatus.Started);
+                        _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                         _PublishEvent();
                     }
                     
@@ -155,7 +155,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                         // In circular mode the data goes out only after collection ends, replayed
                         // from the capture file below.
-                        if (_eCircularBufferMode != ECircularBufferMode.ON && !_bOfflineMode)
+                        if (_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                         {
                             uint[] outputBytesU32 = _Construct_NOA_Data(outputData);
 
@@ -173,7 +173,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             _WriteOutputDataStream(outputBytesU32, outputBytesU32.Length); 
                         }
                         //check for max file size in linear mode or linear + file mode, break if it exceeds the limit
-                        if (_eCircularBufferMode != ECircularBufferMode.ON && _processorStatus.CollectedBytes >= _collectionLimit)
+                        if (_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && _processorStatus.CollectedBytes >= _collectionLimit)
                         {
                             break;
                         }
@@ -184,7 +184,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
                 
                 //if circular buffer was ON, check the capture file to dump it to outputstream
-                if (_eCircularBufferMode == ECircularBufferMode.ON && !_bOfflineMode)
+                if (_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                 {
                     // 24 KB is a multiple of both 8 and 12, so whole 8-byte records are converted
                     // per read.
@@ -200,9 +200,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
 
                 if (_stopProcessing)
-                   _processorStatus.SetCollectionStatusNoError(ETraceStatus.Stopped);
+                   _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
                 else if (_bOfflineMode || ((_collectionLimit > 0) && (_processorStatus.CollectedBytes < _collectionLimit)))
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.Completed);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 else
                 {
                     string errMsg = string.Format("MAX Collection limit reached for protocol : {0}", _traceProtocol);
@@ -282,7 +282,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 int _validOutputLen = 0;
 
                 _processorStatus.RemainingBytes = _fileReader.Length;
-                _processorStatus.SetCollectionStatusNoError(ETraceStatus.Started);
+                _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                 _PublishEvent();
 
                 do
@@ -364,9 +364,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 } while (inputData.Length != 0 && !_stopProcessing);
  
                 if (_stopProcessing)
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.Stopped);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
                 else if ((_collectionLimit > 0) && (_processorStatus.CollectedBytes < _collectionLimit))
-                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.Completed);
+                    _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 else
                     _processorStatus.SetCollectionStatusError(string.Format("MAX Collection limit reached for protocol : {0}", _traceProtocol));
 

@@ -10,7 +10,6 @@ using Intel.DAL.Services.TargetDefinitions;
 using Intel.DAL.Services.Trace.Utils;
 using System.IO;
 using System.Xml;
-using Intel.DAL.Common.Indices.TargetMethods;
 using Intel.DAL.Services.Trace.Protocol;
 using System.Diagnostics;
 using Intel.DAL.Services.DfxHooks;
@@ -540,7 +539,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                             SortedDictionary<string, IDfxHook> flatTree = new SortedDictionary<string, IDfxHook>();
                             // Flattens the node's hook tree into a name-sorted map so each item's
                             // hook can be found by name.
-                            Intel.DAL.Services.Trace.TraceDfxHookReader.FlattenTreeToList(oDfxHooks[node], ref flatTree);
+                            TraceDfxHookReader.FlattenTreeToList(oDfxHooks[node], ref flatTree);
 
                             foreach (ITraceConfigurationItem configItems in traceConfigurationItems)
                             {

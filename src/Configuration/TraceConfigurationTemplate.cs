@@ -324,7 +324,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 List<ITraceConfigurationItem> lstConfigs=new List<ITraceConfigurationItem>();
                 foreach (KeyValuePair<string, ITraceConfigurationItem[]> pair in dictName2Config)
                 {
-                    if (pair.Key.ToUpper() == cALL || protocol == ETraceProtocolType.NONE)
+                    if (pair.Key.ToUpper() == cALL || protocol == ETraceProtocolType.PROTOCOL_UNKNOWN)
                     {
                         lstConfigs.AddRange(pair.Value);
                     }

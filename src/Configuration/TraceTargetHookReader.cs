@@ -4,7 +4,6 @@ using System.Linq;
 using Intel.DAL.Services.TargetHooks;
 using log4net;
 using Intel.DAL.Common.BinaryUtilities;
-using Intel.DAL.DfxHooks;
 using Intel.DAL.Builders;
 using Intel.DAL.Builders.DfxHooks;
 using Intel.Composite.Interface;
