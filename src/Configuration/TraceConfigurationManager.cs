@@ -755,7 +755,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 }
                 if (node is LNodeThread || node is LNodeUncore || node is LNodeCore)
                 {
-                    using (XmlWriter writer = XmlWriter.Create(configFolderPath + "\\" + node.Name + ".xml"))
+                    using (XmlWriter writer = XmlWriter.Create(Path.Combine(configFolderPath, node.Name + ".xml")))
                     {
                         writer.WriteStartDocument();//Write document start tag
                         writer.WriteStartElement(cROOT_TAG);//Write root tag
