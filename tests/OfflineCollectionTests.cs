@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Intel.DAL.Services.Trace.Collection;
+using Intel.DAL.Services.Trace.Common;
+using Intel.DAL.Services.Trace.Exceptions;
+using Intel.DAL.Services.Trace.Protocol;
+using Xunit;
+
+namespace Trace.Tests
+{
+    public class OfflineCollectionTests
+    {
+        /// <summary>NOA packets: a 2-byte header, then 8 payload bytes.</summary>
+        internal static byte[] NoaFile(int packets, int seed)
+        {
+            byte[] file = new byte[packets * 10];
+            for (int i = 0; i < file.Length; i++)
+            {
+                file[i] = (byte)(seed + i * 7);
+            }
+            return file;
+        }
+
+        /// <summary>What NOATraceProcessor computes with the platform's source id bits 0..15: the header, then the payload as two words.</summary>
+        internal static uint[] NoaWords(byte[] file)
+        {
+            List<uint> words = new List<uint>();
+            for (int p = 0; p + 10 <= file.Length; p += 10)
+            {
+                words.Add(BitConverter.ToUInt16(file, p));
+                words.Add(BitConverter.ToUInt32(file, p + 2));
+                words.Add(BitConverter.ToUInt32(file, p + 6));
+            }
+            return words.ToArray();
+        }
+
+        [Fact]
+        public void OfflineCollectionDecodesTheFileAndCompletes()
+        {
+            using (TraceHost host = new TraceHost())
+            {
+                byte[] content = NoaFile(5, 3);
+                string file = host.TempFile(content);
+
+                host.Manager.StartOffLineTraceCollection(new[] { host.Packages[0] }, ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, new Uri(file));
+
+                Assert.Equal(ETraceStatus.COMPLETED, host.WaitDone(ETraceProtocolType.PROTOCOL_DCI, host.Packages[0])[0].CollectionStatus);
+                Assert.Equal(NoaWords(content), TraceHost.ReadAll(host.Manager.GetTraceStream(host.Packages[0], ETraceProtocolType.PROTOCOL_DCI)));
+                Assert.Contains(host.Events, e => e.Device == host.Packages[0] && e.CollectionStatus == ETraceStatus.COMPLETED);
+            }
+        }
+
+        [Fact]
+        public void OfflineCollectionOfAMissingFileRaisesTraceException()
+        {
+            using (TraceHost host = new TraceHost())
+            {
+                string missing = host.TempFile(null);
+                Assert.Throws<TraceException>(() => host.Manager.StartOffLineTraceCollection(new[] { host.Packages[0] }, ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, new Uri(missing)));
+            }
+        }
+    }
+}
