@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Intel.DAL.Common.Utils;
+using Intel.DAL.Services.Job;
+using Intel.DAL.Services.TargetTopology;
+using Intel.DAL.Services.Trace.Collection;
+using Intel.DAL.Services.Trace.Common;
+using Intel.DAL.Services.Trace.Private.Collection;
+using Intel.DAL.Services.Trace.Protocol;
+using Xunit;
+
+namespace Trace.Tests
+{
+    /// <summary>Job 6 on a copy of the stand-in platform whose package names contain HSX.</summary>
+    public class SiblingBucketizerTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        private readonly string _platformFile;
+        private readonly byte[] _capture;
+
+        public SiblingBucketizerTests()
+        {
+            string source = Path.GetDirectoryName(Intel.DAL.Stubs.Platform.DefaultFile);
+            Directory.CreateDirectory(_folder);
+            foreach (string file in Directory.GetFiles(source, "*.bin"))
+            {
+                File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
+            }
+            _platformFile = Path.Combine(_folder, "platform.xml");
+            File.WriteAllText(_platformFile, File.ReadAllText(Intel.DAL.Stubs.Platform.DefaultFile)
+                .Replace("Name=\"PKG0\"", "Name=\"HSX_PKG0\"").Replace("Name=\"PKG1\"", "Name=\"HSX_PKG1\""));
+            _capture = File.ReadAllBytes(Path.Combine(_folder, "obs_capture.bin"));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        /// <summary>
+        /// What a package's GenericOBSTraceProcessor puts out: the payload words of the capture's packets that carry
+        /// its id (header bits 15..8, size in bits 7..0), each word byte-reversed.
+        /// </summary>
+        private uint[] Expected(LNodePkg pkg)
+        {
+            uint[] words = new uint[_capture.Length / sizeof(uint)];
+            Buffer.BlockCopy(_capture, 0, words, 0, words.Length * sizeof(uint));
+            List<uint> payload = new List<uint>();
+            for (int i = 0; i < words.Length; i += (int)(words[i] & 0xFF) + 1)
+            {
+                if (((words[i] >> 8) & 0xFF) == pkg.PackageId)
+                {
+                    payload.AddRange(words.Skip(i + 1).Take((int)(words[i] & 0xFF))
+                        .Select(w => (w >> 24) | ((w >> 8) & 0xFF00) | ((w << 8) & 0xFF0000) | (w << 24)));
+                }
+            }
+            return payload.ToArray();
+        }
+
+        private static uint[] Take(IDataStream stream, int count)
+        {
+            List<uint> words = new List<uint>();
+            Stopwatch watch = Stopwatch.StartNew();
+            while (words.Count < count)
+            {
+                uint[] block = stream.Read();
+                if (block != null)
+                {
+                    words.AddRange(block);
+                }
+                Assert.True(watch.ElapsedMilliseconds < 20000, "words did not arrive");
+            }
+            return words.ToArray();
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < 20000, "timed out");
+                Thread.Sleep(10);
+            }
+        }
+
+        [Theory]
+        [InlineData(false, ETraceStatus.COMPLETED)]
+        [InlineData(true, ETraceStatus.STOPPED)]
+        public void MenuStateWindowsRouteEachPackagesWordsToItsProcessor(bool stop, ETraceStatus end)
+        {
+            using (TraceHost host = new TraceHost(_platformFile))
+            {
+                // What StartLiveTraceCollection sets up for these packages, with a session the test can reach.
+                TraceSessionManager session = new TraceSessionManager();
+                session.Initialize(host.Platform.Registry, host.Packages, ETraceProtocolType.IOT, ETraceSource.OBS_ACCUMULATED, null, true, false);
+                TraceBucketizer bucketizer = new TraceBucketizer(session, host.Packages[0], host.Platform.Registry);
+                bucketizer.Start();
+                TraceProcessorFactory factory = new TraceProcessorFactory();
+                factory.isProtocolAndSourceValid(host.Packages, ETraceProtocolType.IOT, ETraceSource.OBS_ACCUMULATED, host.Platform.Registry);
+                List<ITraceProcessor> processors = new List<ITraceProcessor>();
+                foreach (LNodePkg pkg in host.Packages)
+                {
+                    ITraceProcessor processor = factory.Create(pkg, session);
+                    processor.InitializeLiveTrace(null, session.DictInputStream[pkg], false, null);
+                    processor.ProcessLiveTrace();
+                    processors.Add(processor);
+                }
+                TraceObsBucketizerSession port = session.DictObsDebugPortSession[(PNodeDebugPort)host.Packages[0].Obs.Parent];
+
+                IExecutionReceipt first = null;
+                for (int window = 0; window < 2; window++)
+                {
+                    foreach (LNodePkg pkg in host.Packages)
+                    {
+                        bucketizer.OpenTraceWindow((int)pkg.PackageId);
+                    }
+                    Assert.NotSame(first, port.executionReceipt);
+                    first = first ?? port.executionReceipt;
+                    foreach (LNodePkg pkg in host.Packages)
+                    {
+                        uint[] expected = Expected(pkg);
+                        Assert.NotEmpty(expected);
+                        Assert.Equal(expected, Take(session.DictOutputStream[pkg], expected.Length));
+                    }
+                    if (window == 0)
+                    {
+                        bucketizer.WaitingOnData(0);
+                        Assert.Equal(EExecutionStatus.RUNNING, first.Status);
+                        bucketizer.WaitingOnData(1);
+                        first.WaitCompletion();
+                        Assert.Equal(EExecutionStatus.CANCELLED, first.Status);
+                    }
+                }
+
+                if (stop)
+                {
+                    bucketizer.Stop();
+                }
+                else
+                {
+                    bucketizer.Done(0);
+                    bucketizer.Done(1);
+                }
+                WaitFor(() => bucketizer.GetBucketizerStatus() == end);
+                foreach (LNodePkg pkg in host.Packages)
+                {
+                    Assert.Empty(TraceHost.ReadAll(session.DictOutputStream[pkg]));
+                }
+                Assert.All(processors, p => Assert.Equal(ETraceStatus.COMPLETED, p.GetProcessorStatus().CollectionStatus));
+                port.executionReceipt.WaitCompletion();
+                Assert.Equal(EExecutionStatus.CANCELLED, port.executionReceipt.Status);
+            }
+        }
+
+        [Fact]
+        public void ReplayedFileOnSiblingPackagesUsesTheManagersBucketizerThread()
+        {
+            using (TraceHost host = new TraceHost(_platformFile))
+            {
+                // The replayed file holds each OBS word big-endian.
+                byte[] content = (byte[])_capture.Clone();
+                for (int i = 0; i < content.Length; i += sizeof(uint))
+                {
+                    Array.Reverse(content, i, sizeof(uint));
+                }
+                string file = host.TempFile(content);
+
+                host.Manager.StartLiveTraceCollection(host.Packages, ETraceProtocolType.IOT, ETraceSource.OBS_ACCUMULATED, file);
+
+                Assert.All(host.WaitDone(ETraceProtocolType.IOT, host.Packages), s => Assert.Equal(ETraceStatus.COMPLETED, s.CollectionStatus));
+                foreach (LNodePkg pkg in host.Packages)
+                {
+                    Assert.Equal(Expected(pkg), TraceHost.ReadAll(host.Manager.GetTraceStream(pkg, ETraceProtocolType.IOT)));
+                }
+            }
+        }
+    }
+}
