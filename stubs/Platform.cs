@@ -64,12 +64,12 @@ namespace Intel.DAL.Stubs
             }
             foreach (XElement capture in root.Elements("ObsCapture"))
             {
-                _obsCaptures[(string)capture.Attribute("DebugPort")] = File.ReadAllBytes(Path.Combine(_folder, (string)capture.Attribute("File")));
+                _obsCaptures[(string)capture.Attribute("DebugPort")] = ReadWords(Path.Combine(_folder, (string)capture.Attribute("File")));
             }
             foreach (XElement memory in root.Elements("Memory"))
             {
                 _memory.Add(new KeyValuePair<ulong, byte[]>(ParseNumber((string)memory.Attribute("Address")),
-                    File.ReadAllBytes(Path.Combine(_folder, (string)memory.Attribute("File")))));
+                    ReadWords(Path.Combine(_folder, (string)memory.Attribute("File")))));
             }
 
             Registry = new ServiceRegistry();
@@ -78,6 +78,16 @@ namespace Intel.DAL.Stubs
             Registry.Register<IServiceTargetTopology>(Topology);
             Registry.Register<IServiceTargetDefinitions>(new TargetDefinitionsService(this));
             Registry.Register<IJobService>(new JobService(this));
+        }
+
+        /// <summary>The bytes of a file of hex 32-bit words separated by white space, each word little-endian.</summary>
+        internal static byte[] ReadWords(string file)
+        {
+            uint[] words = File.ReadAllText(file).Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+                .Select(w => uint.Parse(w, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToArray();
+            byte[] bytes = new byte[words.Length * sizeof(uint)];
+            Buffer.BlockCopy(words, 0, bytes, 0, bytes.Length);
+            return bytes;
         }
 
         internal static ulong ParseNumber(string text)

@@ -20,20 +20,20 @@ namespace Trace.Tests
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly string _platformFile;
-        private readonly byte[] _capture;
+        private readonly uint[] _capture;
 
         public SiblingBucketizerTests()
         {
             string source = Path.GetDirectoryName(Intel.DAL.Stubs.Platform.DefaultFile);
             Directory.CreateDirectory(_folder);
-            foreach (string file in Directory.GetFiles(source, "*.bin"))
+            foreach (string file in Directory.GetFiles(source, "*.txt"))
             {
                 File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
             }
             _platformFile = Path.Combine(_folder, "platform.xml");
             File.WriteAllText(_platformFile, File.ReadAllText(Intel.DAL.Stubs.Platform.DefaultFile)
                 .Replace("Name=\"PKG0\"", "Name=\"HSX_PKG0\"").Replace("Name=\"PKG1\"", "Name=\"HSX_PKG1\""));
-            _capture = File.ReadAllBytes(Path.Combine(_folder, "obs_capture.bin"));
+            _capture = TraceHost.PlatformWords("obs_capture.txt");
         }
 
         public void Dispose()
@@ -47,14 +47,12 @@ namespace Trace.Tests
         /// </summary>
         private uint[] Expected(LNodePkg pkg)
         {
-            uint[] words = new uint[_capture.Length / sizeof(uint)];
-            Buffer.BlockCopy(_capture, 0, words, 0, words.Length * sizeof(uint));
             List<uint> payload = new List<uint>();
-            for (int i = 0; i < words.Length; i += (int)(words[i] & 0xFF) + 1)
+            for (int i = 0; i < _capture.Length; i += (int)(_capture[i] & 0xFF) + 1)
             {
-                if (((words[i] >> 8) & 0xFF) == pkg.PackageId)
+                if (((_capture[i] >> 8) & 0xFF) == pkg.PackageId)
                 {
-                    payload.AddRange(words.Skip(i + 1).Take((int)(words[i] & 0xFF))
+                    payload.AddRange(_capture.Skip(i + 1).Take((int)(_capture[i] & 0xFF))
                         .Select(w => (w >> 24) | ((w >> 8) & 0xFF00) | ((w << 8) & 0xFF0000) | (w << 24)));
                 }
             }
@@ -162,7 +160,8 @@ namespace Trace.Tests
             using (TraceHost host = new TraceHost(_platformFile))
             {
                 // The replayed file holds each OBS word big-endian.
-                byte[] content = (byte[])_capture.Clone();
+                byte[] content = new byte[_capture.Length * sizeof(uint)];
+                Buffer.BlockCopy(_capture, 0, content, 0, content.Length);
                 for (int i = 0; i < content.Length; i += sizeof(uint))
                 {
                     Array.Reverse(content, i, sizeof(uint));

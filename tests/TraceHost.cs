@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Intel.DAL.Common.Utils;
 using Intel.DAL.Services.TargetTopology;
@@ -66,6 +67,13 @@ namespace Trace.Tests
                 Assert.True(watch.ElapsedMilliseconds < 20000, "collection did not end: " + status[0].CollectionStatus);
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>The words of one of the stand-in platform's hex word files (its OBS capture or memory image).</summary>
+        public static uint[] PlatformWords(string file)
+        {
+            return File.ReadAllText(Path.Combine(Path.GetDirectoryName(Platform.DefaultFile), file))
+                .Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(w => Convert.ToUInt32(w, 16)).ToArray();
         }
 
         public static uint[] ReadAll(IDataStream stream)
