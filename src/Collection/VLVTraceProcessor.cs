@@ -94,8 +94,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                         byte[] inputData = new byte[inputBytes.Length* 4] ;
                         // Output is at most half the input, since two of every four bytes are
-                        // headers. For example, 16 input bytes give at most 8 output bytes.
-                        byte[] outputData = new byte[inputData.Length / 2 + inputData.Length % 2];
+                        // headers, plus the payload bytes carried over from the last read.
+                        byte[] outputData = new byte[inputData.Length / 2 + inputData.Length % 2 + _validInputLen];
                        
                         // Byte order is swapped in each word before it is viewed as bytes, so the
                         // header bytes land at offsets 0 and 2 of each group.
