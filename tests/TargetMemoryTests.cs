@@ -61,9 +61,7 @@ namespace Trace.Tests
                 }
                 XElement memory = platform.Root.Element("Memory");
                 memory.SetAttributeValue("Address", "0x" + REGION_START.ToString("X"));
-                byte[] image = new byte[Image.Length * sizeof(uint)];
-                Buffer.BlockCopy(Image, 0, image, 0, image.Length);
-                File.WriteAllBytes(Path.Combine(folder, (string)memory.Attribute("File")), image);
+                File.WriteAllText(Path.Combine(folder, (string)memory.Attribute("File")), string.Join(" ", Image.Select(w => w.ToString("X8"))));
                 string capture = (string)platform.Root.Element("ObsCapture").Attribute("File");
                 File.Copy(Path.Combine(Path.GetDirectoryName(Platform.DefaultFile), capture), Path.Combine(folder, capture));
                 platform.Save(Path.Combine(folder, "platform.xml"));
