@@ -146,9 +146,9 @@ namespace Trace.Tests
                     platform.Descendants("Procedure").Remove();
                     platformFile = Path.Combine(folder, "platform.xml");
                     platform.Save(platformFile);
-                    foreach (string bin in Directory.GetFiles(Path.GetDirectoryName(Platform.DefaultFile), "*.bin"))
+                    foreach (string words in Directory.GetFiles(Path.GetDirectoryName(Platform.DefaultFile), "*.txt"))
                     {
-                        File.Copy(bin, Path.Combine(folder, Path.GetFileName(bin)));
+                        File.Copy(words, Path.Combine(folder, Path.GetFileName(words)));
                     }
                 }
                 using (TraceHost host = new TraceHost(platformFile))
@@ -156,10 +156,7 @@ namespace Trace.Tests
                     host.Manager.StartLiveTraceCollection(host.Packages, DCI, SOURCE, null);
 
                     // The port hands its capture over in 64-word blocks: the packets at words 63 and 126 span two reads.
-                    byte[] capture = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(platformFile), "obs_capture.bin"));
-                    uint[] obs = new uint[capture.Length / sizeof(uint)];
-                    Buffer.BlockCopy(capture, 0, obs, 0, capture.Length);
-                    AssertDecoded(host, Split(obs, false, long.MaxValue));
+                    AssertDecoded(host, Split(TraceHost.PlatformWords("obs_capture.txt"), false, long.MaxValue));
 
                     string method = ((EMemoryExtractMethod)Convert.ToInt16(Settings.Settings["TraceCollection_TargetMemory_Mode"])).ToString();
                     List<string> expected = new List<string>();
