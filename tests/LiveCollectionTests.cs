@@ -71,28 +71,6 @@ namespace Trace.Tests
             return OfflineCollectionTests.NoaWords(bytes);
         }
 
-        /// <summary>Runs body with the given service settings (key, value, ...), restoring the old values afterwards.</summary>
-        private static void WithSettings(Action body, params string[] keyValues)
-        {
-            Dictionary<string, string> old = new Dictionary<string, string>();
-            try
-            {
-                for (int i = 0; i < keyValues.Length; i += 2)
-                {
-                    old[keyValues[i]] = Settings.Settings[keyValues[i]];
-                    Settings.Settings[keyValues[i]] = keyValues[i + 1];
-                }
-                body();
-            }
-            finally
-            {
-                foreach (KeyValuePair<string, string> setting in old)
-                {
-                    Settings.Settings[setting.Key] = setting.Value;
-                }
-            }
-        }
-
         private static void StartReplay(TraceHost host, LNode[] devices, uint[] obs)
         {
             host.Manager.StartLiveTraceCollection(devices, DCI, SOURCE, host.TempFile(BigEndian(obs)));
@@ -119,7 +97,7 @@ namespace Trace.Tests
         [InlineData("0", "48")]         // FILL_EXIT: the bucketizer stops at 12 words
         public void LiveReplayGivesEachPackagesProcessorItsOwnPackets(string passHeader, string limit)
         {
-            WithSettings(() =>
+            TraceHost.WithSettings(() =>
             {
                 using (TraceHost host = new TraceHost())
                 {
@@ -135,22 +113,9 @@ namespace Trace.Tests
         [InlineData(false)]  // a platform without the pre/post procedures
         public void LiveCollectionFromTheTargetDecodesThePortsCapture(bool procedures)
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string platformFile = procedures ? Platform.DefaultFile : TraceHost.PlatformCopy(platform => platform.Descendants("Procedure").Remove());
             try
             {
-                string platformFile = Platform.DefaultFile;
-                if (!procedures)
-                {
-                    Directory.CreateDirectory(folder);
-                    XDocument platform = XDocument.Load(Platform.DefaultFile);
-                    platform.Descendants("Procedure").Remove();
-                    platformFile = Path.Combine(folder, "platform.xml");
-                    platform.Save(platformFile);
-                    foreach (string words in Directory.GetFiles(Path.GetDirectoryName(Platform.DefaultFile), "*.txt"))
-                    {
-                        File.Copy(words, Path.Combine(folder, Path.GetFileName(words)));
-                    }
-                }
                 using (TraceHost host = new TraceHost(platformFile))
                 {
                     host.Manager.StartLiveTraceCollection(host.Packages, DCI, SOURCE, null);
@@ -174,9 +139,9 @@ namespace Trace.Tests
             }
             finally
             {
-                if (Directory.Exists(folder))
+                if (platformFile != Platform.DefaultFile)
                 {
-                    Directory.Delete(folder, true);
+                    Directory.Delete(Path.GetDirectoryName(platformFile), true);
                 }
             }
         }
@@ -184,7 +149,7 @@ namespace Trace.Tests
         [Fact]
         public void StopTraceCollectionStopsARunningLiveCollection()
         {
-            WithSettings(() =>
+            TraceHost.WithSettings(() =>
             {
                 using (TraceHost host = new TraceHost())
                 {
@@ -205,7 +170,7 @@ namespace Trace.Tests
         [Fact]
         public void StopAndStartRefuseWhatDoesNotFitTheCollection()
         {
-            WithSettings(() =>
+            TraceHost.WithSettings(() =>
             {
                 using (TraceHost host = new TraceHost())
                 {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Intel.DAL.Common.Utils;
 using Intel.DAL.Services.Job;
 using Intel.DAL.Services.TargetTopology;
@@ -18,27 +19,24 @@ namespace Trace.Tests
     /// <summary>Job 6 on a copy of the stand-in platform whose package names contain HSX.</summary>
     public class SiblingBucketizerTests : IDisposable
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly string _platformFile;
         private readonly uint[] _capture;
 
         public SiblingBucketizerTests()
         {
-            string source = Path.GetDirectoryName(Intel.DAL.Stubs.Platform.DefaultFile);
-            Directory.CreateDirectory(_folder);
-            foreach (string file in Directory.GetFiles(source, "*.txt"))
+            _platformFile = TraceHost.PlatformCopy(platform =>
             {
-                File.Copy(file, Path.Combine(_folder, Path.GetFileName(file)));
-            }
-            _platformFile = Path.Combine(_folder, "platform.xml");
-            File.WriteAllText(_platformFile, File.ReadAllText(Intel.DAL.Stubs.Platform.DefaultFile)
-                .Replace("Name=\"PKG0\"", "Name=\"HSX_PKG0\"").Replace("Name=\"PKG1\"", "Name=\"HSX_PKG1\""));
+                foreach (XElement pkg in platform.Descendants("Pkg"))
+                {
+                    pkg.SetAttributeValue("Name", "HSX_" + (string)pkg.Attribute("Name"));
+                }
+            });
             _capture = TraceHost.PlatformWords("obs_capture.txt");
         }
 
         public void Dispose()
         {
-            Directory.Delete(_folder, true);
+            Directory.Delete(Path.GetDirectoryName(_platformFile), true);
         }
 
         /// <summary>

@@ -4,9 +4,7 @@ using System.Linq;
 using System.Xml.Linq;
 using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
-using Intel.DAL.Services.Trace.Private.ServiceConfig;
 using Intel.DAL.Services.Trace.Protocol;
-using Intel.DAL.Stubs;
 using Xunit;
 
 namespace Trace.Tests
@@ -38,12 +36,9 @@ namespace Trace.Tests
         /// take the given name/value pairs, and whose threads are disabled unless <paramref name="threads"/>.</summary>
         private static ITraceCollectionStatus Collect(ETraceProtocolType protocol, ETraceSource source, bool threads, out uint[] words, params string[] parameters)
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            string oldMode = TraceServiceConfigurationFactory.Settings[MODE];
-            Directory.CreateDirectory(folder);
-            try
+            string memoryFile = null;
+            string platformFile = TraceHost.PlatformCopy(platform =>
             {
-                XDocument platform = XDocument.Load(Platform.DefaultFile);
                 string region = REGION.ToString(), next = (REGION + 1).ToString();
                 string[] values = new[] { "MemRegionStartAddr", region, "MemRegionEndAddr", next, "Start", region, "End", next,
                     "StartAddr", region, "EndAddr", next, "OCLAPointerHI", "0", "Hi", "0", "BufferWrap", "false", "Wrap", "false",
@@ -61,24 +56,29 @@ namespace Trace.Tests
                 }
                 XElement memory = platform.Root.Element("Memory");
                 memory.SetAttributeValue("Address", "0x" + REGION_START.ToString("X"));
-                File.WriteAllText(Path.Combine(folder, (string)memory.Attribute("File")), string.Join(" ", Image.Select(w => w.ToString("X8"))));
-                string capture = (string)platform.Root.Element("ObsCapture").Attribute("File");
-                File.Copy(Path.Combine(Path.GetDirectoryName(Platform.DefaultFile), capture), Path.Combine(folder, capture));
-                platform.Save(Path.Combine(folder, "platform.xml"));
+                memoryFile = (string)memory.Attribute("File");
+            });
+            try
+            {
+                File.WriteAllText(Path.Combine(Path.GetDirectoryName(platformFile), memoryFile), string.Join(" ", Image.Select(w => w.ToString("X8"))));
 
-                TraceServiceConfigurationFactory.Settings[MODE] = "1";
-                using (TraceHost host = new TraceHost(Path.Combine(folder, "platform.xml")))
+                ITraceCollectionStatus status = null;
+                uint[] read = null;
+                TraceHost.WithSettings(() =>
                 {
-                    host.Manager.StartLiveTraceCollection(new[] { host.Packages[0] }, protocol, source, null);
-                    ITraceCollectionStatus status = host.WaitDone(protocol, host.Packages[0])[0];
-                    words = TraceHost.ReadAll(host.Manager.GetTraceStream(host.Packages[0], protocol));
-                    return status;
-                }
+                    using (TraceHost host = new TraceHost(platformFile))
+                    {
+                        host.Manager.StartLiveTraceCollection(new[] { host.Packages[0] }, protocol, source, null);
+                        status = host.WaitDone(protocol, host.Packages[0])[0];
+                        read = TraceHost.ReadAll(host.Manager.GetTraceStream(host.Packages[0], protocol));
+                    }
+                }, MODE, "1");
+                words = read;
+                return status;
             }
             finally
             {
-                TraceServiceConfigurationFactory.Settings[MODE] = oldMode;
-                Directory.Delete(folder, true);
+                Directory.Delete(Path.GetDirectoryName(platformFile), true);
             }
         }
 

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Xml.Linq;
 using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
 using Intel.DAL.Services.Trace.Exceptions;
-using Intel.DAL.Services.Trace.Private.ServiceConfig;
 using Intel.DAL.Services.Trace.Protocol;
-using Intel.DAL.Stubs;
 using Xunit;
 
 namespace Trace.Tests
@@ -138,9 +137,7 @@ namespace Trace.Tests
         [Fact]
         public void SaveWhileACollectionIsInProgressRaisesTraceCollectionInProgressException()
         {
-            string mode = TraceServiceConfigurationFactory.Settings["CircularBufferMode"];
-            TraceServiceConfigurationFactory.Settings["CircularBufferMode"] = "CIRCULAR_BUFFER_MODE_CONTINUOUS";
-            try
+            TraceHost.WithSettings(() =>
             {
                 using (TraceHost host = new TraceHost())
                 {
@@ -150,11 +147,7 @@ namespace Trace.Tests
                     host.Manager.StopTraceCollection(host.Packages, DCI);
                     host.WaitDone(DCI, host.Packages);
                 }
-            }
-            finally
-            {
-                TraceServiceConfigurationFactory.Settings["CircularBufferMode"] = mode;
-            }
+            }, "CircularBufferMode", "CIRCULAR_BUFFER_MODE_CONTINUOUS");
         }
 
         [Fact]
@@ -185,17 +178,10 @@ namespace Trace.Tests
         [Fact]
         public void OpenOfAnArchiveNamingADeviceTheActiveTopologyLacksRaisesTraceTopologyMismatchException()
         {
-            string folder = Directory.CreateTempSubdirectory().FullName;
+            // The active platform renames package 1's uncore.
+            string platform = TraceHost.PlatformCopy(p => p.Descendants("Uncore").Single(u => (string)u.Attribute("Name") == "PKG1_UNC0").SetAttributeValue("Name", "PKG1_UNC7"));
             try
             {
-                // The active platform renames package 1's uncore.
-                foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Platform.DefaultFile)))
-                {
-                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-                }
-                string platform = Path.Combine(folder, Path.GetFileName(Platform.DefaultFile));
-                File.WriteAllText(platform, File.ReadAllText(platform).Replace("\"PKG1_UNC0\"", "\"PKG1_UNC7\""));
-
                 using (TraceHost host = new TraceHost())
                 using (TraceHost other = new TraceHost(platform))
                 {
@@ -206,7 +192,7 @@ namespace Trace.Tests
             }
             finally
             {
-                Directory.Delete(folder, true);
+                Directory.Delete(Path.GetDirectoryName(platform), true);
             }
         }
 

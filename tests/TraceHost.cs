@@ -4,11 +4,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Intel.DAL.Common.Utils;
 using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
 using Intel.DAL.Services.Trace.Private.Collection;
+using Intel.DAL.Services.Trace.Private.ServiceConfig;
 using Intel.DAL.Services.Trace.Protocol;
 using Intel.DAL.Stubs;
 using log4net;
@@ -74,6 +76,54 @@ namespace Trace.Tests
         {
             return File.ReadAllText(Path.Combine(Path.GetDirectoryName(Platform.DefaultFile), file))
                 .Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(w => Convert.ToUInt32(w, 16)).ToArray();
+        }
+
+        /// <summary>Runs action with the given service settings (key, value, ...), restoring the old values afterwards.</summary>
+        public static void WithSettings(Action action, params string[] keyValues)
+        {
+            Dictionary<string, string> old = new Dictionary<string, string>();
+            try
+            {
+                for (int i = 0; i < keyValues.Length; i += 2)
+                {
+                    old.TryAdd(keyValues[i], TraceServiceConfigurationFactory.Settings[keyValues[i]]);
+                    TraceServiceConfigurationFactory.Settings[keyValues[i]] = keyValues[i + 1];
+                }
+                action();
+            }
+            finally
+            {
+                foreach (KeyValuePair<string, string> setting in old)
+                {
+                    TraceServiceConfigurationFactory.Settings[setting.Key] = setting.Value;
+                }
+            }
+        }
+
+        /// <summary>Copies every file of the stand-in platform's folder (platform.xml and the hex word files it names) into a
+        /// new temp folder, saves there the platform.xml that edit made of the stand-in's, and returns that file's path.
+        /// The caller deletes the folder, Path.GetDirectoryName of the path, when done.</summary>
+        public static string PlatformCopy(Action<XDocument> edit)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                foreach (string file in Directory.GetFiles(Path.GetDirectoryName(Platform.DefaultFile)))
+                {
+                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                }
+                XDocument platform = XDocument.Load(Platform.DefaultFile);
+                edit(platform);
+                string platformFile = Path.Combine(folder, Path.GetFileName(Platform.DefaultFile));
+                platform.Save(platformFile);
+                return platformFile;
+            }
+            catch
+            {
+                Directory.Delete(folder, true);
+                throw;
+            }
         }
 
         public static uint[] ReadAll(IDataStream stream)

@@ -4,7 +4,6 @@ using System.Linq;
 using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
 using Intel.DAL.Services.Trace.Exceptions;
-using Intel.DAL.Services.Trace.Private.ServiceConfig;
 using Intel.DAL.Services.Trace.Protocol;
 using Xunit;
 
@@ -15,14 +14,6 @@ namespace Trace.Tests
     {
         private static uint Le32(byte[] b, int i) { return BitConverter.ToUInt32(b, i); }
         private static uint Be32(byte[] b, int i) { return (uint)(b[i] << 24 | b[i + 1] << 16 | b[i + 2] << 8 | b[i + 3]); }
-
-        private static void WithSetting(string key, string value, Action action)
-        {
-            string old = TraceServiceConfigurationFactory.Settings[key];
-            TraceServiceConfigurationFactory.Settings[key] = value;
-            try { action(); }
-            finally { TraceServiceConfigurationFactory.Settings[key] = old; }
-        }
 
         /// <summary>Offline collection of the content on the first package; it must end COMPLETED.</summary>
         private static uint[] Offline(ETraceProtocolType protocol, ETraceSource source, byte[] content)
@@ -136,8 +127,8 @@ namespace Trace.Tests
         public void GenericObsAndTgtMemoryJtagPassEachReadOnAsWords(ETraceSource source, int readSize)
         {
             byte[] file = Enumerable.Range(1, 22).Select(i => (byte)(i * 11)).ToArray();
-            WithSetting("WriteCombiningBufferLen", "6", () =>
-                Assert.Equal(DwordWords(file, readSize), Offline(ETraceProtocolType.IOT, source, file)));
+            TraceHost.WithSettings(() =>
+                Assert.Equal(DwordWords(file, readSize), Offline(ETraceProtocolType.IOT, source, file)), "WriteCombiningBufferLen", "6");
         }
 
         [Theory]
@@ -146,14 +137,14 @@ namespace Trace.Tests
         [InlineData(ETraceProtocolType.PROTOCOL_DCI, ETraceSource.OBS_ACCUMULATED, "1", typeof(TraceInvalidSourceException))]
         public void ASourceProtocolOrExtractMethodTheTableLacksIsRefused(ETraceProtocolType protocol, ETraceSource source, string mode, Type exception)
         {
-            WithSetting("TraceCollection_TargetMemory_Mode", mode, () =>
+            TraceHost.WithSettings(() =>
             {
                 using (TraceHost host = new TraceHost())
                 {
                     string file = host.TempFile(new byte[40]);
                     Assert.Throws(exception, () => host.Manager.StartOffLineTraceCollection(new[] { host.Packages[0] }, protocol, source, new Uri(file)));
                 }
-            });
+            }, "TraceCollection_TargetMemory_Mode", mode);
         }
 
         /// <summary>The validators only follow the gray code chain: headers out of sequence are still decoded.</summary>
@@ -164,8 +155,8 @@ namespace Trace.Tests
         {
             byte[] file = protocol == ETraceProtocolType.PROTOCOL_DCI ? OfflineCollectionTests.NoaFile(6, 9) : MbpFile(0, 6);
             uint[] expected = protocol == ETraceProtocolType.PROTOCOL_DCI ? OfflineCollectionTests.NoaWords(file) : MbpWords(file, 0);
-            WithSetting("HeaderValidation_Mode", "1", () =>
-                Assert.Equal(expected, Offline(protocol, ETraceSource.DCI_IC, file)));
+            TraceHost.WithSettings(() =>
+                Assert.Equal(expected, Offline(protocol, ETraceSource.DCI_IC, file)), "HeaderValidation_Mode", "1");
         }
 
         /// <summary>NOA live: the header and the payload of each 10-byte packet are read big-endian, the payload's second half first.</summary>
