@@ -216,6 +216,7 @@ namespace Trace.Tests
                 host.Manager.GetCollectionStatus(host.Packages, ETraceProtocolType.PROTOCOL_CTP);
 
                 Assert.Equal(new[] { DCI }, host.Manager.GetCollectedProtocols());
+                Assert.Equal(new[] { DCI }, host.Manager.GetTraceEnabledDevices().Keys);
                 Assert.Equal(host.Packages, host.Manager.GetTraceEnabledDevices()[DCI]);
             }
         }

@@ -1571,7 +1571,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 foreach (ETraceProtocolType prot in _dictProtocolAsKey.Keys)
                 {
                     TraceSessionManager session = _dictProtocolAsKey[prot];
-                    dictDevicesPerProtocol.Add(prot, session.DeviceNodeList);
+                    // Dry sessions that only exist because of status queries are left out, as in GetCollectedProtocols.
+                    if (session.SessionStatus != ETraceStatus.NOT_STARTED)
+                    {
+                        dictDevicesPerProtocol.Add(prot, session.DeviceNodeList);
+                    }
                 }
                 return dictDevicesPerProtocol;
             }
