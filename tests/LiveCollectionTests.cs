@@ -38,11 +38,6 @@ namespace Trace.Tests
             return words.ToArray();
         }
 
-        private static byte[] BigEndian(IEnumerable<uint> words)
-        {
-            return words.SelectMany(w => BitConverter.GetBytes(w).Reverse()).ToArray();
-        }
-
         /// <summary>What the bucketizer hands each package: the payload of each of its packets (with the header word when
         /// passHeader), up to and including the packet that brings the payload words handed on to limitWords.</summary>
         private static Dictionary<int, List<uint>> Split(uint[] obs, bool passHeader, long limitWords)
@@ -58,22 +53,9 @@ namespace Trace.Tests
             return shares;
         }
 
-        /// <summary>What NOATraceProcessor makes of a live stream: the words' bytes in big-endian order, cut into 10-byte
-        /// packets whose 2-byte header and 8-byte payload are each reversed, then decoded as offline.</summary>
-        private static uint[] LiveNoaWords(IEnumerable<uint> words)
-        {
-            byte[] bytes = BigEndian(words);
-            for (int p = 0; p + 10 <= bytes.Length; p += 10)
-            {
-                Array.Reverse(bytes, p, 2);
-                Array.Reverse(bytes, p + 2, 8);
-            }
-            return OfflineCollectionTests.NoaWords(bytes);
-        }
-
         private static void StartReplay(TraceHost host, LNode[] devices, uint[] obs)
         {
-            host.Manager.StartLiveTraceCollection(devices, DCI, SOURCE, host.TempFile(BigEndian(obs)));
+            host.Manager.StartLiveTraceCollection(devices, DCI, SOURCE, host.TempFile(TraceHost.ReplayFile(obs)));
         }
 
         /// <summary>Each package's collection completes and its stream holds the decoded share.</summary>
@@ -82,7 +64,7 @@ namespace Trace.Tests
             foreach (LNodePkg pkg in host.Packages)
             {
                 Assert.Equal(ETraceStatus.COMPLETED, host.WaitDone(DCI, pkg)[0].CollectionStatus);
-                Assert.Equal(LiveNoaWords(shares[(int)pkg.PackageId]), TraceHost.ReadAll(host.Manager.GetTraceStream(pkg, DCI)));
+                Assert.Equal(OfflineCollectionTests.NoaLiveWords(TraceHost.ReplayFile(shares[(int)pkg.PackageId])), TraceHost.ReadAll(host.Manager.GetTraceStream(pkg, DCI)));
             }
         }
 

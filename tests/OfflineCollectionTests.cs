@@ -35,6 +35,19 @@ namespace Trace.Tests
             return words.ToArray();
         }
 
+        /// <summary>What NOATraceProcessor makes of live stream bytes: 10-byte packets whose 2-byte header and 8-byte
+        /// payload are each reversed, then decoded as offline.</summary>
+        internal static uint[] NoaLiveWords(byte[] stream)
+        {
+            byte[] bytes = (byte[])stream.Clone();
+            for (int p = 0; p + 10 <= bytes.Length; p += 10)
+            {
+                Array.Reverse(bytes, p, 2);
+                Array.Reverse(bytes, p + 2, 8);
+            }
+            return NoaWords(bytes);
+        }
+
         [Fact]
         public void OfflineCollectionDecodesTheFileAndCompletes()
         {

@@ -157,14 +157,7 @@ namespace Trace.Tests
         {
             using (TraceHost host = new TraceHost(_platformFile))
             {
-                // The replayed file holds each OBS word big-endian.
-                byte[] content = new byte[_capture.Length * sizeof(uint)];
-                Buffer.BlockCopy(_capture, 0, content, 0, content.Length);
-                for (int i = 0; i < content.Length; i += sizeof(uint))
-                {
-                    Array.Reverse(content, i, sizeof(uint));
-                }
-                string file = host.TempFile(content);
+                string file = host.TempFile(TraceHost.ReplayFile(_capture));
 
                 host.Manager.StartLiveTraceCollection(host.Packages, ETraceProtocolType.IOT, ETraceSource.OBS_ACCUMULATED, file);
 

@@ -32,10 +32,7 @@ namespace Trace.Tests
                 {
                     words.Add(BitConverter.ToUInt32(payload, i));
                 }
-                foreach (uint word in words)
-                {
-                    file.AddRange(new[] { (byte)(word >> 24), (byte)(word >> 16), (byte)(word >> 8), (byte)word });
-                }
+                file.AddRange(TraceHost.ReplayFile(words));
             }
             return file.ToArray();
         }

@@ -126,6 +126,12 @@ namespace Trace.Tests
             }
         }
 
+        /// <summary>A live replay file of OBS words: the manager's file reader takes each word stored big-endian.</summary>
+        public static byte[] ReplayFile(IEnumerable<uint> words)
+        {
+            return words.SelectMany(w => BitConverter.GetBytes(w).Reverse()).ToArray();
+        }
+
         public static uint[] ReadAll(IDataStream stream)
         {
             List<uint> words = new List<uint>();

@@ -13,7 +13,6 @@ namespace Trace.Tests
     public class TraceProcessorTests
     {
         private static uint Le32(byte[] b, int i) { return BitConverter.ToUInt32(b, i); }
-        private static uint Be32(byte[] b, int i) { return (uint)(b[i] << 24 | b[i + 1] << 16 | b[i + 2] << 8 | b[i + 3]); }
 
         /// <summary>Offline collection of the content on the first package; it must end COMPLETED.</summary>
         private static uint[] Offline(ETraceProtocolType protocol, ETraceSource source, byte[] content)
@@ -159,21 +158,10 @@ namespace Trace.Tests
                 Assert.Equal(expected, Offline(protocol, ETraceSource.DCI_IC, file)), "HeaderValidation_Mode", "1");
         }
 
-        /// <summary>NOA live: the header and the payload of each 10-byte packet are read big-endian, the payload's second half first.</summary>
-        private static uint[] NoaLiveWords(byte[] payload)
-        {
-            List<uint> words = new List<uint>();
-            for (int p = 0; p + 10 <= payload.Length; p += 10)
-            {
-                words.AddRange(new[] { (uint)(payload[p] << 8 | payload[p + 1]), Be32(payload, p + 6), Be32(payload, p + 2) });
-            }
-            return words.ToArray();
-        }
-
         public static IEnumerable<object[]> SplitCases()
         {
             byte[] noa = OfflineCollectionTests.NoaFile(2, 4);
-            yield return new object[] { ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, noa, NoaLiveWords(noa) };
+            yield return new object[] { ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, noa, OfflineCollectionTests.NoaLiveWords(noa) };
             byte[] mbp = MbpFile(0, 3).Concat(new byte[1]).ToArray();
             yield return new object[] { ETraceProtocolType.PROTOCOL_CTP, ETraceSource.DCI_IC, mbp, MbpWords(mbp, 0) };
             byte[] vlv = VlvFile(2);
