@@ -84,9 +84,11 @@ namespace Trace.Tests
         }
 
         [Theory]
-        [InlineData(false, ETraceStatus.COMPLETED)]
-        [InlineData(true, ETraceStatus.STOPPED)]
-        public void MenuStateWindowsRouteEachPackagesWordsToItsProcessor(bool stop, ETraceStatus end)
+        [InlineData(false, false, ETraceStatus.COMPLETED)]
+        [InlineData(false, true, ETraceStatus.STOPPED)]
+        [InlineData(true, false, ETraceStatus.COMPLETED)]
+        [InlineData(true, true, ETraceStatus.STOPPED)]
+        public void MenuStateWindowsRouteEachPackagesWordsToItsProcessor(bool allWaiting, bool stop, ETraceStatus end)
         {
             using (TraceHost host = new TraceHost(_platformFile))
             {
@@ -127,11 +129,22 @@ namespace Trace.Tests
                         bucketizer.WaitingOnData(0);
                         Assert.Equal(EExecutionStatus.RUNNING, first.Status);
                         bucketizer.WaitingOnData(1);
-                        first.WaitCompletion();
+                        Assert.True(first.WaitCompletion(20000));
                         Assert.Equal(EExecutionStatus.CANCELLED, first.Status);
                     }
                 }
 
+                // Once every package has waited on data, the job is cancelled and no window is open.
+                if (allWaiting)
+                {
+                    foreach (LNodePkg pkg in host.Packages)
+                    {
+                        bucketizer.WaitingOnData((int)pkg.PackageId);
+                    }
+                    // Time for the bucketizer thread to read the end of the cancelled job's stream and park.
+                    Assert.True(port.executionReceipt.WaitCompletion(20000));
+                    Thread.Sleep(200);
+                }
                 if (stop)
                 {
                     bucketizer.Stop();
@@ -147,7 +160,7 @@ namespace Trace.Tests
                     Assert.Empty(TraceHost.ReadAll(session.DictOutputStream[pkg]));
                 }
                 Assert.All(processors, p => Assert.Equal(ETraceStatus.COMPLETED, p.GetProcessorStatus().CollectionStatus));
-                port.executionReceipt.WaitCompletion();
+                Assert.True(port.executionReceipt.WaitCompletion(20000));
                 Assert.Equal(EExecutionStatus.CANCELLED, port.executionReceipt.Status);
             }
         }

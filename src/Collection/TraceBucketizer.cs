@@ -125,6 +125,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             if (_bucketizerStatus == ETraceStatus.INPROGRESS)
             {
                 _ObsBucketizerSession.StopProcessingFlag = true;
+                // Wakes the thread if it is blocked waiting for a window, so that it sees the flag.
+                _ObsStartEvent.Set();
             }
         }
 
@@ -243,6 +245,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         _ObsBucketizerSession.executionReceipt.CancelJob();
                     }
                 }
+                // Wakes the thread if it is blocked waiting for a window, so that it re-checks the set.
+                _ObsStartEvent.Set();
             }
         }
 
