@@ -193,13 +193,15 @@ namespace Trace.Tests
         {
             using (TraceHost host = new TraceHost())
             {
-                StartReplay(host, host.Packages, ObsWords(2, 5));
-                host.WaitDone(DCI, host.Packages);
+                StartReplay(host, new LNode[] { host.Packages[0] }, ObsWords(2, 5));
+                host.WaitDone(DCI, host.Packages[0]);
                 host.Manager.GetCollectionStatus(host.Packages, ETraceProtocolType.PROTOCOL_CTP);
 
                 Assert.Equal(new[] { DCI }, host.Manager.GetCollectedProtocols());
                 Assert.Equal(new[] { DCI }, host.Manager.GetTraceEnabledDevices().Keys);
-                Assert.Equal(host.Packages, host.Manager.GetTraceEnabledDevices()[DCI]);
+                Assert.Equal(new LNode[] { host.Packages[0] }, host.Manager.GetTraceEnabledDevices()[DCI]);
+                Assert.Equal(new[] { DCI }, host.Manager.GetCollectedProtocols(host.Packages[0]));
+                Assert.Empty(host.Manager.GetCollectedProtocols(host.Packages[1]));
             }
         }
 

@@ -1361,7 +1361,16 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         /// <returns></returns>
         public ETraceProtocolType[] GetCollectedProtocols(LNode device)
         {
-            return GetCollectedProtocols();
+            var protocols = new List<ETraceProtocolType>();
+            // The collected sessions, dry ones left out, whose devices include the given one.
+            foreach (KeyValuePair<ETraceProtocolType, LNode[]> devicesPerProtocol in GetTraceEnabledDevices())
+            {
+                if (Array.IndexOf(devicesPerProtocol.Value, device) >= 0)
+                {
+                    protocols.Add(devicesPerProtocol.Key);
+                }
+            }
+            return protocols.ToArray();
         }
 
 
