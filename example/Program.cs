@@ -37,9 +37,9 @@ namespace Example
                     default: file = args[i]; break;
                 }
             }
-            if (file == null && open == null)
+            if (file == null && open == null && !live)
             {
-                Console.Error.WriteLine("usage: Example FILE [--protocol P] [--source S] [--live] [--save FILE.tdf] | --open FILE.tdf");
+                Console.Error.WriteLine("usage: Example FILE [--protocol P] [--source S] [--live] [--save FILE.tdf] | --live (from the target) | --open FILE.tdf");
                 return 2;
             }
 
@@ -63,7 +63,8 @@ namespace Example
                 LNode[] devices = platform.Registry.GetService<IServiceTargetTopology>().LogicalRoot.FindDescendants<LNodePkg>(EEnabledType.Enabled).ToArray();
                 if (live)
                 {
-                    manager.StartLiveTraceCollection(devices, protocol, source, file);
+                    // No file: the collection runs live from the target.
+                    manager.StartLiveTraceCollection(devices, protocol, source, file == null ? null : System.IO.Path.GetFullPath(file));
                 }
                 else
                 {
