@@ -79,7 +79,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         continue;
                     }
 
-                    // Checked only after data is seen, so an ASAP stop does not end the loop while
+                    // Checked only after data is seen, so a ForceStop does not end the loop while
                     // the stream is idle.
                     if (_stopProcessing && _stopProcessingMode == ECollectionStopMode.ForceStop)
                     {
@@ -139,7 +139,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     
 
                     // The byte limit is ignored in circular mode, which keeps collecting until the
-                    // stream ends or an ASAP stop occurs.
+                    // stream ends or a ForceStop occurs.
                     if (_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS)
                     {
                         if (_processorStatus.CollectedBytes >= _collectionLimit)
@@ -199,7 +199,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 else
                 {
                     // The job is cancelled only on a normal finish, and only if it is still
-                    // Executing or Ready.
+                    // RUNNING or QUEUED.
                     if (null != _executionReceipt)
                     {
                         if (_executionReceipt.Status == EExecutionStatus.RUNNING || _executionReceipt.Status == EExecutionStatus.QUEUED)

@@ -542,7 +542,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         {
             IJob dfxJob1 = _jobService.CreateJob("WriteDfx");
             IBuilderDfxHooks builder1 = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob1.Main);
-            // The VCU hook list is requested before Find looks up AbortDump.
+            // The Collect hook list is requested before Find looks up AbortDump.
             _serviceDfxHooks.GetSupportedDfxHooks(EClass.Collect);
             // Abort failures during execution are only logged and not rethrown, so callers can
             // continue cleanup.

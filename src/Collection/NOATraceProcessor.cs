@@ -213,7 +213,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 				{
 					if (_executionReceipt != null)
 					{
-						// A job still RUNNING or WAITING at normal completion gets cancelled.
+						// A job still RUNNING or QUEUED at normal completion gets cancelled.
 						// Nothing in this method assigns the receipt after it is cleared above.
 						if(_executionReceipt.Status == EExecutionStatus.RUNNING
 								|| _executionReceipt.Status == EExecutionStatus.QUEUED)

@@ -38,7 +38,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
         /// <summary>
         /// Loads and validates the target memory parameters before starting collection. If loading
-        /// returns false, the status still moves through COLLECTING to STOPPED so that observers
+        /// returns false, the status still moves through INPROGRESS to COMPLETED so that observers
         /// see a finished session.
         /// </summary>
         public override void ProcessLiveTrace()

@@ -179,7 +179,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             lock(_LiveObsBucketizerThread)
             {
                 // A new OBS job is started only after the previous one has been cancelled. The
-                // wait below spins until its receipt reports CANCELLED or FAILURE, and any other
+                // wait below spins until its receipt reports CANCELLED or ERROR, and any other
                 // terminal status keeps it spinning.
                 if (_ObsCancelInProgress)               // make sure that obs bucketizer is giving up the control before initiating a new session
                 {
@@ -563,7 +563,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 object[] inputArgs = new object[3] { traceProtocol.ToString(), traceSource.ToString(), traceExtractionMethod.ToString() };
                 IExecutionReceipt receipt = job.Execute(uncore, inputArgs);
                 // The procedure gets up to 5000 ms. It counts as failed only if it both times out
-                // and has not reported SUCCESS.
+                // and has not reported COMPLETED.
                 bool execStatus = receipt.WaitCompletion(5000);
 
                 if (!execStatus && receipt.Status != EExecutionStatus.COMPLETED)
