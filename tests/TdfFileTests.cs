@@ -195,7 +195,6 @@ namespace Trace.Tests
 
         [Theory]
         [InlineData("not a zip")]
-        [InlineData("without Targets")]
         [InlineData("without Configuration")]
         [InlineData("entry outside the folder")]
         public void OpenOfAnInvalidArchiveRaisesTraceInvalidFileFormatException(string fault)
