@@ -24,10 +24,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         private const int SIZE_BYTES_HEADER_PLUS_PAYLOAD = 2;
         private bool _isSequencevalid = true;
         /// <summary>
-        /// Static, so the expected header sequence is shared by every instance and carries over
-        /// between reads. Only _isSequencevalid is reset per instance.
+        /// The expected header sequence of this instance; it carries over between reads.
         /// </summary>
-        private static byte _nextHeaderdata;
+        private byte _nextHeaderdata;
 
         private static readonly ILog _logger = LogManager.GetLogger(typeof(VLVTraceProcessor));
 
@@ -71,13 +70,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 while (!_dataStream.IsEndOfStream)
                 {
+                    if (_stopProcessing && _stopProcessingMode == ECollectionStopMode.ForceStop)
+                        break;
                     if (_dataStream.DataAvailableSize == 0)
                     {
                         Thread.Sleep(0);
                         continue;
                     }
-                    if (_stopProcessing && _stopProcessingMode == ECollectionStopMode.ForceStop)
-                        break;
                     if (setFirstCall)
                     {
                         setFirstCall = false;
@@ -103,7 +102,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         Buffer.BlockCopy(inputBytes, 0, inputData, 0, inputData.Length);
                         if (_saveCapturedData)
                            _WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD,inputData, ref captureFileOffset);         
-                        for (int inputIndex = 0; inputIndex < inputData.Length; inputIndex += 4)
+                        for (int inputIndex = 0; inputIndex + 3 < inputData.Length; inputIndex += 4)
                         {
                             if (_isHeaderValid)
                             {
@@ -112,10 +111,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                 // realigned by two bytes.
                                 if (inputData[inputIndex] == 0x10)
                                     _validInputLen = 0;
-                                else if (inputData[inputIndex + 2] == 0x10)
+                                else if (inputIndex + 5 < inputData.Length && inputData[inputIndex + 2] == 0x10)
                                 {
-                                    // After this shift, inputIndex + 3 can pass the end of a chunk
-                                    // whose length is not a multiple of 4 past the new offset.
+                                    // Shifted only when the whole group past the new offset is in
+                                    // this chunk.
                                     inputIndex += 2;
                                     _validInputLen = 0;
                                 }
@@ -123,7 +122,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             }
                             else
                             {
-                                if (inputData[inputIndex + 2] == 0x10)
+                                if (inputIndex + 5 < inputData.Length && inputData[inputIndex + 2] == 0x10)
                                 {
                                     inputIndex += 2;
                                 }
@@ -157,6 +156,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         // from the capture file below.
                         if (_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                         {
+                            // Only the records built from this read go out.
+                            Array.Resize(ref outputData, _validOutputLen);
                             uint[] outputBytesU32 = _Construct_NOA_Data(outputData);
 
                             if (_bFileMode)
@@ -192,7 +193,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     _captureFileStream = new FileStream(_captureFileName, FileMode.Open, FileAccess.Read);
                     do
                     {
-                        if (_captureFileStream.Read(cbBuffer, 0, cbBuffer.Length) == 0) break;
+                        int read = _captureFileStream.Read(cbBuffer, 0, cbBuffer.Length);
+                        if (read == 0) break;
+                        // A short last read converts only the bytes it read.
+                        if (read < cbBuffer.Length) Array.Resize(ref cbBuffer, read);
                         uint[] outputBytesU32 =  _Construct_NOA_Data(cbBuffer);
                         _WriteOutputDataStream(outputBytesU32,outputBytesU32.Length); 
 
@@ -297,13 +301,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     if (inputData.Length == 0)
                         break;
 
-                    for (int inputIndex = 0; inputIndex < inputData.Length; inputIndex += 4)
+                    for (int inputIndex = 0; inputIndex + 3 < inputData.Length; inputIndex += 4)
                     {
                         if (_isHeaderValid)
                         {
                             if (inputData[inputIndex] == 0x10)
                                 _validInputLen = 0;
-                            else if (inputData[inputIndex + 2] == 0x10)
+                            else if (inputIndex + 5 < inputData.Length && inputData[inputIndex + 2] == 0x10)
                             {
                                 inputIndex += 2;
                                 _validInputLen = 0;
@@ -312,7 +316,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
                         else
                         {
-                            if (inputData[inputIndex + 2] == 0x10)
+                            if (inputIndex + 5 < inputData.Length && inputData[inputIndex + 2] == 0x10)
                             {
                                 inputIndex += 2;
                             }
@@ -337,8 +341,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             _validInputLen = 0;
                         }
                     }
-                    // outputData is sized to the worst case. Slots past _validOutputLen stay zero
-                    // and still become records.
+                    // outputData is sized to the worst case; only the records built from this read
+                    // are kept.
+                    Array.Resize(ref outputData, _validOutputLen);
                     uint[] outputBytesU32 = _Construct_NOA_Data(outputData);
                     if (_saveCapturedData)
                     {
@@ -365,7 +370,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
  
                 if (_stopProcessing)
                     _processorStatus.SetCollectionStatusNoError(ETraceStatus.STOPPED);
-                else if ((_collectionLimit > 0) && (_processorStatus.CollectedBytes < _collectionLimit))
+                else if ((_collectionLimit == 0) || (_processorStatus.CollectedBytes < _collectionLimit))
                     _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 else
                     _processorStatus.SetCollectionStatusError(string.Format("MAX Collection limit reached for protocol : {0}", _traceProtocol));
