@@ -70,6 +70,14 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 while (!_dataStream.IsEndOfStream)
                 {
+                    // Checked before the idle wait, so a ForceStop also ends the loop while the
+                    // stream is idle.
+                    if (_stopProcessing && _stopProcessingMode == ECollectionStopMode.ForceStop)
+                    {
+                        // Stop as soon as possible, dump whatever is collected.
+                        break;
+                    }
+
                     //check if data is not there to be collected - sleep for 0 and check again
                     if (_dataStream.DataAvailableSize == 0)
                     {
@@ -77,14 +85,6 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         // polling while no data is available.
                         System.Threading.Thread.Sleep(0);
                         continue;
-                    }
-
-                    // Checked only after data is seen, so a ForceStop does not end the loop while
-                    // the stream is idle.
-                    if (_stopProcessing && _stopProcessingMode == ECollectionStopMode.ForceStop)
-                    {
-                        // Stop as soon as possible, dump whatever is collected.
-                        break;
                     }
 
                     // Running is published only once the first data arrives, not when the thread
@@ -353,12 +353,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 }
 
-                // An aborted run skips this publish; the STOPPED status is set but not
-                // announced.
-                if (!_stopProcessing)
-                {
-                    _PublishEvent();
-                }
+                _PublishEvent();
                 if (_logger.IsInfoEnabled)
                 {
                     _logger.Info(string.Format("OfflineTraceThread :: Processed bytes from offline file: {0}", _outputStream.DataAvailableSize));
