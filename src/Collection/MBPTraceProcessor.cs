@@ -94,6 +94,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 byte[] tmpArr = new byte[0];
                 int PDMStartIndex = 0;
                 uint captureCounter = 0;
+                // Bytes written to the capture file before the marker's block.
+                long captureStart = 0;
 
                 while (!_dataStream.IsEndOfStream)
                 {
@@ -117,18 +119,29 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             buf = new byte[buffer.Length * 4];
                             Buffer.BlockCopy(buffer, 0, buf, 0, buf.Length);
                             // Until the marker appears, whole buffers are only written to the
-                            // capture file and skipped. In the buffer where it is found, decoding
-                            // starts at the returned index.
+                            // capture file and skipped. In the buffer where it is found, the bytes
+                            // before the returned index are written the same way, and the buffer
+                            // goes on from that index.
                             PDMStartIndex = _FindPDMStartIndex(buf, buf.Length);
                             if (PDMStartIndex >= 0)
                             {
                                 fadeFound = true;
+                                if (_saveCapturedData)
+                                {
+                                    _captureFileStream.Write(buf, 0, PDMStartIndex);
+                                    captureStart += PDMStartIndex;
+                                }
+                                byte[] fromMarker = new byte[buf.Length - PDMStartIndex];
+                                Buffer.BlockCopy(buf, PDMStartIndex, fromMarker, 0, fromMarker.Length);
+                                buf = fromMarker;
+                                PDMStartIndex = 0;
                             }
                             else
                             {
                                 if (_saveCapturedData)
                                 {
                                     _captureFileStream.Write(buf, 0, buf.Length);
+                                    captureStart += buf.Length;
                                 }
                                 continue;
                             }
@@ -143,10 +156,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             Buffer.BlockCopy(buffer, 0, buf, tmpArr.Length, buf.Length - tmpArr.Length);
                             PDMStartIndex = 0;
                         }
-                        // Computed on the whole buffer, not from PDMStartIndex. In the buffer
-                        // where the marker is found, this only keeps blocks aligned when the start
-                        // index is a multiple of 9. Example: a 100-byte buffer leaves 1 byte to
-                        // carry over.
+                        // The buffer starts on a block edge. Example: a 100-byte buffer leaves 1
+                        // byte to carry over.
                         int remainder = buf.Length % SIZE_BYTES_HEADER_PLUS_PAYLOAD ;
                         tmpArr = new byte[remainder];
                         Buffer.BlockCopy(buf, buf.Length-remainder, tmpArr, 0, remainder);
@@ -189,22 +200,28 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_saveCapturedData)
                 {
+                    // A rotated capture file keeps only whole blocks from the marker's block on.
+                    if (File.Exists(_captureFileName + "_1.bin"))
+                    {
+                        captureStart = 0;
+                    }
                     _CloseCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD);
                 }
-                // Post-collection mode decodes the closed capture file in fixed blocks. 110592 is
-                // 9 × 12288, so each full block splits evenly into 9-byte blocks. The same
-                // PDMStartIndex offset is applied to every block read.
+                // Post-collection mode decodes the closed capture file in fixed blocks from the
+                // marker's block on. 110592 is 9 × 12288, so each full block splits evenly into
+                // 9-byte blocks.
                 if(_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                 {
                     int data_block_size = 110592;
                     byte[] buffer = new byte[data_block_size];
                     _captureFileStream = new FileStream(_captureFileName,FileMode.Open, FileAccess.Read);
+                    _captureFileStream.Seek(captureStart, SeekOrigin.Begin);
                     do 
                     {
                         int read_count = _captureFileStream.Read(buffer, 0, buffer.Length);
                         if (read_count == 0)
                             break;
-                        uint[] uintArr = _Construct_AET_Data(buffer, PDMStartIndex, read_count);
+                        uint[] uintArr = _Construct_AET_Data(buffer, 0, read_count);
                         _WriteOutputDataStream(uintArr, uintArr.Length);
                     } while (buffer.Length != 0 && !_stopProcessing);
                 }
@@ -311,10 +328,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 byte [] rbuf = new byte[SIZE_BYTES_HEADER_PLUS_PAYLOAD * 14336];
                 int PdmStartIndex = 0;
                 int count = 0;
+                // Bytes after the last whole block of a read, kept at the front of rbuf.
+                int carried = 0;
 
                 do
                 {
-                    count = _fileReader.Read(rbuf, 0, rbuf.Length);
+                    count = _fileReader.Read(rbuf, carried, rbuf.Length - carried);
                     
                     _processorStatus.CollectedBytes += count;
                     _processorStatus.RemainingBytes -= count;
@@ -325,8 +344,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     }
                     if (_saveCapturedData)
                     {
-                        _captureFileStream.Write(rbuf, 0, count);
+                        _captureFileStream.Write(rbuf, carried, count);
                     }
+                    count += carried;
                     if (!fadeFound)
                     {
                         PdmStartIndex = _FindPDMStartIndex(rbuf, count);
@@ -336,9 +356,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             continue;
                         fadeFound = true;
                     }
-                    // After the marker is found, PdmStartIndex is kept and applied to every later
-                    // read. Those reads need it to be 0 to stay aligned, but it keeps the offset
-                    // found in the first matching read.
+                    // After the marker is found, later reads start with the carried bytes, so they
+                    // are decoded from 0.
                     uint[] uintArr = _Construct_AET_Data(rbuf, PdmStartIndex, count);
                     if (_bFileMode)
                     {
@@ -351,6 +370,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
                     }
                     _WriteOutputDataStream(uintArr, uintArr.Length);
+                    carried = (count - PdmStartIndex) % SIZE_BYTES_HEADER_PLUS_PAYLOAD;
+                    Buffer.BlockCopy(rbuf, count - carried, rbuf, 0, carried);
+                    PdmStartIndex = 0;
                 }
                 while (!_stopProcessing);
 
@@ -380,11 +402,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     _processorStatus.SetCollectionStatusNoError(ETraceStatus.COMPLETED);
                 }
 
-                // A cancelled run does not publish its final status here.
-                if (!_stopProcessing)
-                {
-                    _PublishEvent();
-                }
+                _PublishEvent();
 
                 if (_logger.IsInfoEnabled)
                 {
