@@ -64,6 +64,29 @@ namespace Trace.Tests
             }
         }
 
+        /// <summary>The user stops the run as it starts (GenericOBS, MBP): the STOPPED status is published.</summary>
+        [Theory]
+        [InlineData(ETraceProtocolType.IOT, ETraceSource.OBS_ACCUMULATED)]
+        [InlineData(ETraceProtocolType.PROTOCOL_CTP, ETraceSource.DCI_IC)]
+        public void AnOfflineCollectionStoppedByTheUserPublishesStopped(ETraceProtocolType protocol, ETraceSource source)
+        {
+            TraceHost.WithSettings(() =>
+            {
+                using (TraceHost host = new TraceHost())
+                {
+                    Intel.DAL.Services.TargetTopology.LNode[] pkg0 = { host.Packages[0] };
+                    host.Platform.Registry.GetService<Intel.Composite.Interface.IEventBroker>().GetEvent<TraceCollectionStatusEvent>().Subscribe(s =>
+                    {
+                        if (s.CollectionStatus == ETraceStatus.INPROGRESS) host.Manager.StopTraceCollection(pkg0, protocol);
+                    });
+                    host.Manager.StartOffLineTraceCollection(pkg0, protocol, source, new Uri(host.TempFile(new byte[40])));
+
+                    Assert.Equal(ETraceStatus.STOPPED, host.WaitDone(protocol, pkg0)[0].CollectionStatus);
+                    Assert.Contains(host.Events, e => e.Device == pkg0[0] && e.CollectionStatus == ETraceStatus.STOPPED);
+                }
+            }, "ForceCollectionToStop", "0");
+        }
+
         [Fact]
         public void OfflineCollectionOfAMissingFileRaisesTraceException()
         {

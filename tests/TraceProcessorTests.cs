@@ -102,21 +102,30 @@ namespace Trace.Tests
             return words.ToArray();
         }
 
-        [Fact]
-        public void MbpDecodesNineByteBlocksFromTheMarker()
+        /// <summary>14400 blocks are more than one read: blocks span the reads.</summary>
+        [Theory]
+        [InlineData(4)]
+        [InlineData(14400)]
+        public void MbpDecodesNineByteBlocksFromTheMarker(int blocks)
         {
-            byte[] file = MbpFile(5, 4);
+            byte[] file = MbpFile(5, blocks);
             Assert.Equal(MbpWords(file, 5), Offline(ETraceProtocolType.PROTOCOL_CTP, ETraceSource.DCI_IC, file));
         }
 
-        [Fact]
-        public void VlvDecodesRecordsAndDropsAGroupWithABadHeader()
+        /// <summary>Bad bytes inserted after the given record: one group, four groups (fewer records than the worst case),
+        /// or two bytes before the first header, which the processor realigns on; the file is padded to whole words.</summary>
+        [Theory]
+        [InlineData(1, 4, "268435456")]
+        [InlineData(1, 16, "268435456")]
+        [InlineData(0, 2, "0")]  // and no limit
+        public void VlvDecodesRecordsAndDropsAGroupWithABadHeader(int record, int bad, string limit)
         {
             byte[] records = VlvFile(3);
-            byte[] file = records.Take(16).Concat(new byte[] { 0x55, 0xAA, 0x66, 0xBB }).Concat(records.Skip(16)).ToArray();
-            uint[] expected = VlvWords(file);
+            byte[] file = records.Take(record * 16).Concat(Enumerable.Repeat((byte)0x55, bad)).Concat(records.Skip(record * 16)).Concat(new byte[-bad & 3]).ToArray();
+            uint[] expected = VlvWords(records);
             Assert.Equal(9, expected.Length);
-            Assert.Equal(expected, Offline(ETraceProtocolType.PROTOCOL_DCI, ETraceSource.OBS_ACCUMULATED, file));
+            TraceHost.WithSettings(() =>
+                Assert.Equal(expected, Offline(ETraceProtocolType.PROTOCOL_DCI, ETraceSource.OBS_ACCUMULATED, file)), "LiveCollectionLimit", limit);
         }
 
         /// <summary>GenericOBS reads the file in 4096-byte blocks, TgtMemoryJTAG in blocks of WriteCombiningBufferLen bytes.</summary>
@@ -164,14 +173,21 @@ namespace Trace.Tests
             yield return new object[] { ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, noa, OfflineCollectionTests.NoaLiveWords(noa) };
             byte[] mbp = MbpFile(0, 3).Concat(new byte[1]).ToArray();
             yield return new object[] { ETraceProtocolType.PROTOCOL_CTP, ETraceSource.DCI_IC, mbp, MbpWords(mbp, 0) };
+            byte[] mbpAt5 = MbpFile(5, 3);
+            yield return new object[] { ETraceProtocolType.PROTOCOL_CTP, ETraceSource.DCI_IC, mbpAt5, MbpWords(mbpAt5, 5) };
+            // Decoded from the capture file after collection, the marker past the first read.
+            yield return new object[] { ETraceProtocolType.PROTOCOL_CTP, ETraceSource.DCI_IC, new byte[12].Concat(mbpAt5).ToArray(), MbpWords(mbpAt5, 5), "CIRCULAR_BUFFER_MODE_CONTINUOUS" };
             byte[] vlv = VlvFile(2);
             yield return new object[] { ETraceProtocolType.PROTOCOL_DCI, ETraceSource.OBS_ACCUMULATED, vlv, VlvWords(vlv) };
+            // Bad groups after the records; and bad groups, then the records two bytes off the group edge.
+            yield return new object[] { ETraceProtocolType.PROTOCOL_DCI, ETraceSource.OBS_ACCUMULATED, vlv.Concat(new byte[16]).ToArray(), VlvWords(vlv) };
+            yield return new object[] { ETraceProtocolType.PROTOCOL_DCI, ETraceSource.OBS_ACCUMULATED, new byte[14].Concat(vlv).Concat(new byte[2]).ToArray(), VlvWords(vlv) };
         }
 
         /// <summary>The payload reaches package 0 in two OBS packets (3 words, then the rest), so its second packet is split across two reads.</summary>
         [Theory]
         [MemberData(nameof(SplitCases))]
-        public void APacketSplitAcrossTwoLiveReadsIsJoined(ETraceProtocolType protocol, ETraceSource source, byte[] payload, uint[] expected)
+        public void APacketSplitAcrossTwoLiveReadsIsJoined(ETraceProtocolType protocol, ETraceSource source, byte[] payload, uint[] expected, string mode = "CIRCULAR_BUFFER_MODE_FILL_EXIT")
         {
             List<byte> obs = new List<byte>();
             foreach (byte[] part in new[] { payload.Take(12).ToArray(), payload.Skip(12).ToArray() })
@@ -179,12 +195,15 @@ namespace Trace.Tests
                 obs.AddRange(new byte[] { 0, 0, 0, (byte)(part.Length / 4) });
                 obs.AddRange(part);
             }
-            using (TraceHost host = new TraceHost())
+            TraceHost.WithSettings(() =>
             {
-                host.Manager.StartLiveTraceCollection(new[] { host.Packages[0] }, protocol, source, host.TempFile(obs.ToArray()));
-                Assert.Equal(ETraceStatus.COMPLETED, host.WaitDone(protocol, host.Packages[0])[0].CollectionStatus);
-                Assert.Equal(expected, TraceHost.ReadAll(host.Manager.GetTraceStream(host.Packages[0], protocol)));
-            }
+                using (TraceHost host = new TraceHost())
+                {
+                    host.Manager.StartLiveTraceCollection(new[] { host.Packages[0] }, protocol, source, host.TempFile(obs.ToArray()));
+                    Assert.Equal(ETraceStatus.COMPLETED, host.WaitDone(protocol, host.Packages[0])[0].CollectionStatus);
+                    Assert.Equal(expected, TraceHost.ReadAll(host.Manager.GetTraceStream(host.Packages[0], protocol)));
+                }
+            }, "CircularBufferMode", mode);
         }
     }
 }
