@@ -11,9 +11,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         private static readonly ILog _logger = LogManager.GetLogger(typeof(NOATraceHeaderValidator));
 
         /// <summary>
-        /// The request ID field covers all 8 bits of the first header byte.
+        /// The request ID field covers bits 0-3 of the header byte; bits 4-6 hold the gray code.
         /// </summary>
-        private static readonly BitField8 _bitfieldRequestID = new BitField8(0, 8);
+        private static readonly BitField8 _bitfieldRequestID = new BitField8(0, 4);
         private static readonly BitField8 _bitfieldGrayCode = new BitField8(4,3);
 
         private byte[] _headerBytes;
@@ -25,21 +25,20 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         private const byte BAD_GRAY_CODE = 0xFF;
         /// <summary>
         /// This table is static but filled by every constructor. It maps each gray code to the code
-        /// expected next: 1→3→2→6→7→5→4. Index 0 maps to the bad marker, so a header code that
-        /// follows 0 always triggers a reset.
+        /// expected next: 0→1→3→2→6→7→5→4→0.
         /// </summary>
         private static byte[] _grayCodeSequence = new byte[8];
 
         public NOATraceHeaderValidator()
         {
-            _grayCodeSequence[0] = BAD_GRAY_CODE;
-            _grayCodeSequence[1] = 1;
-            _grayCodeSequence[2] = 3;
+            _grayCodeSequence[0] = 1;
+            _grayCodeSequence[1] = 3;
+            _grayCodeSequence[2] = 6;
             _grayCodeSequence[3] = 2;
-            _grayCodeSequence[4] = 6;
-            _grayCodeSequence[5] = 7;
-            _grayCodeSequence[6] = 5;
-            _grayCodeSequence[7] = 4;
+            _grayCodeSequence[4] = 0;
+            _grayCodeSequence[5] = 4;
+            _grayCodeSequence[6] = 7;
+            _grayCodeSequence[7] = 5;
 
             _previousGrayCode = BAD_GRAY_CODE;
         }
@@ -93,9 +92,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
         private byte GetGrayCodeFromHeader()
         {
-            // The gray code is read from the byte after the header byte. In the MBP 9-byte block,
-            // that byte is the first payload byte.
-            return _bitfieldGrayCode.Get(_headerBytes[_packetIndex+1]);
+            // The gray code is read from the header byte, beside the request ID.
+            return _bitfieldGrayCode.Get(_headerBytes[_packetIndex]);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 			// Expected order cycles 0→1→3→2→6→7→5→4. Entries 0xFF (after 0 and 4) mean any next
 			// code is accepted.
 			_grayCodeSequence[7] = 5;
-			_grayCodeSequence[5] = 1;
+			_grayCodeSequence[5] = 4;
 			_grayCodeSequence[1] = 3;
 			_grayCodeSequence[3] = 2;
 			_grayCodeSequence[2] = 6;
@@ -82,7 +82,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 				// is always in range 0–7.
 				byte expectedGrayCode = _grayCodeSequence[_previousGrayCode];		
 		
-				if (expectedGrayCode != grayCode)
+				if (0xFF != expectedGrayCode && expectedGrayCode != grayCode)
 				{
 					isError = true;
 					if (_logger.IsTraceEnabled())
