@@ -235,10 +235,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_bOfflineMode == false)
                 {
-                    // A read that is not a multiple of 4 still copies all bytes into a shorter
-                    // uint array. BlockCopy throws there, so reads are expected to be
-                    // DWORD-aligned.
-                    uint[] retData = new uint[numBytesRead / sizeof(uint)];
+                    // Rounds up to whole DWORDs, so a read that is not a multiple of 4 ends in a
+                    // zero-padded uint.
+                    uint[] retData = new uint[(numBytesRead + sizeof(uint) - 1) / sizeof(uint)];
                     Buffer.BlockCopy(filetempCAPBuf, 0, retData, 0, numBytesRead);
 
                     _WriteOutputDataStream(retData, retData.Length);
@@ -263,7 +262,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_bOfflineMode == false)
                 {
-                    uint[] retData = new uint[numBytesRead / sizeof(uint)];
+                    uint[] retData = new uint[(numBytesRead + sizeof(uint) - 1) / sizeof(uint)];
                     Buffer.BlockCopy(filetempCAPBuf, 0, retData, 0, numBytesRead);
 
                     _WriteOutputDataStream(retData, retData.Length);
