@@ -584,9 +584,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             if ((_processorStatus.CollectionStatus == ETraceStatus.INPROGRESS) ||
                 ( _processorStatus.CollectionStatus == ETraceStatus.NOT_STARTED ))
             {
-                // The event text is recorded as the message only when an error string is already
-                // set.
-                if (!String.IsNullOrEmpty(_processorStatus.ErrorInformation))
+                // The event text is recorded as the message unless an error string is already set.
+                if (String.IsNullOrEmpty(_processorStatus.ErrorInformation))
                 {
                     _processorStatus.SetCollectionMessage(eventInfo);
                 }
