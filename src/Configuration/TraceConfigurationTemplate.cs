@@ -318,9 +318,9 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     _dictDomain2Config[strNodeUC] = dictName2Config;
                 }
 
-                // A flags enum value prints as "A, B", so items after the first start with a
-                // space. Only the first name can match a key entry that has no leading space.
-                string[] protocols = protocol.ToString().ToUpper().Split(',');
+                // A flags enum value prints as "A, B", so each name is trimmed of the space after
+                // the comma before it is matched against the key's names.
+                string[] protocols = protocol.ToString().ToUpper().Split(',').Select(p => p.Trim()).ToArray();
                 List<ITraceConfigurationItem> lstConfigs=new List<ITraceConfigurationItem>();
                 foreach (KeyValuePair<string, ITraceConfigurationItem[]> pair in dictName2Config)
                 {
