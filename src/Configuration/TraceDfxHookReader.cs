@@ -27,9 +27,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
         private static readonly log4net.ILog _logger = log4net.LogManager.GetLogger(typeof(TraceDfxHookReader));
         Dictionary<string, IJob> _dictScope2Job;
         /// <summary>
-        /// Tracks hook paths across all scopes, so a path is queued only in the first scope that
-        /// asks for it. A later scope using the same path still runs its job, but that job does not
-        /// read the hook.
+        /// Tracks the hook paths queued per scope (scope and path), so a path is queued once in each
+        /// scope's job.
         /// </summary>
         List<string> _dfxHookRead;
         Dictionary<string, IBuilderDfxHooks> _dictScope2Builder;
@@ -108,14 +107,14 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 builder = _dictScope2Builder[configItem.Scope];
             }
 
-            if (!_dfxHookRead.Contains(configItem.HookPath))
+            if (!_dfxHookRead.Contains(configItem.Scope + ":" + configItem.HookPath))
             {
                 builder.ReadDfxHook(configItem.HookPath);
                 if (_logger.IsInfoEnabled)
                 {
                     _logger.InfoFormat("AddTask: Adding ReadDfxHook task for Hook {0} Scope{1}", configItem.HookPath, configItem.Scope);
                 }
-                _dfxHookRead.Add(configItem.HookPath);
+                _dfxHookRead.Add(configItem.Scope + ":" + configItem.HookPath);
             }
             else
             {
@@ -185,8 +184,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             foreach (LNodeUncore lnuc in nodeUCs)
             {
                 // This lookup uses the trace_model table, not the traceprocessorfactory table used
-                // by the template loader. If no uncore has it, a null node is added, and reading
-                // triggerNode.Name below then throws.
+                // by the template loader. If no uncore has it, the uncore scope has no node to read.
                 if (_tdefs.GetTableNames(lnuc.DeviceType).Contains(TRACE_MODEL))
                 {
                     nodeProcessorFactory = lnuc;
@@ -205,7 +203,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 switch (strScopeName)
                 {
                     case cLNODEUNCORE:
-                        lstLNodes.Add(nodeProcessorFactory);// This scenario is considered for a case like CONFIG_BUS 
+                        if (nodeProcessorFactory != null)
+                            lstLNodes.Add(nodeProcessorFactory);// This scenario is considered for a case like CONFIG_BUS 
                         break;
                     case cLNODECORE:
                         foreach (LNodeCore lnCore in nodePkg.FindRelatedLNodeCores())
