@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Intel.DAL.Services.DfxHooks;
 using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.Trace.Collection;
@@ -127,6 +128,45 @@ namespace Trace.Tests
                 {
                     Directory.Delete(folder, true);
                 }
+            }
+        }
+
+        [Fact]
+        public void ItemsOfAllProtocolsAndScopesAreReadPastAPackageWithoutATraceUncore()
+        {
+            // PKG1's uncore has a device type without tables; a thread item reads the hook a core item reads; an IJL uncore item.
+            string platformFile = TraceHost.PlatformCopy(platform =>
+            {
+                platform.Descendants("Uncore").Single(u => (string)u.Attribute("Name") == "PKG1_UNC0").SetAttributeValue("DeviceType", "TRCUNCX");
+                platform.Descendants("TEMPLATE").First().Add(XElement.Parse("<TEMPLATE_PARAMS Name='ThreadCoreEnable' Scope='LNodeThread' ValueType='Boolean'><ACCESS_TYPE Type='DfxHooks' Path='Core.Trace' Parameter='Enable' /></TEMPLATE_PARAMS>"),
+                    XElement.Parse("<TEMPLATE_PARAMS Name='UncoreDecodeMode' Scope='LNodeUncore'><ACCESS_TYPE Type='IJL' Path='Decoder' Parameter='Mode' /></TEMPLATE_PARAMS>"));
+                platform.Descendants("DeviceType").Single(d => (string)d.Attribute("Name") == "TRCTHREAD").Element("DfxHooks")
+                    .Add(XElement.Parse("<Hook Path='Core.Trace'><Parameter Name='Enable' Type='Boolean' Value='true' /></Hook>"));
+            });
+            // The template is cached once per process: load this platform's, and the next host's again afterwards.
+            TraceConfigurationTemplate._bInitialized = false;
+            try
+            {
+                using (TraceHost host = new TraceHost(platformFile))
+                {
+                    const ETraceProtocolType DCI_IOT = DCI | ETraceProtocolType.IOT;
+                    TraceConfigurationManager manager = new TraceConfigurationManager(host.Platform.Registry, DCI_IOT);
+                    manager.ReadConfigurationFromTarget(host.Packages, DCI_IOT);
+                    LNode uncore = host.Packages[0].FindRelatedLNodeUncores()[0];
+                    Assert.Contains("IOT_MEMORYSIZE", Names(manager, uncore));
+                    Assert.Null(manager.GetTraceConfigurationItems(host.Packages[1].FindRelatedLNodeUncores()[0]));
+                    Assert.All(host.Packages.SelectMany(p => p.FindRelatedLNodeThreads()), t => Assert.Equal("True", manager.GetTraceConfigurationItemValue(t, "ThreadCoreEnable")));
+
+                    // Offline, the package without a trace uncore first: PKG0's uncore gives the template.
+                    TraceConfigurationManager rebuilt = new TraceConfigurationManager(host.Platform.Registry, DCI);
+                    rebuilt.LoadFromOfflineHook(host.Packages.Reverse().ToArray(), ConfigNodes(host).ToDictionary(n => n, n => n.GetService<IServiceDfxHooks>().GetHooksByClass(EClass.Collect)));
+                    Assert.Equal("OCLA", rebuilt.GetTraceConfigurationItemValue(uncore, "TraceMode"));
+                }
+            }
+            finally
+            {
+                TraceConfigurationTemplate._bInitialized = false;
+                Directory.Delete(Path.GetDirectoryName(platformFile), true);
             }
         }
 

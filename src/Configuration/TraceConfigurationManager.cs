@@ -76,8 +76,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
         {
             LNode foundUncore = null;
             // The package-to-uncore cache only records hits. A package with no matching uncore is
-            // searched again on every call and yields null, and callers that call Equals on the
-            // result then throw NullReferenceException.
+            // searched again on every call and yields null.
             if (!_dictPackageToUncore.TryGetValue(pkgNode, out foundUncore))
             {
                 var uncores = pkgNode.FindDescendants<LNodeUncore>(EEnabledType.Enabled);
@@ -242,8 +241,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     foreach (LNode selectedNode in nodeList[i].FindDescendants<LNode>(EEnabledType.Enabled))
                     {
                         // Uncores other than the trace-capable one are skipped. If the package has
-                        // none, _getUncore returns null and Equals throws here.
-                        if (selectedNode is LNodeUncore && !_getUncore(nodeList[i]).Equals(selectedNode))
+                        // none, all its uncores are skipped.
+                        if (selectedNode is LNodeUncore && !selectedNode.Equals(_getUncore(nodeList[i])))
                         {
                             continue;
                         }
@@ -462,9 +461,9 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
 
                 foreach (LNode ln in uncorelist)
                 {
-                    // The trace-capable uncore of the first package picks the template. If none is
-                    // in the dump, the template is requested with a null node.
-                    if (_getUncore(aNodePkg[0]).Equals(ln))
+                    // The first uncore in the dump that is its package's trace-capable one picks the
+                    // template. If none is in the dump, the template is requested with a null node.
+                    if (ln.Equals(_getUncore(ln.FindAncestor<LNodePkg>())))
                     { 
                         uncoreContainingTM =ln;
                         break;
@@ -623,8 +622,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     {
                         LNode pkgNode = node.FindAncestor<LNodePkg>();
                         // The same per-package uncore filtering as the live read is applied. A
-                        // package without a trace-capable uncore throws here.
-                        if (!_getUncore(pkgNode).Equals(node))
+                        // package without a trace-capable uncore has all its uncores skipped.
+                        if (!node.Equals(_getUncore(pkgNode)))
                             continue;
                     }
                     if (node is LNodeThread || node is LNodeUncore || node is LNodeCore)

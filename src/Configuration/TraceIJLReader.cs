@@ -73,7 +73,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             List<LNodeUncore> allUncore = nodePkg.FindRelatedLNodeUncores();
             LNode traceUnCore = null;
             // Only the first uncore whose definitions include a trace_model table is used. If none
-            // has one, traceUnCore stays null.
+            // has one, traceUnCore stays null and the uncore scope has no node.
             foreach (LNode lnUncore in allUncore)
             {
                 if (_tdefs.GetTableNames(lnUncore.DeviceType).Contains(TRACE_MODEL))
@@ -93,9 +93,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
 
                 switch(scope)
                 {
-                    // Adds traceUnCore even when it is null, and a null key makes the dictionary
-                    // lookup below throw.
-                    case "LNodeUncore": lNodesWithScope.Add(traceUnCore);
+                    case "LNodeUncore": if (traceUnCore != null) lNodesWithScope.Add(traceUnCore);
 							break;
                     case "LNodeCore":
                         foreach (LNode n in nodePkg.FindRelatedLNodeCores())

@@ -195,7 +195,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             switch (scope)
             {
                 case cLNODEUNCORE:
-                     _dictScope2LNode[scope].Add(traceUnCore);
+                     if (traceUnCore != null)
+                         _dictScope2LNode[scope].Add(traceUnCore);
                 break;
                 case cLNODECORE:
                         foreach (LNode n in nodePkg.FindRelatedLNodeCores())
