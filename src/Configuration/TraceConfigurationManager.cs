@@ -612,9 +612,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
 
                 SortedDictionary<string, KeyValuePair<string, string>> dictReadCfgValues = new SortedDictionary<string, KeyValuePair<string, string>>();
                 KeyValuePair<string, string> valuePair;
-                // These variables are shared across all ConfigItem elements. An element missing
-                // Name, Value or ValueType inherits the previous element's text, and a missing
-                // Name on the first element throws.
+                // These variables are reset for each ConfigItem element. An element missing
+                // Value or ValueType leaves it null, and one missing Name is skipped.
                 string name = null, value = null, valueType = null;
                 foreach (LNode node in _topoSrvc.LogicalRoot.FindDescendants<LNode>(EEnabledType.Enabled))
                 {
@@ -633,6 +632,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                         string configFilePath = Path.Combine(configFolderPath, node.Name + ".xml");
                         if (File.Exists(configFilePath))
                         {
+                            dictReadCfgValues.Clear();
                             //Load config from folder path
                             XmlDocument doc = new XmlDocument();
                             // The resolver is cleared so loading the file does not fetch external
@@ -642,6 +642,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                             XmlNodeList configList = doc.GetElementsByTagName("ConfigItem");
                             foreach (object obj in configList)
                             {
+                                name = null; value = null; valueType = null;
                                 XmlNodeList xn = ((XmlNode)obj).ChildNodes;
                                 foreach (XmlNode xm in xn)
                                 {
@@ -660,15 +661,16 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                                 }
                                 // A later element with the same name, in any letter case, replaces
                                 // an earlier one.
-                                dictReadCfgValues[name.ToUpper()] = new KeyValuePair<string, string>(value, valueType);
+                                if (name != null)
+                                    dictReadCfgValues[name.ToUpper()] = new KeyValuePair<string, string>(value, valueType);
                             }
                             //Assign config values to tree
                             if (node is LNodeThread)
                             {
                                 if (!dictScope2StaticConfigs.TryGetValue(cLNODETHREAD, out traceConfigurationItems))
                                 {
-                                    // Skipping here also skips the clear below, so this file's
-                                    // values carry over into the next node's file.
+                                    // Skipping here also skips the clear below; the values are
+                                    // cleared before the next node's file is read.
                                     continue;
                                 }
                             }
@@ -731,8 +733,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
 
         /// <summary>
         /// Writes one XML file per node present in the map, overwriting existing files. The file
-        /// format matches what LoadConfiguration reads. This method takes no lock while it walks
-        /// the map.
+        /// format matches what LoadConfiguration reads. The map is locked while it is walked.
         /// </summary>
         public void SaveConfiguration(string configFolderPath)
         {
@@ -742,6 +743,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             }
 
             LNode uncore = null;
+            lock (_dictName2Config)
             foreach (LNode node in _dictName2Config.Keys)
             {
                 if (node is LNodeUncore)

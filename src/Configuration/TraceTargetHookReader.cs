@@ -147,6 +147,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                             {
                                 if (_logger.IsErrorEnabled)
                                     _logger.ErrorFormat("Got Exception {0} while typecasting {1}.{2} for node {3}", e.Message, path, item.HookParameter, n.Name);
+                                oConfig.Value = oConfig.Value ?? "0";
                             }
 
                             if (oConfig.Value != null)
