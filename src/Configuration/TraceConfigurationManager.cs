@@ -76,8 +76,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
         {
             LNode foundUncore = null;
             // The package-to-uncore cache only records hits. A package with no matching uncore is
-            // searched again on every call and yields null, and callers that call Equals on the
-            // result then throw NullReferenceException.
+            // searched again on every call and yields null.
             if (!_dictPackageToUncore.TryGetValue(pkgNode, out foundUncore))
             {
                 var uncores = pkgNode.FindDescendants<LNodeUncore>(EEnabledType.Enabled);
@@ -242,8 +241,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     foreach (LNode selectedNode in nodeList[i].FindDescendants<LNode>(EEnabledType.Enabled))
                     {
                         // Uncores other than the trace-capable one are skipped. If the package has
-                        // none, _getUncore returns null and Equals throws here.
-                        if (selectedNode is LNodeUncore && !_getUncore(nodeList[i]).Equals(selectedNode))
+                        // none, all its uncores are skipped.
+                        if (selectedNode is LNodeUncore && !selectedNode.Equals(_getUncore(nodeList[i])))
                         {
                             continue;
                         }
@@ -462,9 +461,9 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
 
                 foreach (LNode ln in uncorelist)
                 {
-                    // The trace-capable uncore of the first package picks the template. If none is
-                    // in the dump, the template is requested with a null node.
-                    if (_getUncore(aNodePkg[0]).Equals(ln))
+                    // The first uncore in the dump that is its package's trace-capable one picks the
+                    // template. If none is in the dump, the template is requested with a null node.
+                    if (ln.Equals(_getUncore(ln.FindAncestor<LNodePkg>())))
                     { 
                         uncoreContainingTM =ln;
                         break;
@@ -613,9 +612,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
 
                 SortedDictionary<string, KeyValuePair<string, string>> dictReadCfgValues = new SortedDictionary<string, KeyValuePair<string, string>>();
                 KeyValuePair<string, string> valuePair;
-                // These variables are shared across all ConfigItem elements. An element missing
-                // Name, Value or ValueType inherits the previous element's text, and a missing
-                // Name on the first element throws.
+                // These variables are reset for each ConfigItem element. An element missing
+                // Value or ValueType leaves it null, and one missing Name is skipped.
                 string name = null, value = null, valueType = null;
                 foreach (LNode node in _topoSrvc.LogicalRoot.FindDescendants<LNode>(EEnabledType.Enabled))
                 {
@@ -623,8 +621,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     {
                         LNode pkgNode = node.FindAncestor<LNodePkg>();
                         // The same per-package uncore filtering as the live read is applied. A
-                        // package without a trace-capable uncore throws here.
-                        if (!_getUncore(pkgNode).Equals(node))
+                        // package without a trace-capable uncore has all its uncores skipped.
+                        if (!node.Equals(_getUncore(pkgNode)))
                             continue;
                     }
                     if (node is LNodeThread || node is LNodeUncore || node is LNodeCore)
@@ -634,6 +632,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                         string configFilePath = Path.Combine(configFolderPath, node.Name + ".xml");
                         if (File.Exists(configFilePath))
                         {
+                            dictReadCfgValues.Clear();
                             //Load config from folder path
                             XmlDocument doc = new XmlDocument();
                             // The resolver is cleared so loading the file does not fetch external
@@ -643,6 +642,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                             XmlNodeList configList = doc.GetElementsByTagName("ConfigItem");
                             foreach (object obj in configList)
                             {
+                                name = null; value = null; valueType = null;
                                 XmlNodeList xn = ((XmlNode)obj).ChildNodes;
                                 foreach (XmlNode xm in xn)
                                 {
@@ -661,15 +661,16 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                                 }
                                 // A later element with the same name, in any letter case, replaces
                                 // an earlier one.
-                                dictReadCfgValues[name.ToUpper()] = new KeyValuePair<string, string>(value, valueType);
+                                if (name != null)
+                                    dictReadCfgValues[name.ToUpper()] = new KeyValuePair<string, string>(value, valueType);
                             }
                             //Assign config values to tree
                             if (node is LNodeThread)
                             {
                                 if (!dictScope2StaticConfigs.TryGetValue(cLNODETHREAD, out traceConfigurationItems))
                                 {
-                                    // Skipping here also skips the clear below, so this file's
-                                    // values carry over into the next node's file.
+                                    // Skipping here also skips the clear below; the values are
+                                    // cleared before the next node's file is read.
                                     continue;
                                 }
                             }
@@ -732,8 +733,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
 
         /// <summary>
         /// Writes one XML file per node present in the map, overwriting existing files. The file
-        /// format matches what LoadConfiguration reads. This method takes no lock while it walks
-        /// the map.
+        /// format matches what LoadConfiguration reads. The map is locked while it is walked.
         /// </summary>
         public void SaveConfiguration(string configFolderPath)
         {
@@ -743,6 +743,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             }
 
             LNode uncore = null;
+            lock (_dictName2Config)
             foreach (LNode node in _dictName2Config.Keys)
             {
                 if (node is LNodeUncore)
