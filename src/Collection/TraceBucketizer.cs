@@ -158,8 +158,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.QUEUED)
                         {
                             _ObsBucketizerSession.executionReceipt.CancelJob();
-                            _ObsCancelInProgress = true;
                         }
+                        // A job that has already ended on its own is replaced the same way.
+                        _ObsCancelInProgress = true;
                     }
 
                      // The waiting mask is cleared whether or not a job was cancelled, so the next
@@ -178,15 +179,14 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             mask = mask << PackageId;
             lock(_LiveObsBucketizerThread)
             {
-                // A new OBS job is started only after the previous one has been cancelled. The
-                // wait below spins until its receipt reports CANCELLED or ERROR, and any other
-                // terminal status keeps it spinning.
+                // A new OBS job is started only after the previous one has ended. The wait below
+                // spins while its receipt still reports RUNNING or QUEUED.
                 if (_ObsCancelInProgress)               // make sure that obs bucketizer is giving up the control before initiating a new session
                 {
                     while (_ObsBucketizerSession.executionReceipt != null)
                     {
-                        if( _ObsBucketizerSession.executionReceipt.Status != EExecutionStatus.CANCELLED &&
-                            _ObsBucketizerSession.executionReceipt.Status != EExecutionStatus.ERROR)
+                        if( _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.RUNNING ||
+                            _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.QUEUED)
                         {                            
                             Thread.Sleep(10);                            
                         }
