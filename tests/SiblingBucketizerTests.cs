@@ -166,6 +166,32 @@ namespace Trace.Tests
         }
 
         [Fact]
+        public void TheCollectionLimitEndsTheCollectionAfterThePacketThatReachesIt()
+        {
+            // 120 bytes are 30 payload words: the capture's first five packets of 6 words each.
+            TraceHost.WithSettings(() =>
+            {
+                using (TraceHost host = new TraceHost(_platformFile))
+                {
+                    TraceSessionManager session = new TraceSessionManager();
+                    session.Initialize(host.Platform.Registry, host.Packages, ETraceProtocolType.IOT, ETraceSource.OBS_ACCUMULATED, null, true, false);
+                    TraceBucketizer bucketizer = new TraceBucketizer(session, host.Packages[0], host.Platform.Registry);
+                    bucketizer.Start();
+                    foreach (LNodePkg pkg in host.Packages)
+                    {
+                        bucketizer.OpenTraceWindow((int)pkg.PackageId);
+                    }
+                    WaitFor(() => bucketizer.GetBucketizerStatus() == ETraceStatus.COMPLETED);
+                    foreach (LNodePkg pkg in host.Packages)
+                    {
+                        uint[] expected = Enumerable.Range(0, 5).Where(p => ((_capture[p * 7] >> 8) & 0xFF) == pkg.PackageId).SelectMany(p => _capture.Skip(p * 7 + 1).Take(6)).ToArray();
+                        Assert.Equal(expected, TraceHost.ReadAll(session.DictInputStream[pkg]));
+                    }
+                }
+            }, "LiveCollectionLimit", "120");
+        }
+
+        [Fact]
         public void ReplayedFileOnSiblingPackagesUsesTheManagersBucketizerThread()
         {
             using (TraceHost host = new TraceHost(_platformFile))

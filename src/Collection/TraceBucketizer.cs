@@ -303,9 +303,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 _ObsBucketizerSession.Status = ETraceStatus.INPROGRESS;
                 _bucketizerStatus = ETraceStatus.INPROGRESS;
 
-                // The loop runs until every package is done or a stop is requested. The stream to
-                // read is taken from whichever of the two slots is still open.
-                while(_GoldPackageMask != 0 && !_ObsBucketizerSession.StopProcessingFlag)
+                // The loop runs until every package is done, a stop is requested or the circular
+                // limit is reached. The stream to read is taken from whichever of the two slots is
+                // still open.
+                while(_GoldPackageMask != 0 && !_ObsBucketizerSession.StopProcessingFlag && !(isCircularCollection && TotalDataWritten >= maxAllowedData))
                 {
                     if ( _ObsDataStreamArray[0] != null && _ObsDataStreamArray[0].IsEndOfStream == false )
                     {
@@ -399,8 +400,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                 PayloadIndex += (PayloadSize + 1);
                             }
 
-                            // The circular limit also ends reading of the current stream, and any
-                            // packets left in the buffer are discarded.
+                            // The circular limit also ends the collection, and any packets left in
+                            // the buffer are discarded.
                             if (isCircularCollection && (TotalDataWritten >= maxAllowedData))       // cancel connection on packrat
                             {
                                 break;
