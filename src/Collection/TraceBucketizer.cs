@@ -515,7 +515,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
                 catch (Exception e)
                 {
-                    _logger.ErrorFormat("Found error while executing Post Configuration Procedure for Live trace Collection", e);
+                    _logger.ErrorFormat("Found error while executing Post Configuration Procedure for Live trace Collection {0}", e);
                 }
             }
  
@@ -563,11 +563,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // names, in that order.
                 object[] inputArgs = new object[3] { traceProtocol.ToString(), traceSource.ToString(), traceExtractionMethod.ToString() };
                 IExecutionReceipt receipt = job.Execute(uncore, inputArgs);
-                // The procedure gets up to 5000 ms. It counts as failed only if it both times out
-                // and has not reported COMPLETED.
+                // The procedure gets up to 5000 ms. It counts as failed if it times out or does
+                // not report COMPLETED.
                 bool execStatus = receipt.WaitCompletion(5000);
 
-                if (!execStatus && receipt.Status != EExecutionStatus.COMPLETED)
+                if (!execStatus || receipt.Status != EExecutionStatus.COMPLETED)
                 {
                     _logger.ErrorFormat("Unable to complete {0} Procedure with {1} and Exception {2}", procedureName, receipt.Status, receipt.ExecutionException);
                     bResult = false;

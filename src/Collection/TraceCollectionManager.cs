@@ -205,7 +205,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
         /// <summary>
         /// Runs the target's pre- or post-collection procedure for a package; returns false only
-        /// when the procedure exists but does not finish within 5 seconds.
+        /// when the procedure exists but does not end COMPLETED within 5 seconds.
         /// </summary>
         private bool _LivePrePostConfiguration(bool bIsPreConfiguration, LNode pkgNode, ETraceProtocolType traceProtocol, ETraceSource traceSource, EMemoryExtractMethod traceExtractionMethod)
         {
@@ -248,8 +248,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 object[] procedureArgs = new object[3] { traceProtocol.ToString(), traceSource.ToString(), traceExtractionMethod.ToString() };
                 IExecutionReceipt execOutput = jobTuning.Execute(uncoreNode, procedureArgs);
                 bool exeFlag = execOutput.WaitCompletion(5000);
-                // Failure needs both a timed-out wait and a status other than COMPLETED.
-                if (exeFlag == false && execOutput.Status != EExecutionStatus.COMPLETED)
+                // Failure is a timed-out wait or a status other than COMPLETED.
+                if (exeFlag == false || execOutput.Status != EExecutionStatus.COMPLETED)
                 {
                     _logger.ErrorFormat("Unable to complete {0} Procedure with {1} and Exception {2}", sProcedureName,
                         execOutput.Status, execOutput.ExecutionException);
@@ -829,7 +829,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
                 catch (Exception ex)
                 {
-                    _logger.ErrorFormat("Found error while executing Post Configuration Procedure for Live trace Collection", ex);
+                    _logger.ErrorFormat("Found error while executing Post Configuration Procedure for Live trace Collection {0}", ex);
                     _userlogger.ErrorFormat("Encountered Exception: {0}", ex.Message);
                 }
 
