@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
 using Intel.DAL.Services.Trace.Exceptions;
@@ -48,6 +49,7 @@ namespace Trace.Tests
             return NoaWords(bytes);
         }
 
+        /// <summary>Every device given decodes the file.</summary>
         [Fact]
         public void OfflineCollectionDecodesTheFileAndCompletes()
         {
@@ -56,11 +58,14 @@ namespace Trace.Tests
                 byte[] content = NoaFile(5, 3);
                 string file = host.TempFile(content);
 
-                host.Manager.StartOffLineTraceCollection(new[] { host.Packages[0] }, ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, new Uri(file));
+                host.Manager.StartOffLineTraceCollection(host.Packages, ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, new Uri(file));
 
-                Assert.Equal(ETraceStatus.COMPLETED, host.WaitDone(ETraceProtocolType.PROTOCOL_DCI, host.Packages[0])[0].CollectionStatus);
-                Assert.Equal(NoaWords(content), TraceHost.ReadAll(host.Manager.GetTraceStream(host.Packages[0], ETraceProtocolType.PROTOCOL_DCI)));
-                Assert.Contains(host.Events, e => e.Device == host.Packages[0] && e.CollectionStatus == ETraceStatus.COMPLETED);
+                foreach (LNodePkg pkg in host.Packages)
+                {
+                    Assert.Equal(ETraceStatus.COMPLETED, host.WaitDone(ETraceProtocolType.PROTOCOL_DCI, pkg)[0].CollectionStatus);
+                    Assert.Equal(NoaWords(content), TraceHost.ReadAll(host.Manager.GetTraceStream(pkg, ETraceProtocolType.PROTOCOL_DCI)));
+                    Assert.Contains(host.Events, e => e.Device == pkg && e.CollectionStatus == ETraceStatus.COMPLETED);
+                }
             }
         }
 

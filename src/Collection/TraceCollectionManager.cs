@@ -934,7 +934,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 sessionManager.Initialize(_serviceRegistry, deviceNodeList, traceProtocol, traceSource, _discriminatorTrace, false, true);
 
                 Dictionary<LNode, string> l_deviceToFileNameDictionary = new Dictionary<LNode, string>();
-                l_deviceToFileNameDictionary.Add(deviceNodeList[0], fileName.LocalPath);
+                foreach (LNode deviceNode in deviceNodeList)
+                {
+                    l_deviceToFileNameDictionary.Add(deviceNode, fileName.LocalPath);
+                }
                 sessionManager.DataFileNameList = l_deviceToFileNameDictionary;
 
                 _StartOfflineCollection(sessionManager);
