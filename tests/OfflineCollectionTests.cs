@@ -5,6 +5,7 @@ using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
 using Intel.DAL.Services.Trace.Exceptions;
+using Intel.DAL.Services.Trace.Private.Collection;
 using Intel.DAL.Services.Trace.Protocol;
 using Xunit;
 
@@ -57,6 +58,8 @@ namespace Trace.Tests
             {
                 byte[] content = NoaFile(5, 3);
                 string file = host.TempFile(content);
+                // A second manager of the host, asked for a status before it collects, hears this collection's events too.
+                new TraceCollectionManager(host.Platform.Registry, null).GetCollectionStatus(host.Packages, ETraceProtocolType.PROTOCOL_DCI);
 
                 host.Manager.StartOffLineTraceCollection(host.Packages, ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, new Uri(file));
 

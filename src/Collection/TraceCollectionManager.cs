@@ -161,10 +161,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
 
                     }
+                    // Runs only when the port has a session entry.
+                    _CheckStatusAndCancelObsJob(collectionStatus.Device, dbgPortSession);
                 }
-                // This runs even when the port has no session entry, in which case dbgPortSession
-                // is null.
-                _CheckStatusAndCancelObsJob(collectionStatus.Device, dbgPortSession);
             }
         }
 
