@@ -145,6 +145,11 @@ namespace Trace.Tests
                     Assert.Contains(host.Events, e => e.Device == pkg0[0] && e.CollectionStatus == ETraceStatus.STOPPED);
                     // The session is STOPPED: a second stop returns before it checks the devices.
                     host.Manager.StopTraceCollection(new LNode[] { host.Packages[1] }, DCI);
+
+                    // From target memory only package 0 collects, and a stop naming package 1 stops it.
+                    host.Manager.StartLiveTraceCollection(host.Packages, ETraceProtocolType.IOT, ETraceSource.TARGET_MEMORY, null);
+                    host.Manager.StopTraceCollection(new LNode[] { host.Packages[1] }, ETraceProtocolType.IOT);
+                    Assert.All(host.WaitDone(ETraceProtocolType.IOT, host.Packages), s => Assert.Equal(ETraceStatus.STOPPED, s.CollectionStatus));
                 }
             }, "CircularBufferMode", "CIRCULAR_BUFFER_MODE_CONTINUOUS");
         }

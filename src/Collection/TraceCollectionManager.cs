@@ -1109,8 +1109,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         // mode and report STOPPED instead of COMPLETED.
                         obsSession.StopProcessingFlag = true;
 
+                        LNode foundDevice = null;
+                        _GetRegisteredLNode(deviceNode, out foundDevice, traceProtocolType);
                         ITraceProcessor processor = null;
-                        sessionManager.DictTraceProcessor.TryGetValue(deviceNode, out processor);
+                        sessionManager.DictTraceProcessor.TryGetValue(foundDevice, out processor);
                         ITraceCollectionStatus processorStatus = processor.GetProcessorStatus();
                         if ((processorStatus.CollectionStatus == ETraceStatus.INPROGRESS) ||
                             (processorStatus.CollectionStatus == ETraceStatus.NOT_STARTED))
