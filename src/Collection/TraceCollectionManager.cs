@@ -356,7 +356,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     if (_logger.IsDebugEnabled)
                         _logger.Debug("Encountered exception while trying to create ConfigManager for Live Session :" +
                                       ex.ToString());
-                    tcMgr.Dispose();
+                    if (tcMgr != null) tcMgr.Dispose();
                     throw new TraceException(ex.Message);
                 }
 
@@ -927,7 +927,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                       ex.ToString());
                     // An offline configuration failure is logged and collection still goes on
                     // without that configuration.
-                    tcMgr.Dispose();
+                    if (tcMgr != null) tcMgr.Dispose();
                 }
 
                 sessionManager.Initialize(_serviceRegistry, deviceNodeList, traceProtocol, traceSource, _discriminatorTrace, false, true);
@@ -1465,26 +1465,29 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 TraceSessionManager[] testSessions = fileManager.GetTdfSessions();
                 // Existing sessions are cleared only after the file has been read, so a file that
                 // cannot be opened leaves the current state as it was.
-                ClearAll();
-                foreach (TraceSessionManager session in testSessions)
+                lock (_dictProtocolAsKey)
                 {
-                    _traceProcessorFactory.isProtocolAndSourceValid(session.DeviceNodeList, session.TraceProtocol, session.TraceSource, session.ServiceRegistry);
-                    if (!_dictProtocolAsKey.ContainsKey(session.TraceProtocol))
+                    ClearAll();
+                    foreach (TraceSessionManager session in testSessions)
                     {
-                        // Load the OffLine Session manager into Dictionary to support GetCollectionStatus/ClearAll functionalities.
-                        _dictProtocolAsKey.Add(session.TraceProtocol, session);
+                        _traceProcessorFactory.isProtocolAndSourceValid(session.DeviceNodeList, session.TraceProtocol, session.TraceSource, session.ServiceRegistry);
+                        if (!_dictProtocolAsKey.ContainsKey(session.TraceProtocol))
+                        {
+                            // Load the OffLine Session manager into Dictionary to support GetCollectionStatus/ClearAll functionalities.
+                            _dictProtocolAsKey.Add(session.TraceProtocol, session);
+                        }
+                        else
+                        {
+                            TraceSessionManager tsManager = null;
+                            _dictProtocolAsKey.TryGetValue(session.TraceProtocol, out tsManager);
+                            // A session of the same protocol gets the status table of the earlier one
+                            // before it replaces it.
+                            session.DictTraceProcessorStatus = tsManager.DictTraceProcessorStatus;
+                            _dictProtocolAsKey.Remove(session.TraceProtocol);
+                            _dictProtocolAsKey.Add(session.TraceProtocol, session);
+                        }
+                        _StartOfflineCollection(session);
                     }
-                    else
-                    {
-                        TraceSessionManager tsManager = null;
-                        _dictProtocolAsKey.TryGetValue(session.TraceProtocol, out tsManager);
-                        // A session of the same protocol gets the status table of the earlier one
-                        // before it replaces it.
-                        session.DictTraceProcessorStatus = tsManager.DictTraceProcessorStatus;
-                        _dictProtocolAsKey.Remove(session.TraceProtocol);
-                        _dictProtocolAsKey.Add(session.TraceProtocol, session);
-                    }
-                    _StartOfflineCollection(session);
                 }
             }
             catch (Exception ex)
