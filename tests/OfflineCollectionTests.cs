@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
@@ -69,6 +71,33 @@ namespace Trace.Tests
                     Assert.Equal(NoaWords(content), TraceHost.ReadAll(host.Manager.GetTraceStream(pkg, ETraceProtocolType.PROTOCOL_DCI)));
                     Assert.Contains(host.Events, e => e.Device == pkg && e.CollectionStatus == ETraceStatus.COMPLETED);
                 }
+            }
+        }
+
+        [Fact]
+        public void AProtocolTheTablesOfALaterDeviceLackIsRefused()
+        {
+            // Package 1's uncore gets a device type whose tables have no PROTOCOL_CTP under DCI_IC.
+            string platformFile = TraceHost.PlatformCopy(platform =>
+            {
+                XElement type = new XElement(platform.Root.Elements("DeviceType").Single(t => (string)t.Attribute("Name") == "TRCUNC"));
+                type.SetAttributeValue("Name", "TRCUNC1");
+                type.Descendants("DCI_IC").Elements("PROTOCOL_CTP").Remove();
+                platform.Root.Add(type);
+                XElement pkg1 = platform.Descendants("Pkg").Single(p => (string)p.Attribute("Name") == "PKG1");
+                pkg1.SetAttributeValue("DeviceType", "TRCPKG1");
+                pkg1.Descendants("Uncore").Single().SetAttributeValue("DeviceType", "TRCUNC1");
+            });
+            try
+            {
+                using (TraceHost host = new TraceHost(platformFile))
+                {
+                    Assert.Throws<TraceInvalidProtocolException>(() => host.Manager.StartOffLineTraceCollection(host.Packages, ETraceProtocolType.PROTOCOL_CTP, ETraceSource.DCI_IC, new Uri(host.TempFile(new byte[40]))));
+                }
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(platformFile), true);
             }
         }
 

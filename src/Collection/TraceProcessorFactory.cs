@@ -174,8 +174,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             IStateNavIterator memCollectionMethodIter = null;
             IStateNavIterator processorNavIter;
             string nodeName;
-            // flag1, flag2 and flag3 are set once and never reset between devices, so a match on
-            // an earlier device counts for later ones.
+            // flag1, flag2 and flag3 are reset for each device, so every device must match on its own.
             bool flag1 = false;
             bool flag2 = false;
             bool flag3 = false;
@@ -195,7 +194,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             // Only the first device's service configuration decides the extract method for every
             // device in the list.
             ITraceServiceConfiguration service_Config = TraceServiceConfigurationFactory.
-                                                    GetTraceServiceConfiguration(deviceNodeList[0], _serviceRegistry);
+                                                    GetTraceServiceConfiguration(deviceNodeList[0], serviceReg);
             try
             {
                 extractMethod = (EMemoryExtractMethod)Convert.ToInt16(service_Config.GetServiceConfig("TraceCollection_TargetMemory_Mode"));
@@ -212,6 +211,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
             foreach (LNode deviceNode in deviceNodeList)
             {
+                        flag1 = flag2 = flag3 = false;
                         LNode factoryNode = null;
                         unCoreNodeList = deviceNode.FindDescendants<LNodeUncore>(EEnabledType.Enabled);
                         // The first enabled uncore descendant whose device type lists the factory
