@@ -19,12 +19,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
 
         /// <summary>
-        /// Parameterless constructor leaves _userlogger null, so the status setters below throw on
-        /// this instance until it is given a device-specific logger.
+        /// Parameterless constructor: with no device, the user log name has no device part.
         /// </summary>
         public TraceCollectionStatus():
                         base()
         {
+            _userlogger = log4net.LogManager.GetLogger("TraceUser", "Trace" + ".Collection");
         }
 
         /// <summary>
