@@ -124,7 +124,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     // Delete the trace service configuration folder that might have got creating when trying 
                     // to save configuration files.
                     if (Directory.Exists(traceServiceConfigFilePath))
-                        Directory.Delete(traceServiceConfigFilePath);
+                        Directory.Delete(traceServiceConfigFilePath, true);
 
                     // Save trace hooks which might contain trace config info as well
                     // If in this trial user disconnects , the tdf would not be usable anyway.
@@ -287,19 +287,25 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                 _bReconfigComplete = false;
                                 IEventBroker eventBroker = _serviceRegistry.GetService<IEventBroker>();
                                 eventBroker.GetEvent<ReconfigCompleteEvent>().Subscribe(_callbackTopoReconfig);
-                                tdfTargets.LoadTargetDevices(System.IO.Path.Combine(folderPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Targets.ToString()));
-                                // The wait is bounded: 100 polls of 100 ms give about 10 seconds.
-                                // If the reconfiguration event never arrives, the loop ends anyway
-                                // and the open continues with whatever topology is active.
-                                int timeout = 100;
-                                while (0 < timeout-- && _bReconfigComplete == false)
+                                try
                                 {
-                                    System.Threading.Thread.Sleep(100);
+                                    tdfTargets.LoadTargetDevices(System.IO.Path.Combine(folderPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Targets.ToString()));
+                                    // The wait is bounded: 100 polls of 100 ms give about 10 seconds.
+                                    // If the reconfiguration event never arrives, the loop ends anyway
+                                    // and the open continues with whatever topology is active.
+                                    int timeout = 100;
+                                    while (0 < timeout-- && _bReconfigComplete == false)
+                                    {
+                                        System.Threading.Thread.Sleep(100);
+                                    }
                                 }
-                                // The handler is unsubscribed whether or not the event arrived, so
-                                // a late reconfiguration does not flip the flag during a later
-                                // open.
-                                eventBroker.GetEvent<ReconfigCompleteEvent>().Unsubscribe(_callbackTopoReconfig);
+                                finally
+                                {
+                                    // The handler is unsubscribed whether or not the event arrived
+                                    // and even when loading throws, so a late reconfiguration does
+                                    // not flip the flag during a later open.
+                                    eventBroker.GetEvent<ReconfigCompleteEvent>().Unsubscribe(_callbackTopoReconfig);
+                                }
                             }
                         }
                         else if (entry.FileName.Equals(Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString()))
@@ -601,11 +607,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             }
                         }
 
-                        // Add all files in Data
+                        // Add all files in Data; a data file of the same name already in the
+                        // archive is replaced.
                         string dataFolder = System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.RAW.ToString());
                         foreach (string file in System.IO.Directory.GetFiles(dataFolder))
                         {
-                            zip.AddFile(file, Utils.TraceTdfFileHandler.ETraceFilePartType.RAW.ToString());
+                            zip.UpdateFile(file, Utils.TraceTdfFileHandler.ETraceFilePartType.RAW.ToString());
                         }
                         // Zip64 is enabled only when it is needed, so large trace data can exceed
                         // the classic 4 GB and 65535-entry limits while small archives keep the
