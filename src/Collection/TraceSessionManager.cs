@@ -344,16 +344,15 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         public LNode[] GetSibingLNodeList(PNodeDebugPort dbgPort)
         {
             TraceObsBucketizerSession oSession;
-            DictObsDebugPortSession.TryGetValue(dbgPort, out oSession); 
-            return oSession.SiblingNodes.ToArray();
+            return DictObsDebugPortSession.TryGetValue(dbgPort, out oSession) ? oSession.SiblingNodes.ToArray() : new LNode[0];
         }
 
         public bool isObsPortInUse(PNodeDebugPort dbgPort)
         {
             bool result = false;
             TraceObsBucketizerSession oSession;
-            DictObsDebugPortSession.TryGetValue(dbgPort, out oSession);
-            if (oSession.Status == Common.ETraceStatus.INPROGRESS || oSession.Status == Common.ETraceStatus.COMPLETED)
+            if (DictObsDebugPortSession.TryGetValue(dbgPort, out oSession) &&
+                (oSession.Status == Common.ETraceStatus.INPROGRESS || oSession.Status == Common.ETraceStatus.COMPLETED))
             {
                 result = true;
             }
@@ -375,21 +374,24 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         
         /// <summary>
         /// Returns the first enabled uncore below the node whose device type defines the processor
-        /// factory table. Only hits are cached. A package with no such uncore is searched again on
-        /// every call and yields null.
+        /// factory table. Only hits are cached, under the cache's own lock. A package with no such
+        /// uncore is searched again on every call and yields null.
         /// </summary>
         public LNode GetUncoreforPackage(LNode node)
         {
             LNode uncNode = null;
-            if (DictPackageUncore.TryGetValue(node, out uncNode) == false)
-            { 
-                foreach (LNodeUncore lnu in node.FindDescendants<LNodeUncore>(EEnabledType.Enabled))
-                {
-                    if (_tdefs.GetTableNames(lnu.DeviceType).Contains(PROCESSER_FACTORY))
+            lock (DictPackageUncore)
+            {
+                if (DictPackageUncore.TryGetValue(node, out uncNode) == false)
+                { 
+                    foreach (LNodeUncore lnu in node.FindDescendants<LNodeUncore>(EEnabledType.Enabled))
                     {
-                        uncNode = lnu;
-                        DictPackageUncore.Add(node, lnu);
-                        break;
+                        if (_tdefs.GetTableNames(lnu.DeviceType).Contains(PROCESSER_FACTORY))
+                        {
+                            uncNode = lnu;
+                            DictPackageUncore.Add(node, lnu);
+                            break;
+                        }
                     }
                 }
             }
