@@ -163,6 +163,7 @@ namespace Trace.Tests
                 {
                     LNode[] pkg0 = { host.Packages[0] };
                     Assert.Throws<TraceCollectionNotStartedException>(() => host.Manager.StopTraceCollection(pkg0, DCI));
+                    Assert.Throws<TraceException>(() => host.Manager.StartLiveTraceCollection(pkg0, DCI, SOURCE, host.TempFile(null)));
 
                     host.Manager.StartLiveTraceCollection(pkg0, DCI, SOURCE, null);
                     WaitInProgress(host, pkg0);

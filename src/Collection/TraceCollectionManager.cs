@@ -495,7 +495,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                                 if (useLiveTargetStub)
                                 {
-                                    // Feed the bucketizer from the trace file instead of the target
+                                    // Feed the bucketizer from the trace file instead of the target.
+                                    // Opening it here raises a missing file to the caller and not in the stub thread.
+                                    TraceFileReaderFactory.Create(new Uri(_liveTargetStubFilename)).Close();
                                     IDataStream stubDataStream = DataStreamFactory.Create(new DataStreamFactory.DataStreamOptions { WcSize = sessionManager.WCDataStreamSize });
                                     // The stub thread is started before the bucketizer so that
                                     // input is already flowing when the bucketizer begins to read.
