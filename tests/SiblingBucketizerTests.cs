@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Intel.DAL.Common.Utils;
 using Intel.DAL.Services.Job;
@@ -12,6 +13,7 @@ using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
 using Intel.DAL.Services.Trace.Private.Collection;
 using Intel.DAL.Services.Trace.Protocol;
+using Intel.DAL.Stubs;
 using Xunit;
 
 namespace Trace.Tests
@@ -189,6 +191,22 @@ namespace Trace.Tests
                     }
                 }
             }, "LiveCollectionLimit", "120");
+        }
+
+        [Fact]
+        public void StopTraceCollectionEndsTheBucketizerWaitingForAWindow()
+        {
+            // Not disposed when the stop hangs, since the hung stop holds the manager's lock.
+            TraceHost host = new TraceHost(_platformFile);
+            // From the target the bucketizer waits for the host's menu state to open a window.
+            host.Manager.StartLiveTraceCollection(host.Packages, ETraceProtocolType.IOT, ETraceSource.OBS_ACCUMULATED, null);
+            Thread.Sleep(200);
+            Assert.True(Task.Run(() => host.Manager.StopTraceCollection(host.Packages, ETraceProtocolType.IOT)).Wait(20000), "stop did not return");
+
+            // The bucketizer thread ends with the post-configuration procedure on each package.
+            List<ProcedureCall> calls = host.Platform.ProcedureCalls;
+            WaitFor(() => { lock (calls) return calls.Count(c => c.Name == "TRACE_COLLECTION_POST_CONFIGURATION") == host.Packages.Length; });
+            host.Dispose();
         }
 
         [Fact]

@@ -1110,6 +1110,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         // Setting the flag first lets the bucketizer end its loop in immediate
                         // mode and report STOPPED instead of COMPLETED.
                         obsSession.StopProcessingFlag = true;
+                        // A sibling bucketizer waiting for a window is woken so that it sees the flag.
+                        if (obsSession.TraceBucketizer != null)
+                        {
+                            obsSession.TraceBucketizer.Stop();
+                        }
 
                         LNode foundDevice = null;
                         _GetRegisteredLNode(deviceNode, out foundDevice, traceProtocolType);
