@@ -424,6 +424,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             }
                         }
                     }
+                    // A packet cut off at the end of a stream is not continued by the next stream.
+                    dataPrevTemp = null;
                 }
 
                 // Cancelling the job on the way out ensures the OBS job does not outlive the
