@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Linq;
+using Intel.DAL.Services.TargetTopology;
 using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
 using Intel.DAL.Services.Trace.Exceptions;
+using Intel.DAL.Services.Trace.Private.Collection;
 using Intel.DAL.Services.Trace.Protocol;
 using Xunit;
 
@@ -48,6 +52,7 @@ namespace Trace.Tests
             return NoaWords(bytes);
         }
 
+        /// <summary>Every device given decodes the file.</summary>
         [Fact]
         public void OfflineCollectionDecodesTheFileAndCompletes()
         {
@@ -55,12 +60,44 @@ namespace Trace.Tests
             {
                 byte[] content = NoaFile(5, 3);
                 string file = host.TempFile(content);
+                // A second manager of the host, asked for a status before it collects, hears this collection's events too.
+                new TraceCollectionManager(host.Platform.Registry, null).GetCollectionStatus(host.Packages, ETraceProtocolType.PROTOCOL_DCI);
 
-                host.Manager.StartOffLineTraceCollection(new[] { host.Packages[0] }, ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, new Uri(file));
+                host.Manager.StartOffLineTraceCollection(host.Packages, ETraceProtocolType.PROTOCOL_DCI, ETraceSource.DCI_IC, new Uri(file));
 
-                Assert.Equal(ETraceStatus.COMPLETED, host.WaitDone(ETraceProtocolType.PROTOCOL_DCI, host.Packages[0])[0].CollectionStatus);
-                Assert.Equal(NoaWords(content), TraceHost.ReadAll(host.Manager.GetTraceStream(host.Packages[0], ETraceProtocolType.PROTOCOL_DCI)));
-                Assert.Contains(host.Events, e => e.Device == host.Packages[0] && e.CollectionStatus == ETraceStatus.COMPLETED);
+                foreach (LNodePkg pkg in host.Packages)
+                {
+                    Assert.Equal(ETraceStatus.COMPLETED, host.WaitDone(ETraceProtocolType.PROTOCOL_DCI, pkg)[0].CollectionStatus);
+                    Assert.Equal(NoaWords(content), TraceHost.ReadAll(host.Manager.GetTraceStream(pkg, ETraceProtocolType.PROTOCOL_DCI)));
+                    Assert.Contains(host.Events, e => e.Device == pkg && e.CollectionStatus == ETraceStatus.COMPLETED);
+                }
+            }
+        }
+
+        [Fact]
+        public void AProtocolTheTablesOfALaterDeviceLackIsRefused()
+        {
+            // Package 1's uncore gets a device type whose tables have no PROTOCOL_CTP under DCI_IC.
+            string platformFile = TraceHost.PlatformCopy(platform =>
+            {
+                XElement type = new XElement(platform.Root.Elements("DeviceType").Single(t => (string)t.Attribute("Name") == "TRCUNC"));
+                type.SetAttributeValue("Name", "TRCUNC1");
+                type.Descendants("DCI_IC").Elements("PROTOCOL_CTP").Remove();
+                platform.Root.Add(type);
+                XElement pkg1 = platform.Descendants("Pkg").Single(p => (string)p.Attribute("Name") == "PKG1");
+                pkg1.SetAttributeValue("DeviceType", "TRCPKG1");
+                pkg1.Descendants("Uncore").Single().SetAttributeValue("DeviceType", "TRCUNC1");
+            });
+            try
+            {
+                using (TraceHost host = new TraceHost(platformFile))
+                {
+                    Assert.Throws<TraceInvalidProtocolException>(() => host.Manager.StartOffLineTraceCollection(host.Packages, ETraceProtocolType.PROTOCOL_CTP, ETraceSource.DCI_IC, new Uri(host.TempFile(new byte[40]))));
+                }
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(platformFile), true);
             }
         }
 

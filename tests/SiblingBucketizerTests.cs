@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Intel.DAL.Common.Utils;
 using Intel.DAL.Services.Job;
@@ -12,6 +13,7 @@ using Intel.DAL.Services.Trace.Collection;
 using Intel.DAL.Services.Trace.Common;
 using Intel.DAL.Services.Trace.Private.Collection;
 using Intel.DAL.Services.Trace.Protocol;
+using Intel.DAL.Stubs;
 using Xunit;
 
 namespace Trace.Tests
@@ -163,6 +165,48 @@ namespace Trace.Tests
                 Assert.True(port.executionReceipt.WaitCompletion(20000));
                 Assert.Equal(EExecutionStatus.CANCELLED, port.executionReceipt.Status);
             }
+        }
+
+        [Fact]
+        public void TheCollectionLimitEndsTheCollectionAfterThePacketThatReachesIt()
+        {
+            // 120 bytes are 30 payload words: the capture's first five packets of 6 words each.
+            TraceHost.WithSettings(() =>
+            {
+                using (TraceHost host = new TraceHost(_platformFile))
+                {
+                    TraceSessionManager session = new TraceSessionManager();
+                    session.Initialize(host.Platform.Registry, host.Packages, ETraceProtocolType.IOT, ETraceSource.OBS_ACCUMULATED, null, true, false);
+                    TraceBucketizer bucketizer = new TraceBucketizer(session, host.Packages[0], host.Platform.Registry);
+                    bucketizer.Start();
+                    foreach (LNodePkg pkg in host.Packages)
+                    {
+                        bucketizer.OpenTraceWindow((int)pkg.PackageId);
+                    }
+                    WaitFor(() => bucketizer.GetBucketizerStatus() == ETraceStatus.COMPLETED);
+                    foreach (LNodePkg pkg in host.Packages)
+                    {
+                        uint[] expected = Enumerable.Range(0, 5).Where(p => ((_capture[p * 7] >> 8) & 0xFF) == pkg.PackageId).SelectMany(p => _capture.Skip(p * 7 + 1).Take(6)).ToArray();
+                        Assert.Equal(expected, TraceHost.ReadAll(session.DictInputStream[pkg]));
+                    }
+                }
+            }, "LiveCollectionLimit", "120");
+        }
+
+        [Fact]
+        public void StopTraceCollectionEndsTheBucketizerWaitingForAWindow()
+        {
+            // Not disposed when the stop hangs, since the hung stop holds the manager's lock.
+            TraceHost host = new TraceHost(_platformFile);
+            // From the target the bucketizer waits for the host's menu state to open a window.
+            host.Manager.StartLiveTraceCollection(host.Packages, ETraceProtocolType.IOT, ETraceSource.OBS_ACCUMULATED, null);
+            Thread.Sleep(200);
+            Assert.True(Task.Run(() => host.Manager.StopTraceCollection(host.Packages, ETraceProtocolType.IOT)).Wait(20000), "stop did not return");
+
+            // The bucketizer thread ends with the post-configuration procedure on each package.
+            List<ProcedureCall> calls = host.Platform.ProcedureCalls;
+            WaitFor(() => { lock (calls) return calls.Count(c => c.Name == "TRACE_COLLECTION_POST_CONFIGURATION") == host.Packages.Length; });
+            host.Dispose();
         }
 
         [Fact]

@@ -158,8 +158,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.QUEUED)
                         {
                             _ObsBucketizerSession.executionReceipt.CancelJob();
-                            _ObsCancelInProgress = true;
                         }
+                        // A job that has already ended on its own is replaced the same way.
+                        _ObsCancelInProgress = true;
                     }
 
                      // The waiting mask is cleared whether or not a job was cancelled, so the next
@@ -178,15 +179,14 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             mask = mask << PackageId;
             lock(_LiveObsBucketizerThread)
             {
-                // A new OBS job is started only after the previous one has been cancelled. The
-                // wait below spins until its receipt reports CANCELLED or ERROR, and any other
-                // terminal status keeps it spinning.
+                // A new OBS job is started only after the previous one has ended. The wait below
+                // spins while its receipt still reports RUNNING or QUEUED.
                 if (_ObsCancelInProgress)               // make sure that obs bucketizer is giving up the control before initiating a new session
                 {
                     while (_ObsBucketizerSession.executionReceipt != null)
                     {
-                        if( _ObsBucketizerSession.executionReceipt.Status != EExecutionStatus.CANCELLED &&
-                            _ObsBucketizerSession.executionReceipt.Status != EExecutionStatus.ERROR)
+                        if( _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.RUNNING ||
+                            _ObsBucketizerSession.executionReceipt.Status == EExecutionStatus.QUEUED)
                         {                            
                             Thread.Sleep(10);                            
                         }
@@ -303,9 +303,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 _ObsBucketizerSession.Status = ETraceStatus.INPROGRESS;
                 _bucketizerStatus = ETraceStatus.INPROGRESS;
 
-                // The loop runs until every package is done or a stop is requested. The stream to
-                // read is taken from whichever of the two slots is still open.
-                while(_GoldPackageMask != 0 && !_ObsBucketizerSession.StopProcessingFlag)
+                // The loop runs until every package is done, a stop is requested or the circular
+                // limit is reached. The stream to read is taken from whichever of the two slots is
+                // still open.
+                while(_GoldPackageMask != 0 && !_ObsBucketizerSession.StopProcessingFlag && !(isCircularCollection && TotalDataWritten >= maxAllowedData))
                 {
                     if ( _ObsDataStreamArray[0] != null && _ObsDataStreamArray[0].IsEndOfStream == false )
                     {
@@ -399,8 +400,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                 PayloadIndex += (PayloadSize + 1);
                             }
 
-                            // The circular limit also ends reading of the current stream, and any
-                            // packets left in the buffer are discarded.
+                            // The circular limit also ends the collection, and any packets left in
+                            // the buffer are discarded.
                             if (isCircularCollection && (TotalDataWritten >= maxAllowedData))       // cancel connection on packrat
                             {
                                 break;
@@ -423,6 +424,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             }
                         }
                     }
+                    // A packet cut off at the end of a stream is not continued by the next stream.
+                    dataPrevTemp = null;
                 }
 
                 // Cancelling the job on the way out ensures the OBS job does not outlive the
@@ -514,7 +517,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
                 catch (Exception e)
                 {
-                    _logger.ErrorFormat("Found error while executing Post Configuration Procedure for Live trace Collection", e);
+                    _logger.ErrorFormat("Found error while executing Post Configuration Procedure for Live trace Collection {0}", e);
                 }
             }
  
@@ -562,11 +565,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // names, in that order.
                 object[] inputArgs = new object[3] { traceProtocol.ToString(), traceSource.ToString(), traceExtractionMethod.ToString() };
                 IExecutionReceipt receipt = job.Execute(uncore, inputArgs);
-                // The procedure gets up to 5000 ms. It counts as failed only if it both times out
-                // and has not reported COMPLETED.
+                // The procedure gets up to 5000 ms. It counts as failed if it times out or does
+                // not report COMPLETED.
                 bool execStatus = receipt.WaitCompletion(5000);
 
-                if (!execStatus && receipt.Status != EExecutionStatus.COMPLETED)
+                if (!execStatus || receipt.Status != EExecutionStatus.COMPLETED)
                 {
                     _logger.ErrorFormat("Unable to complete {0} Procedure with {1} and Exception {2}", procedureName, receipt.Status, receipt.ExecutionException);
                     bResult = false;

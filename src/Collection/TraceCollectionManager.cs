@@ -161,10 +161,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
 
                     }
+                    // Runs only when the port has a session entry.
+                    _CheckStatusAndCancelObsJob(collectionStatus.Device, dbgPortSession);
                 }
-                // This runs even when the port has no session entry, in which case dbgPortSession
-                // is null.
-                _CheckStatusAndCancelObsJob(collectionStatus.Device, dbgPortSession);
             }
         }
 
@@ -205,7 +204,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
         /// <summary>
         /// Runs the target's pre- or post-collection procedure for a package; returns false only
-        /// when the procedure exists but does not finish within 5 seconds.
+        /// when the procedure exists but does not end COMPLETED within 5 seconds.
         /// </summary>
         private bool _LivePrePostConfiguration(bool bIsPreConfiguration, LNode pkgNode, ETraceProtocolType traceProtocol, ETraceSource traceSource, EMemoryExtractMethod traceExtractionMethod)
         {
@@ -248,8 +247,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 object[] procedureArgs = new object[3] { traceProtocol.ToString(), traceSource.ToString(), traceExtractionMethod.ToString() };
                 IExecutionReceipt execOutput = jobTuning.Execute(uncoreNode, procedureArgs);
                 bool exeFlag = execOutput.WaitCompletion(5000);
-                // Failure needs both a timed-out wait and a status other than COMPLETED.
-                if (exeFlag == false && execOutput.Status != EExecutionStatus.COMPLETED)
+                // Failure is a timed-out wait or a status other than COMPLETED.
+                if (exeFlag == false || execOutput.Status != EExecutionStatus.COMPLETED)
                 {
                     _logger.ErrorFormat("Unable to complete {0} Procedure with {1} and Exception {2}", sProcedureName,
                         execOutput.Status, execOutput.ExecutionException);
@@ -357,7 +356,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     if (_logger.IsDebugEnabled)
                         _logger.Debug("Encountered exception while trying to create ConfigManager for Live Session :" +
                                       ex.ToString());
-                    tcMgr.Dispose();
+                    if (tcMgr != null) tcMgr.Dispose();
                     throw new TraceException(ex.Message);
                 }
 
@@ -496,7 +495,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                                 if (useLiveTargetStub)
                                 {
-                                    // Feed the bucketizer from the trace file instead of the target
+                                    // Feed the bucketizer from the trace file instead of the target.
+                                    // Opening it here raises a missing file to the caller and not in the stub thread.
+                                    TraceFileReaderFactory.Create(new Uri(_liveTargetStubFilename)).Close();
                                     IDataStream stubDataStream = DataStreamFactory.Create(new DataStreamFactory.DataStreamOptions { WcSize = sessionManager.WCDataStreamSize });
                                     // The stub thread is started before the bucketizer so that
                                     // input is already flowing when the bucketizer begins to read.
@@ -829,7 +830,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
                 catch (Exception ex)
                 {
-                    _logger.ErrorFormat("Found error while executing Post Configuration Procedure for Live trace Collection", ex);
+                    _logger.ErrorFormat("Found error while executing Post Configuration Procedure for Live trace Collection {0}", ex);
                     _userlogger.ErrorFormat("Encountered Exception: {0}", ex.Message);
                 }
 
@@ -928,13 +929,16 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                       ex.ToString());
                     // An offline configuration failure is logged and collection still goes on
                     // without that configuration.
-                    tcMgr.Dispose();
+                    if (tcMgr != null) tcMgr.Dispose();
                 }
 
                 sessionManager.Initialize(_serviceRegistry, deviceNodeList, traceProtocol, traceSource, _discriminatorTrace, false, true);
 
                 Dictionary<LNode, string> l_deviceToFileNameDictionary = new Dictionary<LNode, string>();
-                l_deviceToFileNameDictionary.Add(deviceNodeList[0], fileName.LocalPath);
+                foreach (LNode deviceNode in deviceNodeList)
+                {
+                    l_deviceToFileNameDictionary.Add(deviceNode, fileName.LocalPath);
+                }
                 sessionManager.DataFileNameList = l_deviceToFileNameDictionary;
 
                 _StartOfflineCollection(sessionManager);
@@ -1106,9 +1110,16 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         // Setting the flag first lets the bucketizer end its loop in immediate
                         // mode and report STOPPED instead of COMPLETED.
                         obsSession.StopProcessingFlag = true;
+                        // A sibling bucketizer waiting for a window is woken so that it sees the flag.
+                        if (obsSession.TraceBucketizer != null)
+                        {
+                            obsSession.TraceBucketizer.Stop();
+                        }
 
+                        LNode foundDevice = null;
+                        _GetRegisteredLNode(deviceNode, out foundDevice, traceProtocolType);
                         ITraceProcessor processor = null;
-                        sessionManager.DictTraceProcessor.TryGetValue(deviceNode, out processor);
+                        sessionManager.DictTraceProcessor.TryGetValue(foundDevice, out processor);
                         ITraceCollectionStatus processorStatus = processor.GetProcessorStatus();
                         if ((processorStatus.CollectionStatus == ETraceStatus.INPROGRESS) ||
                             (processorStatus.CollectionStatus == ETraceStatus.NOT_STARTED))
@@ -1461,26 +1472,29 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 TraceSessionManager[] testSessions = fileManager.GetTdfSessions();
                 // Existing sessions are cleared only after the file has been read, so a file that
                 // cannot be opened leaves the current state as it was.
-                ClearAll();
-                foreach (TraceSessionManager session in testSessions)
+                lock (_dictProtocolAsKey)
                 {
-                    _traceProcessorFactory.isProtocolAndSourceValid(session.DeviceNodeList, session.TraceProtocol, session.TraceSource, session.ServiceRegistry);
-                    if (!_dictProtocolAsKey.ContainsKey(session.TraceProtocol))
+                    ClearAll();
+                    foreach (TraceSessionManager session in testSessions)
                     {
-                        // Load the OffLine Session manager into Dictionary to support GetCollectionStatus/ClearAll functionalities.
-                        _dictProtocolAsKey.Add(session.TraceProtocol, session);
+                        _traceProcessorFactory.isProtocolAndSourceValid(session.DeviceNodeList, session.TraceProtocol, session.TraceSource, session.ServiceRegistry);
+                        if (!_dictProtocolAsKey.ContainsKey(session.TraceProtocol))
+                        {
+                            // Load the OffLine Session manager into Dictionary to support GetCollectionStatus/ClearAll functionalities.
+                            _dictProtocolAsKey.Add(session.TraceProtocol, session);
+                        }
+                        else
+                        {
+                            TraceSessionManager tsManager = null;
+                            _dictProtocolAsKey.TryGetValue(session.TraceProtocol, out tsManager);
+                            // A session of the same protocol gets the status table of the earlier one
+                            // before it replaces it.
+                            session.DictTraceProcessorStatus = tsManager.DictTraceProcessorStatus;
+                            _dictProtocolAsKey.Remove(session.TraceProtocol);
+                            _dictProtocolAsKey.Add(session.TraceProtocol, session);
+                        }
+                        _StartOfflineCollection(session);
                     }
-                    else
-                    {
-                        TraceSessionManager tsManager = null;
-                        _dictProtocolAsKey.TryGetValue(session.TraceProtocol, out tsManager);
-                        // A session of the same protocol gets the status table of the earlier one
-                        // before it replaces it.
-                        session.DictTraceProcessorStatus = tsManager.DictTraceProcessorStatus;
-                        _dictProtocolAsKey.Remove(session.TraceProtocol);
-                        _dictProtocolAsKey.Add(session.TraceProtocol, session);
-                    }
-                    _StartOfflineCollection(session);
                 }
             }
             catch (Exception ex)
