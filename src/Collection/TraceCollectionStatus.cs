@@ -24,7 +24,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         public TraceCollectionStatus():
                         base()
         {
-            _userlogger = log4net.LogManager.GetLogger("TraceUser", "Trace" + ".Collection");
+            _userlogger = log4net.LogManager.GetLogger("TraceUser", "Trace.Collection");
         }
 
         /// <summary>
