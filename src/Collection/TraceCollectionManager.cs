@@ -536,7 +536,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             }
                             // Registering the uncore OBS node marks this port's source as in use
                             // for later lookups and for stop.
-                            sessionManager.DictSourceRef.Add((PNode)_GetDescendentUncore(deviceNode).Obs, deviceNode);
+                            sessionManager.DictSourceRef.Add(_GetDescendentUncore(deviceNode).Obs, deviceNode);
                         }
                         else
                         {
@@ -1404,21 +1404,21 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     break;
                 case ETraceSource.IO_SPC:
 
-                    if (!(isFound = sessionManager.DictSourceRef.ContainsKey((PNode)_GetDescendentUncore(device).I2c)))
+                    if (!(isFound = sessionManager.DictSourceRef.ContainsKey(_GetDescendentUncore(device).I2c)))
                     {
-                        sessionManager.DictSourceRef.Add((PNode)_GetDescendentUncore(device).I2c, device);
+                        sessionManager.DictSourceRef.Add(_GetDescendentUncore(device).I2c, device);
                     }
                     break;
                 case ETraceSource.DCI_IC:
-                    if (!(isFound = sessionManager.DictSourceRef.ContainsKey((PNode)_GetDescendentUncore(device).Obs)))
+                    if (!(isFound = sessionManager.DictSourceRef.ContainsKey(_GetDescendentUncore(device).Obs)))
                     {
-                        sessionManager.DictSourceRef.Add((PNode)_GetDescendentUncore(device).Obs, device);
+                        sessionManager.DictSourceRef.Add(_GetDescendentUncore(device).Obs, device);
                     }
                     break;
                 case ETraceSource.OBS_ACCUMULATED:
-                    if (!(isFound = sessionManager.DictSourceRef.ContainsKey((PNode)_GetDescendentUncore(device).Obs)))
+                    if (!(isFound = sessionManager.DictSourceRef.ContainsKey(_GetDescendentUncore(device).Obs)))
                     {
-                        sessionManager.DictSourceRef.Add((PNode)_GetDescendentUncore(device).Obs, device);
+                        sessionManager.DictSourceRef.Add(_GetDescendentUncore(device).Obs, device);
                     }
                     break;
 
@@ -1446,13 +1446,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     }
                     break;
                 case ETraceSource.IO_SPC:
-                    isFound = sessionManager.DictSourceRef.TryGetValue((PNode)_GetDescendentUncore(device).I2c, out deviceNode);
+                    isFound = sessionManager.DictSourceRef.TryGetValue(_GetDescendentUncore(device).I2c, out deviceNode);
                     break;
                 case ETraceSource.DCI_IC:
-                    isFound = sessionManager.DictSourceRef.TryGetValue((PNode)_GetDescendentUncore(device).Obs, out deviceNode);
+                    isFound = sessionManager.DictSourceRef.TryGetValue(_GetDescendentUncore(device).Obs, out deviceNode);
                     break;
                 case ETraceSource.OBS_ACCUMULATED:
-                    isFound = sessionManager.DictSourceRef.TryGetValue((PNode)_GetDescendentUncore(device).Obs, out deviceNode);
+                    isFound = sessionManager.DictSourceRef.TryGetValue(_GetDescendentUncore(device).Obs, out deviceNode);
                     break;
             }
             return isFound;
