@@ -385,15 +385,15 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         _userlogger.InfoFormat("Starting live trace collection for {0} using Source: {1}, Protocol: {2}", deviceNode.Name, traceSource, traceProtocol);
 
                         //Check the on the setting for memory extraction method and only get data into the target memory if specified.
-                        int memoryExractMethod;
+                        int memoryExtractMethod;
                         try
                         {
                             // A missing or invalid TargetMemory mode setting falls back to 0.
-                            memoryExractMethod = Convert.ToInt16(theTraceServiceConfiguration.GetServiceConfig("TraceCollection_TargetMemory_Mode"));
+                            memoryExtractMethod = Convert.ToInt16(theTraceServiceConfiguration.GetServiceConfig("TraceCollection_TargetMemory_Mode"));
                         }
                         catch (Exception)
                         {
-                            memoryExractMethod = 0;
+                            memoryExtractMethod = 0;
                         }
 
                         PNodeDebugPort debugPort = null;
@@ -406,18 +406,18 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         // is started, because all of them share the port.
                         foreach (LNode siblingNode in siblingNodeList)
                         {
-                            if (!_LivePrePostConfiguration(true, siblingNode, traceProtocol, traceSource, (EMemoryExtractMethod)memoryExractMethod))
+                            if (!_LivePrePostConfiguration(true, siblingNode, traceProtocol, traceSource, (EMemoryExtractMethod)memoryExtractMethod))
                             {
                                 throw new TraceException("Configuration for live Collection failed due to error in Pre Configuration");
                             }
                         }
 
                         // Mode 1 routes target memory through JTAG and starts no bucketizer here.
-                        if ((traceSource == ETraceSource.TARGET_MEMORY || traceSource == ETraceSource.OBS_ACCUMULATED) && 1 == memoryExractMethod) // Using CTP as memory extractor
+                        if ((traceSource == ETraceSource.TARGET_MEMORY || traceSource == ETraceSource.OBS_ACCUMULATED) && 1 == memoryExtractMethod) // Using CTP as memory extractor
                         {
                             sessionManager.DictSourceRef.Add(_GetDescendentUncore(deviceNode).Jtag, deviceNode);
                         }
-                        else if (traceSource == ETraceSource.TARGET_MEMORY || traceSource == ETraceSource.DCI_IC || (traceSource == ETraceSource.OBS_ACCUMULATED && memoryExractMethod == 0))
+                        else if (traceSource == ETraceSource.TARGET_MEMORY || traceSource == ETraceSource.DCI_IC || (traceSource == ETraceSource.OBS_ACCUMULATED && memoryExtractMethod == 0))
                         {// Make sure collection is not already started
 
                             var thePNodeDebugPort = deviceNode.Obs.FindAncestor<PNodeDebugPort>();
@@ -630,7 +630,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             //read the obs 
             var localPayload = (TraceObsBuketizerPayload)obsThreadPayload;
             IDataStream liveInputStream = localPayload.InputObsStream;
-            short memoryExractMethod = 0;
+            short memoryExtractMethod = 0;
             if (_logger.IsDebugEnabled)
             {
                 _logger.DebugFormat("ObsBucketizer: Starting obs bucketizer...");
@@ -657,7 +657,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 ECollectionStopMode collectionStopMode;
                 //Check the on the setting for memory extraction method and only get data into the target memory if specified.
                 ITraceServiceConfiguration theTraceServiceConfiguration = TraceServiceConfigurationFactory.GetTraceServiceConfiguration(localPayload.ObsSession.SiblingNodes[0], _serviceRegistry);
-                memoryExractMethod = Convert.ToInt16(theTraceServiceConfiguration.GetServiceConfig("TraceCollection_TargetMemory_Mode"));
+                memoryExtractMethod = Convert.ToInt16(theTraceServiceConfiguration.GetServiceConfig("TraceCollection_TargetMemory_Mode"));
                 collectionStopMode = theTraceServiceConfiguration.ForceCollectionToStop
                     ? ECollectionStopMode.ForceStop
                     : ECollectionStopMode.WaitStop;
@@ -821,7 +821,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     foreach (var siblingNode in localPayload.ObsSession.SiblingNodes)
                     {
                         if (!_LivePrePostConfiguration(false, siblingNode, localPayload.sessionManagerHandler.TraceProtocol,
-                                                       localPayload.sessionManagerHandler.TraceSource, (EMemoryExtractMethod)memoryExractMethod))
+                                                       localPayload.sessionManagerHandler.TraceSource, (EMemoryExtractMethod)memoryExtractMethod))
                         {
                             if (_logger.IsErrorEnabled)
                                 _logger.ErrorFormat("Found error while executing Post Configuration Procedure for Live trace Collection {0}", siblingNode);
