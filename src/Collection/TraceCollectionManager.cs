@@ -413,11 +413,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
 
                         // Mode 1 routes target memory through JTAG and starts no bucketizer here.
-                        if ((traceSource == ETraceSource.TARGET_MEMORY || traceSource == ETraceSource.OBS_ACCUMULATED) && 1 == memoryExtractMethod) // Using CTP as memory extractor
+                        if ((traceSource == ETraceSource.TARGET_MEMORY || traceSource == ETraceSource.OBS_ACCUMULATED) && (int)EMemoryExtractMethod.CTP == memoryExtractMethod) // Using CTP as memory extractor
                         {
                             sessionManager.DictSourceRef.Add(_GetDescendentUncore(deviceNode).Jtag, deviceNode);
                         }
-                        else if (traceSource == ETraceSource.TARGET_MEMORY || traceSource == ETraceSource.DCI_IC || (traceSource == ETraceSource.OBS_ACCUMULATED && memoryExtractMethod == 0))
+                        else if (traceSource == ETraceSource.TARGET_MEMORY || traceSource == ETraceSource.DCI_IC || (traceSource == ETraceSource.OBS_ACCUMULATED && memoryExtractMethod == (int)EMemoryExtractMethod.ITP))
                         {// Make sure collection is not already started
 
                             var thePNodeDebugPort = deviceNode.Obs.FindAncestor<PNodeDebugPort>();
