@@ -246,9 +246,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // that order.
                 object[] procedureArgs = new object[3] { traceProtocol.ToString(), traceSource.ToString(), traceExtractionMethod.ToString() };
                 IExecutionReceipt execOutput = jobTuning.Execute(uncoreNode, procedureArgs);
-                bool exeFlag = execOutput.WaitCompletion(5000);
                 // Failure is a timed-out wait or a status other than COMPLETED.
-                if (exeFlag == false || execOutput.Status != EExecutionStatus.COMPLETED)
+                if (execOutput.WaitCompletion(5000) == false || execOutput.Status != EExecutionStatus.COMPLETED)
                 {
                     _logger.ErrorFormat("Unable to complete {0} Procedure with {1} and Exception {2}", sProcedureName,
                         execOutput.Status, execOutput.ExecutionException);
