@@ -1092,10 +1092,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
                 foreach (LNode deviceNode in deviceNodeList)
                 {
-                    LNode deviceNod;
+                    LNode foundDevice;
                     // Every requested device must be registered before anything is stopped, so a
                     // wrong list fails before any changes are made.
-                    if (!_GetRegisteredLNode(deviceNode, out deviceNod, traceProtocolType))
+                    if (!_GetRegisteredLNode(deviceNode, out foundDevice, traceProtocolType))
                     {
                         throw new TraceException(string.Format("No active trace collection for device :: {0}. Retry with correct list", deviceNode.Name));
                     }
