@@ -1299,20 +1299,20 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     // If its dry collection, reuse or create the status object for the device
                     if (sessionManager.SessionStatus == ETraceStatus.NOT_STARTED)
                     {
-                        TraceCollectionStatus theTcd = null;
-                        if (!sessionManager.GetCollectionStatus(device, out theTcd))
+                        TraceCollectionStatus deviceStatus = null;
+                        if (!sessionManager.GetCollectionStatus(device, out deviceStatus))
                         {
-                            theTcd = new TraceCollectionStatus(sessionManager, device, ETraceStatus.NO_COLLECTION_STARTED, null, null, 0, 0);
-                            theTcd.TraceSource = sessionManager.TraceSource;
-                            theTcd.TraceProtocolType = sessionManager.TraceProtocol;
-                            theTcd.SetCollectionStatusNoError(ETraceStatus.NO_COLLECTION_STARTED);
-                            sessionManager.AddCollectionStatus(device, theTcd);
+                            deviceStatus = new TraceCollectionStatus(sessionManager, device, ETraceStatus.NO_COLLECTION_STARTED, null, null, 0, 0);
+                            deviceStatus.TraceSource = sessionManager.TraceSource;
+                            deviceStatus.TraceProtocolType = sessionManager.TraceProtocol;
+                            deviceStatus.SetCollectionStatusNoError(ETraceStatus.NO_COLLECTION_STARTED);
+                            sessionManager.AddCollectionStatus(device, deviceStatus);
                         }
                         if (_logger.IsInfoEnabled)
                             _logger.InfoFormat("CollectionStatus Counter {0}", i);
                         // The index stays in step with deviceNodeList, so the result holds one
                         // status per requested device.
-                        retCollectionStatus[i++] = theTcd;
+                        retCollectionStatus[i++] = deviceStatus;
                     }
                     else if (!(_GetRegisteredLNode(device, out deviceNode, traceProtocol)))
                     {
