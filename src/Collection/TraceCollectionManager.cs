@@ -1468,13 +1468,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             {
                 var fileManager = new TraceTdfFileManager(_serviceRegistry, _discriminatorTrace);
                 fileManager.OpenFile(traceFileName, loadTopology);
-                TraceSessionManager[] testSessions = fileManager.GetTdfSessions();
+                TraceSessionManager[] tdfSessions = fileManager.GetTdfSessions();
                 // Existing sessions are cleared only after the file has been read, so a file that
                 // cannot be opened leaves the current state as it was.
                 lock (_dictProtocolAsKey)
                 {
                     ClearAll();
-                    foreach (TraceSessionManager session in testSessions)
+                    foreach (TraceSessionManager session in tdfSessions)
                     {
                         _traceProcessorFactory.isProtocolAndSourceValid(session.DeviceNodeList, session.TraceProtocol, session.TraceSource, session.ServiceRegistry);
                         if (!_dictProtocolAsKey.ContainsKey(session.TraceProtocol))
