@@ -453,7 +453,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             // If it is an old model or we are replaying a trace file
                             if ((!bUseSiblingArchOBS) || useLiveTargetStub)
                             {
-                                TraceObsBuketizerPayload objObsBuketizerPayload = new TraceObsBuketizerPayload();
+                                TraceObsBuketizerPayload bucketizerPayload = new TraceObsBuketizerPayload();
                                 bool passObsHeader;
                                 try
                                 {
@@ -466,13 +466,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                                 if (!passObsHeader)
                                 {
-                                    objObsBuketizerPayload.i4ObsHeaderOffset = 1;
-                                    objObsBuketizerPayload.i4ObsPayloadSizeDelta = 0;
+                                    bucketizerPayload.i4ObsHeaderOffset = 1;
+                                    bucketizerPayload.i4ObsPayloadSizeDelta = 0;
                                 }
                                 else
                                 {
-                                    objObsBuketizerPayload.i4ObsHeaderOffset = 0;
-                                    objObsBuketizerPayload.i4ObsPayloadSizeDelta = 1;
+                                    bucketizerPayload.i4ObsHeaderOffset = 0;
+                                    bucketizerPayload.i4ObsPayloadSizeDelta = 1;
                                 }
 
                                 //Kick off the bucketizer thread.
@@ -485,12 +485,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                 if (theTraceServiceConfiguration.TraceCollectionCfg.CircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS &&
                                     traceSource != ETraceSource.TARGET_MEMORY && traceSource != ETraceSource.OBS_ACCUMULATED && liveCollectionLimit > 0)
                                 {
-                                    objObsBuketizerPayload.CollectionLimitCheck = true;
+                                    bucketizerPayload.CollectionLimitCheck = true;
                                 }
 
-                                objObsBuketizerPayload.sessionManagerHandler = sessionManager;
-                                objObsBuketizerPayload.DictLNodeDataStream = sessionManager.DictInputStream;
-                                sessionManager.DictObsDebugPortSession.TryGetValue(deviceNode.Obs.FindAncestor<PNodeDebugPort>(), out objObsBuketizerPayload.ObsSession);
+                                bucketizerPayload.sessionManagerHandler = sessionManager;
+                                bucketizerPayload.DictLNodeDataStream = sessionManager.DictInputStream;
+                                sessionManager.DictObsDebugPortSession.TryGetValue(deviceNode.Obs.FindAncestor<PNodeDebugPort>(), out bucketizerPayload.ObsSession);
 
                                 if (useLiveTargetStub)
                                 {
@@ -504,7 +504,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                     _liveTargetStubThread = new Thread(_liveTargetStub);
                                     _liveTargetStubThread.IsBackground = true;
                                     _liveTargetStubThread.Start();
-                                    objObsBuketizerPayload.InputObsStream = stubDataStream;
+                                    bucketizerPayload.InputObsStream = stubDataStream;
                                 }
                                 else
                                 {
@@ -518,12 +518,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                         _logger.ErrorFormat("Error while creating obs job. Ex : {0}", execReceipt.ExecutionException);
                                     }
 
-                                    objObsBuketizerPayload.InputObsStream = execReceipt.GetDataStream(streamName);
+                                    bucketizerPayload.InputObsStream = execReceipt.GetDataStream(streamName);
 
                                     //Adding to Obs session
                                     obsSession.executionReceipt = execReceipt;
                                 }
-                                obsSession.LiveObsBuketizingThread.Start(objObsBuketizerPayload);
+                                obsSession.LiveObsBuketizingThread.Start(bucketizerPayload);
                             }
                             else
                             {
