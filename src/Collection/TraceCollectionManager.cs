@@ -681,10 +681,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         // is rebuilt before parsing.
                         if (pendingData != null) /*First check for leftover data from last read */
                         {
-                            var cntData = new uint[pendingData.Length - pendingDataCounter + dataReadByPkg.Length];
-                            System.Buffer.BlockCopy(pendingData, pendingDataCounter * sizeof(uint), cntData, 0, (pendingData.Length - pendingDataCounter) * sizeof(uint));
-                            System.Buffer.BlockCopy(dataReadByPkg, 0, cntData, (pendingData.Length - pendingDataCounter) * sizeof(uint), dataReadByPkg.Length * sizeof(uint));
-                            dataReadByPkg = cntData;
+                            var joinedData = new uint[pendingData.Length - pendingDataCounter + dataReadByPkg.Length];
+                            System.Buffer.BlockCopy(pendingData, pendingDataCounter * sizeof(uint), joinedData, 0, (pendingData.Length - pendingDataCounter) * sizeof(uint));
+                            System.Buffer.BlockCopy(dataReadByPkg, 0, joinedData, (pendingData.Length - pendingDataCounter) * sizeof(uint), dataReadByPkg.Length * sizeof(uint));
+                            dataReadByPkg = joinedData;
                         }
                         //  This is highly unlikely as this data is copied past destination pkg, if this happens we are still working,
                         pendingDataCounter = 0;
