@@ -849,37 +849,37 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         {
             ITraceFileReader liveMachineStub = TraceFileReaderFactory.Create(new Uri(this._liveTargetStubFilename));
             int bufferSize = 524288;
-            byte[] Dwcontent;
-            int DwcontentLength = 0;
+            byte[] content;
+            int totalContentLength = 0;
             do
             {
-                Dwcontent = (liveMachineStub != null) ? liveMachineStub.ReadBytes(bufferSize) : null;
-                if (Dwcontent.Length < 4)
+                content = (liveMachineStub != null) ? liveMachineStub.ReadBytes(bufferSize) : null;
+                if (content.Length < 4)
                 {
                     break;
                 }
-                DwcontentLength += Dwcontent.Length;
+                totalContentLength += content.Length;
                 // Trailing bytes that do not make up a whole 32-bit word are dropped; a 10-byte
                 // read gives 2 words.
-                var uArray = new uint[Dwcontent.Length / 4];
-                System.Buffer.BlockCopy(Dwcontent, 0, uArray, 0, Dwcontent.Length / 4 * 4);
+                var dwords = new uint[content.Length / 4];
+                System.Buffer.BlockCopy(content, 0, dwords, 0, content.Length / 4 * 4);
 
                 //Reversing the bytes
-                _ReverseDWBytes(uArray);
-                _liveTargetStubDataStream.Write(uArray);
-            } while (Dwcontent.Length != 0);
+                _ReverseDWBytes(dwords);
+                _liveTargetStubDataStream.Write(dwords);
+            } while (content.Length != 0);
             //all data has been written, mark it to be at 'EndOfStream'
             _liveTargetStubDataStream.DoneWriting();
         }
 
-        private void _ReverseDWBytes(uint[] o4Array)
+        private void _ReverseDWBytes(uint[] dwords)
         {
-            for (int i = 0; i < o4Array.Length; i++)
+            for (int i = 0; i < dwords.Length; i++)
             {
-                uint x = o4Array[i];
+                uint x = dwords[i];
                 // Swaps the byte order of each 32-bit word; 0x11223344 becomes 0x44332211.
                 x = (x >> 24) | ((x >> 8) & 0x00FF00U) | ((x << 24) | ((x << 8) & 0xFF0000));
-                o4Array[i] = x;
+                dwords[i] = x;
             }
         }
         ///<summary>
