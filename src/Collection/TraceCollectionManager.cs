@@ -211,7 +211,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             bool retVal = true;
             bool prepostProceduresPresent = false;
             IJobService jobManager = _serviceRegistry.GetService<IJobService>();
-            IJob jobTuning = null;
+            IJob job = null;
             string sProcedureName = null;
 
             if (bIsPreConfiguration)
@@ -223,7 +223,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 sProcedureName = "TRACE_COLLECTION_POST_CONFIGURATION";
             }
 
-            jobTuning = jobManager.CreateJob(sProcedureName);
+            job = jobManager.CreateJob(sProcedureName);
 
             // In case of OBS collection ensuring that the data is written in target memory then all 4 ports need to be programmed and hence we 
             //using the uncore node for getting the procedure.
@@ -233,7 +233,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             // returns true.
             try
             {
-                jobTuning.Main = jobManager.GetGlobalProcedure(uncoreNode, sProcedureName);
+                job.Main = jobManager.GetGlobalProcedure(uncoreNode, sProcedureName);
                 prepostProceduresPresent = true;
             }
             catch (Exception ex)
@@ -245,7 +245,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // The procedure receives protocol, source and extraction method as strings, in
                 // that order.
                 object[] procedureArgs = new object[3] { traceProtocol.ToString(), traceSource.ToString(), traceExtractionMethod.ToString() };
-                IExecutionReceipt execOutput = jobTuning.Execute(uncoreNode, procedureArgs);
+                IExecutionReceipt execOutput = job.Execute(uncoreNode, procedureArgs);
                 // Failure is a timed-out wait or a status other than COMPLETED.
                 if (execOutput.WaitCompletion(5000) == false || execOutput.Status != EExecutionStatus.COMPLETED)
                 {
@@ -1684,13 +1684,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             ITraceServiceConfiguration theTraceServiceConfiguration = TraceServiceConfigurationFactory.GetTraceServiceConfiguration(deviceNodeList[0], _serviceRegistry);
 
             IJobService jobManager = _serviceRegistry.GetService<IJobService>();
-            IJob jobTuning = jobManager.CreateJob(START_TRACE);
-            jobTuning.Tag = "TRACE";
+            IJob job = jobManager.CreateJob(START_TRACE);
+            job.Tag = "TRACE";
 
             //Bug 369696:Debug_Error while collecting data from p1275
             // Bug 379575 - labeling all the trace jobs, with tag =="Trace".
-            jobManager.GetBuilder<IBuilderPodHooks>(jobTuning.Main);
-            IBuilderObs obsBuilder = jobManager.GetBuilder<IBuilderObs>(jobTuning.Main);
+            jobManager.GetBuilder<IBuilderPodHooks>(job.Main);
+            IBuilderObs obsBuilder = jobManager.GetBuilder<IBuilderObs>(job.Main);
             // Fill-exit buffer mode makes the port stop streaming once the buffer is full; all
             // other modes stream continuously.
             if (theTraceServiceConfiguration.TraceCollectionCfg.CircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_FILL_EXIT)
@@ -1715,7 +1715,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
 
             }
-            return jobTuning.Execute(deviceList);
+            return job.Execute(deviceList);
         }
         #endregion
     }
