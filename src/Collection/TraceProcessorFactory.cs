@@ -174,10 +174,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             IStateNavIterator memCollectionMethodIter = null;
             IStateNavIterator processorNavIter;
             string nodeName;
-            // flag1, flag2 and flag3 are reset for each device, so every device must match on its own.
-            bool flag1 = false;
-            bool flag2 = false;
-            bool flag3 = false;
+            // sourceFound, protocolFound and extractMethodFound are reset for each device, so every device must match on its own.
+            bool sourceFound = false;
+            bool protocolFound = false;
+            bool extractMethodFound = false;
             EMemoryExtractMethod extractMethod;
             List<LNodeUncore> unCoreNodeList = null;
 
@@ -211,7 +211,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
             foreach (LNode deviceNode in deviceNodeList)
             {
-                        flag1 = flag2 = flag3 = false;
+                        sourceFound = protocolFound = extractMethodFound = false;
                         LNode factoryNode = null;
                         unCoreNodeList = deviceNode.FindDescendants<LNodeUncore>(EEnabledType.Enabled);
                         // The first enabled uncore descendant whose device type lists the factory
@@ -264,13 +264,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             nodeName = sourceNavIter.Current.Name;
                             if (nodeName == source.ToString())
                             {
-                                flag1 = true;
+                                sourceFound = true;
                                 protocolNavIter = sourceNavIter.Current.GetNextGenNodes();
                                 while (protocolNavIter.MoveNext())
                                 {
                                     if (protocolNavIter.Current.Name == protocol.ToString())
                                     {
-                                        flag2 = true;
+                                        protocolFound = true;
                                         // "Obs" sources have no extract-method level in the
                                         // tables, so the mode check applies only to the others.
                                         if (nodeName != "DCI_IC" )
@@ -280,10 +280,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                             {
                                                 if (memCollectionMethodIter.Current.Name == extractMethod.ToString())
                                                 {
-                                                    flag3 = true;
+                                                    extractMethodFound = true;
                                                 }
                                             }
-                                            if (!flag3)
+                                            if (!extractMethodFound)
                                             {
                                                 throw new TraceInvalidSourceException(
                                                      string.Format(
@@ -297,7 +297,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                         }
                                     }
                                 }
-                                if (!flag2)
+                                if (!protocolFound)
                                 {
                                     throw new TraceInvalidProtocolException(
                                                   string.Format("Protocol={0} is not supported for Source={1} for device {2}", 
@@ -307,7 +307,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                 }
                             }
                         }
-                        if (!flag1)
+                        if (!sourceFound)
                         {
                             throw new TraceInvalidSourceException(
                                         string.Format("Source={0}  is not supported for device {1} by Trace", 
