@@ -91,9 +91,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         /// </summary>
         private string _GetUniqueStreamName(LNode deviceNode, ETraceProtocolType protocolType, ETraceSource channel)
         {
-            string prefix = "";
-            prefix = deviceNode.DeviceType + "_" + protocolType + "_" + channel;
-            return prefix;
+            return deviceNode.DeviceType + "_" + protocolType + "_" + channel;
         }
 
         #region OBS Live buckectizer
