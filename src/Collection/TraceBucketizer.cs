@@ -89,9 +89,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         /// The stream name is built from device type, protocol and source, so it is the same for
         /// every call on this device.
         /// </summary>
-        private string _GetUniqueStreamName(LNode deviceNode, ETraceProtocolType protocolType, ETraceSource channel)
+        private string _GetUniqueStreamName(LNode deviceNode, ETraceProtocolType protocolType, ETraceSource source)
         {
-            return deviceNode.DeviceType + "_" + protocolType + "_" + channel;
+            return deviceNode.DeviceType + "_" + protocolType + "_" + source;
         }
 
         #region OBS Live buckectizer
