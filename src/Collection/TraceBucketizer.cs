@@ -255,7 +255,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
         private void _LiveObsPkgBucketizerThread()
         {
-            int obsEnum = 0;
+            int extractionMethod = 0;
 
             if (_logger.IsDebugEnabled)
             {
@@ -288,7 +288,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 int TotalDataWritten = 0;           // data that was written in the cirular buffer
                 bool isCircularCollection = false;
 
-                obsEnum = Convert.ToInt16(_traceServiceConfiguration.MemoryExtractionMethod);
+                extractionMethod = Convert.ToInt16(_traceServiceConfiguration.MemoryExtractionMethod);
 
                 // ForceCollectionToStop makes the inner loop leave as soon as StopProcessingFlag
                 // is set. In the other mode the current stream is read until it ends.
@@ -502,7 +502,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     {
                         if (!_LivePrePostConfiguration(false, traceDevice, _sessionManager.TraceProtocol,
                                                       _sessionManager.TraceSource,
-                                                      (EMemoryExtractMethod) obsEnum))
+                                                      (EMemoryExtractMethod) extractionMethod))
                         {
                             if (_logger.IsErrorEnabled)
                             {
