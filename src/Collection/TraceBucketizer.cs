@@ -594,7 +594,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             List<Node> deviceNodes = new List<Node>();
             foreach (LNode node in deviceNodeList)
             {
-                deviceNodes.Add(node as Node);
+                deviceNodes.Add(node);
                 if (_logger.IsDebugEnabled)
                 {
                     _logger.DebugFormat("StartObsTrace: obs device {0}", node.Name);
