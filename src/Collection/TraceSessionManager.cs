@@ -303,24 +303,24 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             {
                 // Devices are grouped by the debug port above their Obs node. Every device on a
                 // port is recorded as a sibling of that port.
-                PNodeDebugPort dp = item.Obs.FindAncestor<PNodeDebugPort>();
-                TraceObsBucketizerSession o = new TraceObsBucketizerSession();
-                if (!DictObsDebugPortSession.TryGetValue(dp, out o))
+                PNodeDebugPort debugPort = item.Obs.FindAncestor<PNodeDebugPort>();
+                TraceObsBucketizerSession obsSession = new TraceObsBucketizerSession();
+                if (!DictObsDebugPortSession.TryGetValue(debugPort, out obsSession))
                 {
-                    o = new TraceObsBucketizerSession();
-                    o.SiblingNodes = new List<LNode>();
-                    o.Status = Common.ETraceStatus.NO_COLLECTION_STARTED; // if the Status value changes, "IsObsPortInUse" needs update.
+                    obsSession = new TraceObsBucketizerSession();
+                    obsSession.SiblingNodes = new List<LNode>();
+                    obsSession.Status = Common.ETraceStatus.NO_COLLECTION_STARTED; // if the Status value changes, "IsObsPortInUse" needs update.
                     // The array holds one slot per package. It is indexed by PackageId, so any
                     // PackageId of 16 or more is out of range.
-                    o.SiblingNodeStatus = new bool[MAX_PACKAGE_PER_DEBUGPORT];
-                    DictObsDebugPortSession.Add(dp, o);
+                    obsSession.SiblingNodeStatus = new bool[MAX_PACKAGE_PER_DEBUGPORT];
+                    DictObsDebugPortSession.Add(debugPort, obsSession);
                 }
-                o.SiblingNodes.Add(item);
+                obsSession.SiblingNodes.Add(item);
 
                 LNodePkg pkg = item as LNodePkg;
                 if (pkg != null)
                 {
-                    o.SiblingNodeStatus[pkg.PackageId] = true;
+                    obsSession.SiblingNodeStatus[pkg.PackageId] = true;
                 }
             }
 
