@@ -384,12 +384,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             {
                 if (DictPackageUncore.TryGetValue(node, out uncNode) == false)
                 { 
-                    foreach (LNodeUncore lnu in node.FindDescendants<LNodeUncore>(EEnabledType.Enabled))
+                    foreach (LNodeUncore uncore in node.FindDescendants<LNodeUncore>(EEnabledType.Enabled))
                     {
-                        if (_tdefs.GetTableNames(lnu.DeviceType).Contains(PROCESSER_FACTORY))
+                        if (_tdefs.GetTableNames(uncore.DeviceType).Contains(PROCESSER_FACTORY))
                         {
-                            uncNode = lnu;
-                            DictPackageUncore.Add(node, lnu);
+                            uncNode = uncore;
+                            DictPackageUncore.Add(node, uncore);
                             break;
                         }
                     }
