@@ -81,30 +81,30 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             try
             {
                 // Save available targets, corresponding target hooks
-                TraceSessionManager _session = oSession as TraceSessionManager;
+                TraceSessionManager session = oSession as TraceSessionManager;
                 // The session may be null or of a different type. Null-conditional access lets the
                 // topology step be skipped instead of throwing, although later steps still need a
                 // session path.
-                IServiceRegistry serviceRegistry = _session?.ServiceRegistry;
+                IServiceRegistry serviceRegistry = session?.ServiceRegistry;
                 IServiceTargetTopology serviceTargetTopology = serviceRegistry?.GetService<IServiceTargetTopology>();
                 if (serviceTargetTopology != null)
                 {
                     // The topology is saved before the closed-session check, so the Targets part
                     // is written even for a session that has already been closed.
-                    serviceTargetTopology.SaveTargetDevices(System.IO.Path.Combine(_session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Targets.ToString())); // Save the topology
+                    serviceTargetTopology.SaveTargetDevices(System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Targets.ToString())); // Save the topology
                 }
 
-                if (_session != null && _session.isSessionClosed())
+                if (session != null && session.isSessionClosed())
                 {
                     return;
                 }
                 
                 double tdfVersion = SupportedTdfVersion;
 
-                string traceServiceConfigFilePath = System.IO.Path.Combine(_session?.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.TraceConfig.ToString());
+                string traceServiceConfigFilePath = System.IO.Path.Combine(session?.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.TraceConfig.ToString());
                 try
                 {
-                    TraceConfigurationManager configMgr = _session?.ConfigurationManager as TraceConfigurationManager;
+                    TraceConfigurationManager configMgr = session?.ConfigurationManager as TraceConfigurationManager;
                     if (configMgr != null)
                     {
                         configMgr.SaveConfiguration(traceServiceConfigFilePath);
@@ -129,7 +129,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     // Save trace hooks which might contain trace config info as well
                     // If in this trial user disconnects , the tdf would not be usable anyway.
                     //  Hence no policies for that here.
-                    string dfxHooksFolderPath = System.IO.Path.Combine(_session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Hooks.ToString());
+                    string dfxHooksFolderPath = System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Hooks.ToString());
                     System.IO.Directory.CreateDirectory(dfxHooksFolderPath);
                     foreach (Node node in serviceTargetTopology?.LogicalRoot.FindDescendants<Node>(EEnabledType.Enabled))
                     {
@@ -142,7 +142,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         if (node is LNodeUncore)
                         {
                             LNode tmp_pkg = node.FindAncestor<LNodePkg>();
-                            LNode tmp_uncore = _session.GetUncoreforPackage(tmp_pkg);
+                            LNode tmp_uncore = session.GetUncoreforPackage(tmp_pkg);
                             // Only one uncore per package is saved, the one the session reports
                             // for that package. Other uncores under the same package are skipped.
                             if (tmp_uncore != null && !tmp_uncore.Equals(node))
@@ -157,7 +157,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             //  the prev session waiting for session folder to be deleted
                             // Instead dont write it into non existent folder resulting
                             //  in a thread exception error.
-                            if (_session.isSessionClosed())
+                            if (session.isSessionClosed())
                             {
                                 break;
                             }
@@ -173,16 +173,16 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     }
                 }
 
-                if (_session != null && _session.isSessionClosed())
+                if (session != null && session.isSessionClosed())
                 {
                     return;
                 }
                 
                 TraceTdfFileHandler.TraceSessionInput[] sessionInputs = new TraceTdfFileHandler.TraceSessionInput[1];
                 sessionInputs[0] = new TraceTdfFileHandler.TraceSessionInput();
-                sessionInputs[0].Initialize(_session?.DeviceNodeList,
-                    ((Protocol.ETraceProtocolType)(_session?.TraceProtocol ?? 0)),
-                    _session?.TraceSource ?? ETraceSource.TARGET_MEMORY);
+                sessionInputs[0].Initialize(session?.DeviceNodeList,
+                    ((Protocol.ETraceProtocolType)(session?.TraceProtocol ?? 0)),
+                    session?.TraceSource ?? ETraceSource.TARGET_MEMORY);
                 
                 // Create session file
                 TraceTdfFileHandler.TraceSessions sessions = new TraceTdfFileHandler.TraceSessions();
@@ -190,7 +190,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 sessions.TDFVersion = tdfVersion;
 
                 XmlSerializer sessionserializer = new XmlSerializer(typeof(TraceTdfFileHandler.TraceSessions));
-                using (TextWriter writer = new StreamWriter(System.IO.Path.Combine(_session?.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString())))
+                using (TextWriter writer = new StreamWriter(System.IO.Path.Combine(session?.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString())))
                 {
                     sessionserializer.Serialize(writer, sessions);
                     writer.Close();
