@@ -141,11 +141,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
                         if (node is LNodeUncore)
                         {
-                            LNode tmp_pkg = node.FindAncestor<LNodePkg>();
-                            LNode tmp_uncore = session.GetUncoreforPackage(tmp_pkg);
+                            LNode pkg = node.FindAncestor<LNodePkg>();
+                            LNode pkgUncore = session.GetUncoreforPackage(pkg);
                             // Only one uncore per package is saved, the one the session reports
                             // for that package. Other uncores under the same package are skipped.
-                            if (tmp_uncore != null && !tmp_uncore.Equals(node))
+                            if (pkgUncore != null && !pkgUncore.Equals(node))
                             {
                                 continue;
                             }
