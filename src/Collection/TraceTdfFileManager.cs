@@ -531,22 +531,22 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                 // extracted copy, and the live session's list is read from the
                                 // session path. Both are checked against the supported version
                                 // before they are merged.
-                                var v2Sessions = _readSessionFile(System.IO.Path.Combine(temp_dir, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString()));
-                                if (v2Sessions.TDFVersion > SupportedTdfVersion)
-                                    throw new TraceInvalidFileFormatException("Current supported tdf version is " + SupportedTdfVersion + " but found version " + v2Sessions.TDFVersion +
-                                        ". The tdf file was created using DAL version " + v2Sessions.DALVersion);
+                                var archiveSessions = _readSessionFile(System.IO.Path.Combine(temp_dir, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString()));
+                                if (archiveSessions.TDFVersion > SupportedTdfVersion)
+                                    throw new TraceInvalidFileFormatException("Current supported tdf version is " + SupportedTdfVersion + " but found version " + archiveSessions.TDFVersion +
+                                        ". The tdf file was created using DAL version " + archiveSessions.DALVersion);
 
-                                var v3Sessions = _readSessionFile(System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString()));
-                                if (v3Sessions.TDFVersion > SupportedTdfVersion)
-                                    throw new TraceInvalidFileFormatException("Current supported tdf version is " + SupportedTdfVersion + " but found version " + v3Sessions.TDFVersion +
-                                        ". The tdf file was created using DAL version " + v3Sessions.DALVersion);
+                                var currentSessions = _readSessionFile(System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString()));
+                                if (currentSessions.TDFVersion > SupportedTdfVersion)
+                                    throw new TraceInvalidFileFormatException("Current supported tdf version is " + SupportedTdfVersion + " but found version " + currentSessions.TDFVersion +
+                                        ". The tdf file was created using DAL version " + currentSessions.DALVersion);
 
                                 // The merged list puts the archive's sessions first and then the
                                 // current session's. Saving the same session twice appends it
                                 // twice, because duplicates are not removed.
-                                TraceTdfFileHandler.TraceSessionInput[] sessionInputs = new TraceTdfFileHandler.TraceSessionInput[v2Sessions.TraceSessionList.Length + v3Sessions.TraceSessionList.Length];
-                                v2Sessions.TraceSessionList.CopyTo(sessionInputs, 0);
-                                v3Sessions.TraceSessionList.CopyTo(sessionInputs, v2Sessions.TraceSessionList.Length);
+                                TraceTdfFileHandler.TraceSessionInput[] sessionInputs = new TraceTdfFileHandler.TraceSessionInput[archiveSessions.TraceSessionList.Length + currentSessions.TraceSessionList.Length];
+                                archiveSessions.TraceSessionList.CopyTo(sessionInputs, 0);
+                                currentSessions.TraceSessionList.CopyTo(sessionInputs, archiveSessions.TraceSessionList.Length);
 
                                 // Serialise the new session.
                                 XmlSerializer sessionserializer = new XmlSerializer(typeof(TraceTdfFileHandler.TraceSessions));
