@@ -773,8 +773,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             if (found == false)
             {
                 // For logging purposes
-                var nodelistsize = xmldoc.GetElementsByTagName("Domain");
-                var socketCntList = xmldoc.GetElementsByTagName("Pkg");
+                var domainNodes = xmldoc.GetElementsByTagName("Domain");
+                var pkgNodes = xmldoc.GetElementsByTagName("Pkg");
                 string platformName = "";
                 int numSockets = 1;
                 string ErrorDetail;
@@ -783,8 +783,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // propagates afterward.
                 try
                 {
-                    numSockets = socketCntList.Count;
-                    platformName = nodelistsize[0].Attributes["DeviceType"].Value; 
+                    numSockets = pkgNodes.Count;
+                    platformName = domainNodes[0].Attributes["DeviceType"].Value; 
                 }
                 finally
                 {
