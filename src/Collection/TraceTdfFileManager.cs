@@ -688,10 +688,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
           
             ITraceServiceConfiguration configObj = TraceServiceConfigurationFactory.GetTraceServiceConfiguration(expectedPackage, serviceRegistry);
-            bool CheckSteppingcfg = false;
-            string chkCfgServCfg = configObj.GetServiceConfig("CheckSteppingMismatch");
-            if(!string.IsNullOrEmpty(chkCfgServCfg))
-            {   CheckSteppingcfg = (chkCfgServCfg == "1")?true:false; }
+            bool checkStepping = false;
+            string checkSteppingSetting = configObj.GetServiceConfig("CheckSteppingMismatch");
+            if(!string.IsNullOrEmpty(checkSteppingSetting))
+            {   checkStepping = (checkSteppingSetting == "1")?true:false; }
 
 
             foreach (LNodeThread thread in threads)
@@ -746,7 +746,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         if (_logger.IsDebugEnabled)
                             _logger.DebugFormat("TopoValidation:: Found devicee: {0}",name);
                         found= true;
-                        if (CheckSteppingcfg && expectedDevice is LNodeUncore)
+                        if (checkStepping && expectedDevice is LNodeUncore)
                         {
                             // A stored uncore whose stepping differs from the active one counts as
                             // not found, so it produces the same mismatch path as a missing
