@@ -181,7 +181,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 TraceTdfFileHandler.TraceSessionInput[] sessionInputs = new TraceTdfFileHandler.TraceSessionInput[1];
                 sessionInputs[0] = new TraceTdfFileHandler.TraceSessionInput();
                 sessionInputs[0].Initialize(session?.DeviceNodeList,
-                    ((Protocol.ETraceProtocolType)(session?.TraceProtocol ?? 0)),
+                    ((Protocol.ETraceProtocolType)(session?.TraceProtocol ?? Protocol.ETraceProtocolType.PROTOCOL_UNKNOWN)),
                     session?.TraceSource ?? ETraceSource.TARGET_MEMORY);
                 
                 // Create session file
