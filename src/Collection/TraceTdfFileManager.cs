@@ -181,7 +181,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 TraceTdfFileHandler.TraceSessionInput[] sessionInputs = new TraceTdfFileHandler.TraceSessionInput[1];
                 sessionInputs[0] = new TraceTdfFileHandler.TraceSessionInput();
                 sessionInputs[0].Initialize(session?.DeviceNodeList,
-                    ((Protocol.ETraceProtocolType)(session?.TraceProtocol ?? Protocol.ETraceProtocolType.PROTOCOL_UNKNOWN)),
+                    session?.TraceProtocol ?? Protocol.ETraceProtocolType.PROTOCOL_UNKNOWN,
                     session?.TraceSource ?? ETraceSource.TARGET_MEMORY);
                 
                 // Create session file
@@ -468,7 +468,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             dataFileNameList.Add(node, System.IO.Path.Combine(dataFilesFolder, dataFile));
                         }
                         else
-                            throw new TraceInvalidFileFormatException(String.Format("Missing data in trace file for device {0}, protocol {1} and source {2}", ((Node)node).DeviceType, sessionInput.TraceProtocolType.ToString(), sessionInput.TraceSource.ToString()));
+                            throw new TraceInvalidFileFormatException(String.Format("Missing data in trace file for device {0}, protocol {1} and source {2}", node.DeviceType, sessionInput.TraceProtocolType.ToString(), sessionInput.TraceSource.ToString()));
                     }
 
                     // Create session with the identified details
@@ -682,7 +682,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             {
                 if (_tdefs.GetTableNames(uncore.DeviceType).Contains(PROCESSER_FACTORY))
                 {
-                    expectedPackage = uncore as LNode;
+                    expectedPackage = uncore;
                     break ;
                 }
             }
