@@ -639,13 +639,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         // Create tdf if there is no tdf yet
         static void _CreateTraceDataFile(string traceFile, TraceSessionManager session)
         {
-            string zipToCreate = traceFile;
             using (ZipFile zip = new ZipFile())
             {
                 // Add current session path
                 zip.AddDirectory(session.SessionPath, "");
                 zip.UseZip64WhenSaving = Zip64Option.AsNecessary;
-                zip.Save(zipToCreate);
+                zip.Save(traceFile);
             }
         }
         #endregion
