@@ -89,11 +89,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         /// The stream name is built from device type, protocol and source, so it is the same for
         /// every call on this device.
         /// </summary>
-        private string _GetUniqueStreamName(LNode deviceNode, ETraceProtocolType protocolType, ETraceSource channel)
+        private string _GetUniqueStreamName(LNode deviceNode, ETraceProtocolType protocolType, ETraceSource source)
         {
-            string prefix = "";
-            prefix = deviceNode.DeviceType + "_" + protocolType + "_" + channel;
-            return prefix;
+            return deviceNode.DeviceType + "_" + protocolType + "_" + source;
         }
 
         #region OBS Live buckectizer
@@ -257,7 +255,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
         private void _LiveObsPkgBucketizerThread()
         {
-            int obsEnum = 0;
+            int extractionMethod = 0;
 
             if (_logger.IsDebugEnabled)
             {
@@ -290,7 +288,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 int TotalDataWritten = 0;           // data that was written in the cirular buffer
                 bool isCircularCollection = false;
 
-                obsEnum = Convert.ToInt16(_traceServiceConfiguration.MemoryExtractionMethod);
+                extractionMethod = Convert.ToInt16(_traceServiceConfiguration.MemoryExtractionMethod);
 
                 // ForceCollectionToStop makes the inner loop leave as soon as StopProcessingFlag
                 // is set. In the other mode the current stream is read until it ends.
@@ -504,7 +502,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     {
                         if (!_LivePrePostConfiguration(false, traceDevice, _sessionManager.TraceProtocol,
                                                       _sessionManager.TraceSource,
-                                                      (EMemoryExtractMethod) obsEnum))
+                                                      (EMemoryExtractMethod) extractionMethod))
                         {
                             if (_logger.IsErrorEnabled)
                             {
@@ -596,7 +594,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             List<Node> deviceNodes = new List<Node>();
             foreach (LNode node in deviceNodeList)
             {
-                deviceNodes.Add(node as Node);
+                deviceNodes.Add(node);
                 if (_logger.IsDebugEnabled)
                 {
                     _logger.DebugFormat("StartObsTrace: obs device {0}", node.Name);

@@ -81,30 +81,30 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             try
             {
                 // Save available targets, corresponding target hooks
-                TraceSessionManager _session = oSession as TraceSessionManager;
+                TraceSessionManager session = oSession as TraceSessionManager;
                 // The session may be null or of a different type. Null-conditional access lets the
                 // topology step be skipped instead of throwing, although later steps still need a
                 // session path.
-                IServiceRegistry serviceRegistry = _session?.ServiceRegistry;
+                IServiceRegistry serviceRegistry = session?.ServiceRegistry;
                 IServiceTargetTopology serviceTargetTopology = serviceRegistry?.GetService<IServiceTargetTopology>();
                 if (serviceTargetTopology != null)
                 {
                     // The topology is saved before the closed-session check, so the Targets part
                     // is written even for a session that has already been closed.
-                    serviceTargetTopology.SaveTargetDevices(System.IO.Path.Combine(_session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Targets.ToString())); // Save the topology
+                    serviceTargetTopology.SaveTargetDevices(System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Targets.ToString())); // Save the topology
                 }
 
-                if (_session != null && _session.isSessionClosed())
+                if (session != null && session.isSessionClosed())
                 {
                     return;
                 }
                 
                 double tdfVersion = SupportedTdfVersion;
 
-                string traceServiceConfigFilePath = System.IO.Path.Combine(_session?.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.TraceConfig.ToString());
+                string traceServiceConfigFilePath = System.IO.Path.Combine(session?.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.TraceConfig.ToString());
                 try
                 {
-                    TraceConfigurationManager configMgr = _session?.ConfigurationManager as TraceConfigurationManager;
+                    TraceConfigurationManager configMgr = session?.ConfigurationManager as TraceConfigurationManager;
                     if (configMgr != null)
                     {
                         configMgr.SaveConfiguration(traceServiceConfigFilePath);
@@ -129,7 +129,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     // Save trace hooks which might contain trace config info as well
                     // If in this trial user disconnects , the tdf would not be usable anyway.
                     //  Hence no policies for that here.
-                    string dfxHooksFolderPath = System.IO.Path.Combine(_session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Hooks.ToString());
+                    string dfxHooksFolderPath = System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Hooks.ToString());
                     System.IO.Directory.CreateDirectory(dfxHooksFolderPath);
                     foreach (Node node in serviceTargetTopology?.LogicalRoot.FindDescendants<Node>(EEnabledType.Enabled))
                     {
@@ -141,11 +141,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
                         if (node is LNodeUncore)
                         {
-                            LNode tmp_pkg = node.FindAncestor<LNodePkg>();
-                            LNode tmp_uncore = _session.GetUncoreforPackage(tmp_pkg);
+                            LNode pkg = node.FindAncestor<LNodePkg>();
+                            LNode pkgUncore = session.GetUncoreforPackage(pkg);
                             // Only one uncore per package is saved, the one the session reports
                             // for that package. Other uncores under the same package are skipped.
-                            if (tmp_uncore != null && !tmp_uncore.Equals(node))
+                            if (pkgUncore != null && !pkgUncore.Equals(node))
                             {
                                 continue;
                             }
@@ -157,7 +157,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             //  the prev session waiting for session folder to be deleted
                             // Instead dont write it into non existent folder resulting
                             //  in a thread exception error.
-                            if (_session.isSessionClosed())
+                            if (session.isSessionClosed())
                             {
                                 break;
                             }
@@ -173,16 +173,16 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     }
                 }
 
-                if (_session != null && _session.isSessionClosed())
+                if (session != null && session.isSessionClosed())
                 {
                     return;
                 }
                 
                 TraceTdfFileHandler.TraceSessionInput[] sessionInputs = new TraceTdfFileHandler.TraceSessionInput[1];
                 sessionInputs[0] = new TraceTdfFileHandler.TraceSessionInput();
-                sessionInputs[0].Initialize(_session?.DeviceNodeList,
-                    ((Protocol.ETraceProtocolType)(_session?.TraceProtocol ?? 0)),
-                    _session?.TraceSource ?? ETraceSource.TARGET_MEMORY);
+                sessionInputs[0].Initialize(session?.DeviceNodeList,
+                    session?.TraceProtocol ?? Protocol.ETraceProtocolType.PROTOCOL_UNKNOWN,
+                    session?.TraceSource ?? ETraceSource.TARGET_MEMORY);
                 
                 // Create session file
                 TraceTdfFileHandler.TraceSessions sessions = new TraceTdfFileHandler.TraceSessions();
@@ -190,7 +190,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 sessions.TDFVersion = tdfVersion;
 
                 XmlSerializer sessionserializer = new XmlSerializer(typeof(TraceTdfFileHandler.TraceSessions));
-                using (TextWriter writer = new StreamWriter(System.IO.Path.Combine(_session?.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString())))
+                using (TextWriter writer = new StreamWriter(System.IO.Path.Combine(session?.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString())))
                 {
                     sessionserializer.Serialize(writer, sessions);
                     writer.Close();
@@ -468,7 +468,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             dataFileNameList.Add(node, System.IO.Path.Combine(dataFilesFolder, dataFile));
                         }
                         else
-                            throw new TraceInvalidFileFormatException(String.Format("Missing data in trace file for device {0}, protocol {1} and source {2}", ((Node)node).DeviceType, sessionInput.TraceProtocolType.ToString(), sessionInput.TraceSource.ToString()));
+                            throw new TraceInvalidFileFormatException(String.Format("Missing data in trace file for device {0}, protocol {1} and source {2}", node.DeviceType, sessionInput.TraceProtocolType.ToString(), sessionInput.TraceSource.ToString()));
                     }
 
                     // Create session with the identified details
@@ -531,22 +531,22 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                 // extracted copy, and the live session's list is read from the
                                 // session path. Both are checked against the supported version
                                 // before they are merged.
-                                var v2Sessions = _readSessionFile(System.IO.Path.Combine(temp_dir, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString()));
-                                if (v2Sessions.TDFVersion > SupportedTdfVersion)
-                                    throw new TraceInvalidFileFormatException("Current supported tdf version is " + SupportedTdfVersion + " but found version " + v2Sessions.TDFVersion +
-                                        ". The tdf file was created using DAL version " + v2Sessions.DALVersion);
+                                var archiveSessions = _readSessionFile(System.IO.Path.Combine(temp_dir, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString()));
+                                if (archiveSessions.TDFVersion > SupportedTdfVersion)
+                                    throw new TraceInvalidFileFormatException("Current supported tdf version is " + SupportedTdfVersion + " but found version " + archiveSessions.TDFVersion +
+                                        ". The tdf file was created using DAL version " + archiveSessions.DALVersion);
 
-                                var v3Sessions = _readSessionFile(System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString()));
-                                if (v3Sessions.TDFVersion > SupportedTdfVersion)
-                                    throw new TraceInvalidFileFormatException("Current supported tdf version is " + SupportedTdfVersion + " but found version " + v3Sessions.TDFVersion +
-                                        ". The tdf file was created using DAL version " + v3Sessions.DALVersion);
+                                var currentSessions = _readSessionFile(System.IO.Path.Combine(session.SessionPath, Utils.TraceTdfFileHandler.ETraceFilePartType.Configuration.ToString()));
+                                if (currentSessions.TDFVersion > SupportedTdfVersion)
+                                    throw new TraceInvalidFileFormatException("Current supported tdf version is " + SupportedTdfVersion + " but found version " + currentSessions.TDFVersion +
+                                        ". The tdf file was created using DAL version " + currentSessions.DALVersion);
 
                                 // The merged list puts the archive's sessions first and then the
                                 // current session's. Saving the same session twice appends it
                                 // twice, because duplicates are not removed.
-                                TraceTdfFileHandler.TraceSessionInput[] sessionInputs = new TraceTdfFileHandler.TraceSessionInput[v2Sessions.TraceSessionList.Length + v3Sessions.TraceSessionList.Length];
-                                v2Sessions.TraceSessionList.CopyTo(sessionInputs, 0);
-                                v3Sessions.TraceSessionList.CopyTo(sessionInputs, v2Sessions.TraceSessionList.Length);
+                                TraceTdfFileHandler.TraceSessionInput[] sessionInputs = new TraceTdfFileHandler.TraceSessionInput[archiveSessions.TraceSessionList.Length + currentSessions.TraceSessionList.Length];
+                                archiveSessions.TraceSessionList.CopyTo(sessionInputs, 0);
+                                currentSessions.TraceSessionList.CopyTo(sessionInputs, archiveSessions.TraceSessionList.Length);
 
                                 // Serialise the new session.
                                 XmlSerializer sessionserializer = new XmlSerializer(typeof(TraceTdfFileHandler.TraceSessions));
@@ -639,13 +639,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         // Create tdf if there is no tdf yet
         static void _CreateTraceDataFile(string traceFile, TraceSessionManager session)
         {
-            string zipToCreate = traceFile;
             using (ZipFile zip = new ZipFile())
             {
                 // Add current session path
                 zip.AddDirectory(session.SessionPath, "");
                 zip.UseZip64WhenSaving = Zip64Option.AsNecessary;
-                zip.Save(zipToCreate);
+                zip.Save(traceFile);
             }
         }
         #endregion
@@ -682,16 +681,16 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             {
                 if (_tdefs.GetTableNames(uncore.DeviceType).Contains(PROCESSER_FACTORY))
                 {
-                    expectedPackage = uncore as LNode;
+                    expectedPackage = uncore;
                     break ;
                 }
             }
           
             ITraceServiceConfiguration configObj = TraceServiceConfigurationFactory.GetTraceServiceConfiguration(expectedPackage, serviceRegistry);
-            bool CheckSteppingcfg = false;
-            string chkCfgServCfg = configObj.GetServiceConfig("CheckSteppingMismatch");
-            if(!string.IsNullOrEmpty(chkCfgServCfg))
-            {   CheckSteppingcfg = (chkCfgServCfg == "1")?true:false; }
+            bool checkStepping = false;
+            string checkSteppingSetting = configObj.GetServiceConfig("CheckSteppingMismatch");
+            if(!string.IsNullOrEmpty(checkSteppingSetting))
+            {   checkStepping = (checkSteppingSetting == "1")?true:false; }
 
 
             foreach (LNodeThread thread in threads)
@@ -746,7 +745,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         if (_logger.IsDebugEnabled)
                             _logger.DebugFormat("TopoValidation:: Found devicee: {0}",name);
                         found= true;
-                        if (CheckSteppingcfg && expectedDevice is LNodeUncore)
+                        if (checkStepping && expectedDevice is LNodeUncore)
                         {
                             // A stored uncore whose stepping differs from the active one counts as
                             // not found, so it produces the same mismatch path as a missing
@@ -773,8 +772,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             if (found == false)
             {
                 // For logging purposes
-                var nodelistsize = xmldoc.GetElementsByTagName("Domain");
-                var socketCntList = xmldoc.GetElementsByTagName("Pkg");
+                var domainNodes = xmldoc.GetElementsByTagName("Domain");
+                var pkgNodes = xmldoc.GetElementsByTagName("Pkg");
                 string platformName = "";
                 int numSockets = 1;
                 string ErrorDetail;
@@ -783,8 +782,8 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // propagates afterward.
                 try
                 {
-                    numSockets = socketCntList.Count;
-                    platformName = nodelistsize[0].Attributes["DeviceType"].Value; 
+                    numSockets = pkgNodes.Count;
+                    platformName = domainNodes[0].Attributes["DeviceType"].Value; 
                 }
                 finally
                 {
