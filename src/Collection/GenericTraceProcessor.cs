@@ -439,7 +439,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // Reverses the byte order of each 32-bit word in place, e.g. 0x11223344 becomes
                 // 0x44332211. The two masked shifts move the middle bytes, and the unmasked shifts
                 // drop the bits that fall outside the word.
-                dwordArray[i] = (uint)((dwordArray[i] >> 24) | ((dwordArray[i] >> 8) & 0xFF00) | (dwordArray[i] << 24) | ((dwordArray[i] << 8) & 0xFF0000));
+                dwordArray[i] = (dwordArray[i] >> 24) | ((dwordArray[i] >> 8) & 0xFF00) | (dwordArray[i] << 24) | ((dwordArray[i] << 8) & 0xFF0000);
             }
         }
 
