@@ -61,7 +61,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // Starts empty and is prepended to each block; nothing in this loop ever refills
                 // it, so it stays empty.
                 byte[] tempBuffer = new byte[0];
-                uint endDataPointer = 0;
+                uint bytesWrittenToCaptureFile = 0;
 
                 if (_dataStream == null)
                 {
@@ -114,9 +114,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     //**** Store the data to the file ****
                     if (_saveCapturedData)
                     {
-                        // endDataPointer is passed by ref so the capture writer can keep its
+                        // bytesWrittenToCaptureFile is passed by ref so the capture writer can keep its
                         // position across iterations.
-                        _WriteToCaptureFileStream(PTI_MINIMUM_BYTE_STORE_SIZE, localData, ref endDataPointer);
+                        _WriteToCaptureFileStream(PTI_MINIMUM_BYTE_STORE_SIZE, localData, ref bytesWrittenToCaptureFile);
                     }
 
                     uint[] tempUINTBuf = new uint[localData.Length / sizeof(uint)];

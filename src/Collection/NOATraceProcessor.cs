@@ -91,7 +91,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 				// first copy moves nothing.
 				byte[] leftoverByteArray = new byte[0];
                 
-				uint writtenByte = 0;
+				uint bytesWrittenToCaptureFile = 0;
 
 				while (!_dataStream.IsEndOfStream)
 				{
@@ -151,7 +151,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 						if (_saveCapturedData)
 						{
 							// The capture file gets the bytes after the per-packet reversal.
-							_WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD, byteArray, ref writtenByte);	// write a full payload
+							_WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD, byteArray, ref bytesWrittenToCaptureFile);	// write a full payload
 						}
 
 						// In CIRCULAR_BUFFER_MODE_CONTINUOUS mode nothing is decoded live. Decoding happens from the
