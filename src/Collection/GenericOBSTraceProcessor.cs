@@ -160,11 +160,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // circular capture in order.
                 if (_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                 {
-                    byte[] filetempUINTBuf = new byte[PTI_BUFFER_SIZE * 120];
+                    byte[] fileReadBuffer = new byte[PTI_BUFFER_SIZE * 120];
                     _captureFileStream = new FileStream(_captureFileName, FileMode.Open, FileAccess.Read);
                     while (true)
                     {
-                        int bytesRead = _captureFileStream.Read(filetempUINTBuf, 0, filetempUINTBuf.Length);
+                        int bytesRead = _captureFileStream.Read(fileReadBuffer, 0, fileReadBuffer.Length);
                         if (bytesRead == 0)
                         {
                             break;
@@ -172,7 +172,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         // Trailing bytes that do not fill a whole DWORD are dropped: a 10-byte
                         // read gives 2 DWORDs.
                         uint[] PTIPayLoad = new uint[bytesRead / sizeof(uint)];
-                        Buffer.BlockCopy(filetempUINTBuf, 0, PTIPayLoad, 0, PTIPayLoad.Length * sizeof(uint));
+                        Buffer.BlockCopy(fileReadBuffer, 0, PTIPayLoad, 0, PTIPayLoad.Length * sizeof(uint));
                         if (_bFileMode == true)
                         {
                             for (int i = 0; _fileStream != null && i < PTIPayLoad.Length; i++)
@@ -183,9 +183,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
                         _WriteOutputDataStream(PTIPayLoad, PTIPayLoad.Length);
 
-                        // filetempUINTBuf never has length 0, so only a stop request ends the
+                        // fileReadBuffer never has length 0, so only a stop request ends the
                         // replay early.
-                        if (filetempUINTBuf.Length == 0 || _stopProcessing)
+                        if (fileReadBuffer.Length == 0 || _stopProcessing)
                         {
                             break;
                         }
