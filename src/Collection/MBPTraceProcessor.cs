@@ -88,7 +88,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 _executionReceipt = null;
                 
-                bool bCollecting = true;
+                bool firstBuffer = true;
                 // Holds the trailing bytes of a buffer that do not fill a whole 9-byte block. They
                 // are put in front of the next buffer so blocks stay aligned across reads.
                 byte[] tmpArr = new byte[0];
@@ -104,9 +104,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     uint[] buffer = _dataStream != null ? _dataStream.Read() : null;
                     if (buffer != null)
                     {
-                        if (bCollecting)
+                        if (firstBuffer)
                         {
-                            bCollecting = false;
+                            firstBuffer = false;
                             _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                             _PublishEvent();
                         }
