@@ -91,7 +91,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 bool firstBuffer = true;
                 // Holds the trailing bytes of a buffer that do not fill a whole 9-byte block. They
                 // are put in front of the next buffer so blocks stay aligned across reads.
-                byte[] tmpArr = new byte[0];
+                byte[] leftoverBytes = new byte[0];
                 int PDMStartIndex = 0;
                 uint captureCounter = 0;
                 // Bytes written to the capture file before the marker's block.
@@ -151,16 +151,16 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             // Once the marker has been found, each new buffer is appended to the
                             // leftover bytes and decoding starts at 0. This works because the
                             // leftover bytes already begin on a block boundary.
-                            buf  = new byte[buffer.Length * 4 + tmpArr.Length];
-                            tmpArr.CopyTo(buf,0);
-                            Buffer.BlockCopy(buffer, 0, buf, tmpArr.Length, buf.Length - tmpArr.Length);
+                            buf  = new byte[buffer.Length * 4 + leftoverBytes.Length];
+                            leftoverBytes.CopyTo(buf,0);
+                            Buffer.BlockCopy(buffer, 0, buf, leftoverBytes.Length, buf.Length - leftoverBytes.Length);
                             PDMStartIndex = 0;
                         }
                         // The buffer starts on a block edge. Example: a 100-byte buffer leaves 1
                         // byte to carry over.
                         int remainder = buf.Length % SIZE_BYTES_HEADER_PLUS_PAYLOAD ;
-                        tmpArr = new byte[remainder];
-                        Buffer.BlockCopy(buf, buf.Length-remainder, tmpArr, 0, remainder);
+                        leftoverBytes = new byte[remainder];
+                        Buffer.BlockCopy(buf, buf.Length-remainder, leftoverBytes, 0, remainder);
                         if (_saveCapturedData)
                         {
                             _WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD, buf, ref captureCounter);
