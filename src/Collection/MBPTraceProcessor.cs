@@ -27,7 +27,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         /// <summary>
         /// Number of 32-bit output words written for each 9-byte input block.
         /// </summary>
-        private const int SIZE_BYTES_PLUS_FENCE = 3;
+        private const int SIZE_WORDS_PER_BLOCK = 3;
         private const int SIZE_BYTES_PAYLOAD = 8;
         /// <summary>
         /// Must stay equal to SIZE_BYTES_HEADER plus SIZE_BYTES_PAYLOAD. Every block split and
@@ -449,7 +449,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         private uint[] _Construct_AET_Data(byte[] byteArray, int startIndex, int length)
         {
             int blocks = (length - startIndex) / SIZE_BYTES_HEADER_PLUS_PAYLOAD;
-            uint[] ret_arr = new uint[((length - startIndex) / SIZE_BYTES_HEADER_PLUS_PAYLOAD) * SIZE_BYTES_PLUS_FENCE];
+            uint[] ret_arr = new uint[((length - startIndex) / SIZE_BYTES_HEADER_PLUS_PAYLOAD) * SIZE_WORDS_PER_BLOCK];
             int indexIn = startIndex;
             int indexOut = 0;
 
@@ -468,7 +468,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 Buffer.BlockCopy(byteArray, indexIn + SIZE_BYTES_HEADER, ret_arr, (indexOut + SIZE_BYTES_HEADER) * 4, SIZE_BYTES_PAYLOAD);
 
                 indexIn += SIZE_BYTES_HEADER_PLUS_PAYLOAD;
-                indexOut += SIZE_BYTES_PLUS_FENCE;
+                indexOut += SIZE_WORDS_PER_BLOCK;
             }
 
             return ret_arr;
