@@ -191,7 +191,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                         // The collection limit is not applied in post-collection circular mode,
                         // where the whole stream is captured and decoded afterwards.
-                        if ((_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS) && (_processorStatus.CollectedBytes >= (long)_collectionLimit ) )
+                        if ((_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS) && (_processorStatus.CollectedBytes >= _collectionLimit ) )
                         {
                             break;
                         }
