@@ -60,10 +60,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 bool setFirstCall = true;
                 // Holds the payload bytes of up to four valid groups until a full 8-byte record is
                 // ready. It persists across reads, so a record may span two chunks.
-                byte[] _validInputBytes = new byte[8];
-                bool _isHeaderValid = true;
-                int _validInputLen = 0;
-                int _validOutputLen = 0;
+                byte[] validInputBytes = new byte[8];
+                bool isHeaderValid = true;
+                int validInputLen = 0;
+                int validOutputLen = 0;
 
                 if (_dataStream == null)
                     throw new DataStreamException("_dataStream is NULL");
@@ -94,7 +94,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         byte[] inputData = new byte[inputBytes.Length* 4] ;
                         // Output is at most half the input, since two of every four bytes are
                         // headers, plus the payload bytes carried over from the last read.
-                        byte[] outputData = new byte[inputData.Length / 2 + inputData.Length % 2 + _validInputLen];
+                        byte[] outputData = new byte[inputData.Length / 2 + inputData.Length % 2 + validInputLen];
                        
                         // Byte order is swapped in each word before it is viewed as bytes, so the
                         // header bytes land at offsets 0 and 2 of each group.
@@ -104,21 +104,21 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                            _WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD,inputData, ref captureFileOffset);         
                         for (int inputIndex = 0; inputIndex + 3 < inputData.Length; inputIndex += 4)
                         {
-                            if (_isHeaderValid)
+                            if (isHeaderValid)
                             {
                                 // A 0x10 header starts a new sequence, so any partially filled
                                 // record is dropped. If 0x10 sits at offset 2, the stream is
                                 // realigned by two bytes.
                                 if (inputData[inputIndex] == 0x10)
-                                    _validInputLen = 0;
+                                    validInputLen = 0;
                                 else if (inputIndex + 5 < inputData.Length && inputData[inputIndex + 2] == 0x10)
                                 {
                                     // Shifted only when the whole group past the new offset is in
                                     // this chunk.
                                     inputIndex += 2;
-                                    _validInputLen = 0;
+                                    validInputLen = 0;
                                 }
-                                _isHeaderValid = ValidateHeader(inputData, inputIndex);
+                                isHeaderValid = ValidateHeader(inputData, inputIndex);
                             }
                             else
                             {
@@ -126,29 +126,29 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                 {
                                     inputIndex += 2;
                                 }
-                                _isHeaderValid = ValidateHeader(inputData, inputIndex);
+                                isHeaderValid = ValidateHeader(inputData, inputIndex);
                             }
 
-                            if (_isHeaderValid)
+                            if (isHeaderValid)
                             {
                                 // Only the payload bytes, at offsets 1 and 3, are kept. The header
                                 // bytes are used only for validation.
-                                _validInputBytes[_validInputLen] = inputData[inputIndex + 1];
-                                _validInputBytes[_validInputLen + 1] = inputData[inputIndex + 3];
-                                _validInputLen = _validInputLen + SIZE_BYTES_HEADER_PLUS_PAYLOAD;
+                                validInputBytes[validInputLen] = inputData[inputIndex + 1];
+                                validInputBytes[validInputLen + 1] = inputData[inputIndex + 3];
+                                validInputLen = validInputLen + SIZE_BYTES_HEADER_PLUS_PAYLOAD;
 
-                                if (_validInputLen == 8)
+                                if (validInputLen == 8)
                                 {
-                                    Buffer.BlockCopy(_validInputBytes, 0, outputData, _validOutputLen, 8);
-                                    _validOutputLen = _validOutputLen + 8;
-                                    _validInputLen = 0;
+                                    Buffer.BlockCopy(validInputBytes, 0, outputData, validOutputLen, 8);
+                                    validOutputLen = validOutputLen + 8;
+                                    validInputLen = 0;
                                 }
                             }
                             else
                             {
                                 // An invalid header throws away the partly built record, so
                                 // records never mix bytes from before and after a break.
-                                _validInputLen = 0;
+                                validInputLen = 0;
                             }
                         }
 
@@ -157,7 +157,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         if (_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                         {
                             // Only the records built from this read go out.
-                            Array.Resize(ref outputData, _validOutputLen);
+                            Array.Resize(ref outputData, validOutputLen);
                             uint[] outputBytesU32 = _Construct_NOA_Data(outputData);
 
                             if (_bFileMode)
@@ -180,7 +180,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
                         // Records are written from the start of a fresh outputData on each read,
                         // so this offset is reset per chunk.
-                        _validOutputLen = 0;
+                        validOutputLen = 0;
                     }
                 }
                 
@@ -280,10 +280,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 byte[] inputData;
                 byte[] outputData;
 
-                byte[] _validInputBytes = new byte[8];
-                bool _isHeaderValid = true;
-                int _validInputLen = 0;
-                int _validOutputLen = 0;
+                byte[] validInputBytes = new byte[8];
+                bool isHeaderValid = true;
+                int validInputLen = 0;
+                int validOutputLen = 0;
 
                 _processorStatus.RemainingBytes = _fileReader.Length;
                 _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
@@ -303,16 +303,16 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                     for (int inputIndex = 0; inputIndex + 3 < inputData.Length; inputIndex += 4)
                     {
-                        if (_isHeaderValid)
+                        if (isHeaderValid)
                         {
                             if (inputData[inputIndex] == 0x10)
-                                _validInputLen = 0;
+                                validInputLen = 0;
                             else if (inputIndex + 5 < inputData.Length && inputData[inputIndex + 2] == 0x10)
                             {
                                 inputIndex += 2;
-                                _validInputLen = 0;
+                                validInputLen = 0;
                             }
-                            _isHeaderValid = ValidateHeader(inputData, inputIndex);
+                            isHeaderValid = ValidateHeader(inputData, inputIndex);
                         }
                         else
                         {
@@ -320,30 +320,30 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             {
                                 inputIndex += 2;
                             }
-                            _isHeaderValid = ValidateHeader(inputData, inputIndex);
+                            isHeaderValid = ValidateHeader(inputData, inputIndex);
                         }
 
-                        if (_isHeaderValid)
+                        if (isHeaderValid)
                         {
-                            _validInputBytes[_validInputLen] = inputData[inputIndex + 1];
-                            _validInputBytes[_validInputLen + 1] = inputData[inputIndex + 3];
-                            _validInputLen = _validInputLen + SIZE_BYTES_HEADER_PLUS_PAYLOAD;
+                            validInputBytes[validInputLen] = inputData[inputIndex + 1];
+                            validInputBytes[validInputLen + 1] = inputData[inputIndex + 3];
+                            validInputLen = validInputLen + SIZE_BYTES_HEADER_PLUS_PAYLOAD;
 
-                            if (_validInputLen == 8)
+                            if (validInputLen == 8)
                             {
-                                Buffer.BlockCopy(_validInputBytes, 0, outputData, _validOutputLen, 8);
-                                _validOutputLen = _validOutputLen + 8;
-                                _validInputLen = 0;
+                                Buffer.BlockCopy(validInputBytes, 0, outputData, validOutputLen, 8);
+                                validOutputLen = validOutputLen + 8;
+                                validInputLen = 0;
                             }
                         }
                         else
                         {
-                            _validInputLen = 0;
+                            validInputLen = 0;
                         }
                     }
                     // outputData is sized to the worst case; only the records built from this read
                     // are kept.
-                    Array.Resize(ref outputData, _validOutputLen);
+                    Array.Resize(ref outputData, validOutputLen);
                     uint[] outputBytesU32 = _Construct_NOA_Data(outputData);
                     if (_saveCapturedData)
                     {
@@ -365,7 +365,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     {
                         break;
                     }
-                    _validOutputLen = 0;
+                    validOutputLen = 0;
                 } while (inputData.Length != 0 && !_stopProcessing);
  
                 if (_stopProcessing)
@@ -434,15 +434,15 @@ namespace Intel.DAL.Services.Trace.Private.Collection
          /// Checks one 4-byte group against the expected rolling header pair. The first header must
          /// equal _nextHeaderdata and the second must equal (_nextHeaderdata % 128) + 0x10.
          /// </summary>
-         private bool ValidateHeader(byte[] _headerBytes, int _headerIndex)
+         private bool ValidateHeader(byte[] headerBytes, int headerIndex)
          {
             // A 0x10 header, or recovery after a failure, restarts the expected sequence at 0x10.
-            if (!_isSequencevalid || _headerBytes[_headerIndex] == 0x10)
+            if (!_isSequencevalid || headerBytes[headerIndex] == 0x10)
             {
                 _nextHeaderdata = Convert.ToByte(0x10);
                 _isSequencevalid = true;
             }
-            if (_headerBytes[_headerIndex] != _nextHeaderdata || (_headerBytes[_headerIndex + 2] != (((byte)(_nextHeaderdata % 128)) + 0x10)))
+            if (headerBytes[headerIndex] != _nextHeaderdata || (headerBytes[headerIndex + 2] != (((byte)(_nextHeaderdata % 128)) + 0x10)))
                 _isSequencevalid = false;
             // The expected header advances by 0x20 modulo 128. For example, 0x10 becomes 0x30,
             // then 0x50 and 0x70, then 0x10 again, and the second header runs 0x20, 0x40, 0x60,
