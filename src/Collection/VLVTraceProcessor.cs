@@ -84,22 +84,22 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         _PublishEvent();
                     }
                     
-                    uint[] inputBytes = (uint[])_dataStream.Read();
-                    if (inputBytes != null)
+                    uint[] inputWords = (uint[])_dataStream.Read();
+                    if (inputWords != null)
                     {
                         // Read returns 32-bit words, so CollectedBytes counts four bytes per
                         // element.
-                        _processorStatus.CollectedBytes = _processorStatus.CollectedBytes + inputBytes.Length * 4;
+                        _processorStatus.CollectedBytes = _processorStatus.CollectedBytes + inputWords.Length * 4;
 
-                        byte[] inputData = new byte[inputBytes.Length* 4] ;
+                        byte[] inputData = new byte[inputWords.Length* 4] ;
                         // Output is at most half the input, since two of every four bytes are
                         // headers, plus the payload bytes carried over from the last read.
                         byte[] outputData = new byte[inputData.Length / 2 + inputData.Length % 2 + validInputLen];
                        
                         // Byte order is swapped in each word before it is viewed as bytes, so the
                         // header bytes land at offsets 0 and 2 of each group.
-                        _ReverseDWBytes(inputBytes);
-                        Buffer.BlockCopy(inputBytes, 0, inputData, 0, inputData.Length);
+                        _ReverseDWBytes(inputWords);
+                        Buffer.BlockCopy(inputWords, 0, inputData, 0, inputData.Length);
                         if (_saveCapturedData)
                            _WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD,inputData, ref captureFileOffset);         
                         for (int inputIndex = 0; inputIndex + 3 < inputData.Length; inputIndex += 4)
@@ -418,13 +418,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
              // Trailing bytes that do not make a full 8-byte record are dropped.
              int numElements = validByteArray.Length / 8;
              uint[] outputU32 = new uint[numElements * 3];
-             int socByteIndex = 0;
+             int validByteIndex = 0;
              int outputU32Index = 0;
              for (int v = 0; v < numElements; v++)
              {
                  outputU32[outputU32Index] = 0;
-                 Buffer.BlockCopy(validByteArray, socByteIndex, outputU32, (outputU32Index + 1) * 4, 8);
-                 socByteIndex = socByteIndex + 8;
+                 Buffer.BlockCopy(validByteArray, validByteIndex, outputU32, (outputU32Index + 1) * 4, 8);
+                 validByteIndex = validByteIndex + 8;
                  outputU32Index = outputU32Index + 3;
              }
              return outputU32;
