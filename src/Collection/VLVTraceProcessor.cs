@@ -84,7 +84,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         _PublishEvent();
                     }
                     
-                    uint[] inputWords = (uint[])_dataStream.Read();
+                    uint[] inputWords = _dataStream.Read();
                     if (inputWords != null)
                     {
                         // Read returns 32-bit words, so CollectedBytes counts four bytes per
@@ -439,10 +439,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             // A 0x10 header, or recovery after a failure, restarts the expected sequence at 0x10.
             if (!_isSequencevalid || headerBytes[headerIndex] == 0x10)
             {
-                _nextHeaderdata = Convert.ToByte(0x10);
+                _nextHeaderdata = 0x10;
                 _isSequencevalid = true;
             }
-            if (headerBytes[headerIndex] != _nextHeaderdata || (headerBytes[headerIndex + 2] != (((byte)(_nextHeaderdata % 128)) + 0x10)))
+            if (headerBytes[headerIndex] != _nextHeaderdata || (headerBytes[headerIndex + 2] != ((_nextHeaderdata % 128) + 0x10)))
                 _isSequencevalid = false;
             // The expected header advances by 0x20 modulo 128. For example, 0x10 becomes 0x30,
             // then 0x50 and 0x70, then 0x10 again, and the second header runs 0x20, 0x40, 0x60,
