@@ -262,7 +262,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             {
                 // Closed in finally, so the capture file is released on every exit path, including
                 // exceptions.
-                if (_saveCapturedData) _CloseCaptureFileStream(2);
+                if (_saveCapturedData) _CloseCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD);
                 _CleanUp();
             }
         }
@@ -404,7 +404,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
             finally
             {
-                if (_saveCapturedData) _CloseCaptureFileStream(2);
+                if (_saveCapturedData) _CloseCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD);
                 _CleanUp();
             }
         }
