@@ -424,7 +424,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 		/// </summary>
 		private void _Construct_NOA_Data(byte[] byteArray, int length, out uint[] uint_outputData)
 		{
-			int NO_OF_PACKETS = length / SIZE_BYTES_HEADER_PLUS_PAYLOAD;
+			int packetCount = length / SIZE_BYTES_HEADER_PLUS_PAYLOAD;
 			uint_outputData = new uint[(length / SIZE_BYTES_HEADER_PLUS_PAYLOAD) * 3]; // 1 source ID, until 8 bytes
 			//each array element of OutputData package has 4 bytes of data.
 			//Each packet has 2 bytes of SourceID and 8 bytes of data.
@@ -433,7 +433,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 			int byteArrayIndex = 0;
 			int outAddressIndex = 0;
 
-			for (int i = 0; i < NO_OF_PACKETS; i++)
+			for (int i = 0; i < packetCount; i++)
 			{
 				if (_headerValidationEnabled)
 				{
