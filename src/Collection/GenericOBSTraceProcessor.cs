@@ -61,7 +61,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // Starts empty and is prepended to each block; nothing in this loop ever refills
                 // it, so it stays empty.
                 byte[] tempBuffer = new byte[0];
-                uint endDataPointer = 0;
+                uint bytesWrittenToCaptureFile = 0;
 
                 if (_dataStream == null)
                 {
@@ -114,9 +114,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     //**** Store the data to the file ****
                     if (_saveCapturedData)
                     {
-                        // endDataPointer is passed by ref so the capture writer can keep its
+                        // bytesWrittenToCaptureFile is passed by ref so the capture writer can keep its
                         // position across iterations.
-                        _WriteToCaptureFileStream(PTI_MINIMUM_BYTE_STORE_SIZE, localData, ref endDataPointer);
+                        _WriteToCaptureFileStream(PTI_MINIMUM_BYTE_STORE_SIZE, localData, ref bytesWrittenToCaptureFile);
                     }
 
                     uint[] tempUINTBuf = new uint[localData.Length / sizeof(uint)];
@@ -160,11 +160,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // circular capture in order.
                 if (_eCircularBufferMode == ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS && !_bOfflineMode)
                 {
-                    byte[] filetempUINTBuf = new byte[PTI_BUFFER_SIZE * 120];
+                    byte[] fileReadBuffer = new byte[PTI_BUFFER_SIZE * 120];
                     _captureFileStream = new FileStream(_captureFileName, FileMode.Open, FileAccess.Read);
                     while (true)
                     {
-                        int bytesRead = _captureFileStream.Read(filetempUINTBuf, 0, filetempUINTBuf.Length);
+                        int bytesRead = _captureFileStream.Read(fileReadBuffer, 0, fileReadBuffer.Length);
                         if (bytesRead == 0)
                         {
                             break;
@@ -172,7 +172,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         // Trailing bytes that do not fill a whole DWORD are dropped: a 10-byte
                         // read gives 2 DWORDs.
                         uint[] PTIPayLoad = new uint[bytesRead / sizeof(uint)];
-                        Buffer.BlockCopy(filetempUINTBuf, 0, PTIPayLoad, 0, PTIPayLoad.Length * sizeof(uint));
+                        Buffer.BlockCopy(fileReadBuffer, 0, PTIPayLoad, 0, PTIPayLoad.Length * sizeof(uint));
                         if (_bFileMode == true)
                         {
                             for (int i = 0; _fileStream != null && i < PTIPayLoad.Length; i++)
@@ -183,9 +183,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         }
                         _WriteOutputDataStream(PTIPayLoad, PTIPayLoad.Length);
 
-                        // filetempUINTBuf never has length 0, so only a stop request ends the
+                        // fileReadBuffer never has length 0, so only a stop request ends the
                         // replay early.
-                        if (filetempUINTBuf.Length == 0 || _stopProcessing)
+                        if (fileReadBuffer.Length == 0 || _stopProcessing)
                         {
                             break;
                         }

@@ -27,7 +27,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         /// <summary>
         /// Number of 32-bit output words written for each 9-byte input block.
         /// </summary>
-        private const int SIZE_BYTES_PLUS_FENCE = 3;
+        private const int SIZE_WORDS_PER_BLOCK = 3;
         private const int SIZE_BYTES_PAYLOAD = 8;
         /// <summary>
         /// Must stay equal to SIZE_BYTES_HEADER plus SIZE_BYTES_PAYLOAD. Every block split and
@@ -88,10 +88,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 _executionReceipt = null;
                 
-                bool bCollecting = true;
+                bool firstBuffer = true;
                 // Holds the trailing bytes of a buffer that do not fill a whole 9-byte block. They
                 // are put in front of the next buffer so blocks stay aligned across reads.
-                byte[] tmpArr = new byte[0];
+                byte[] leftoverBytes = new byte[0];
                 int PDMStartIndex = 0;
                 uint captureCounter = 0;
                 // Bytes written to the capture file before the marker's block.
@@ -104,9 +104,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     uint[] buffer = _dataStream != null ? _dataStream.Read() : null;
                     if (buffer != null)
                     {
-                        if (bCollecting)
+                        if (firstBuffer)
                         {
-                            bCollecting = false;
+                            firstBuffer = false;
                             _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                             _PublishEvent();
                         }
@@ -151,16 +151,16 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             // Once the marker has been found, each new buffer is appended to the
                             // leftover bytes and decoding starts at 0. This works because the
                             // leftover bytes already begin on a block boundary.
-                            buf  = new byte[buffer.Length * 4 + tmpArr.Length];
-                            tmpArr.CopyTo(buf,0);
-                            Buffer.BlockCopy(buffer, 0, buf, tmpArr.Length, buf.Length - tmpArr.Length);
+                            buf  = new byte[buffer.Length * 4 + leftoverBytes.Length];
+                            leftoverBytes.CopyTo(buf,0);
+                            Buffer.BlockCopy(buffer, 0, buf, leftoverBytes.Length, buf.Length - leftoverBytes.Length);
                             PDMStartIndex = 0;
                         }
                         // The buffer starts on a block edge. Example: a 100-byte buffer leaves 1
                         // byte to carry over.
                         int remainder = buf.Length % SIZE_BYTES_HEADER_PLUS_PAYLOAD ;
-                        tmpArr = new byte[remainder];
-                        Buffer.BlockCopy(buf, buf.Length-remainder, tmpArr, 0, remainder);
+                        leftoverBytes = new byte[remainder];
+                        Buffer.BlockCopy(buf, buf.Length-remainder, leftoverBytes, 0, remainder);
                         if (_saveCapturedData)
                         {
                             _WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD, buf, ref captureCounter);
@@ -191,7 +191,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                         // The collection limit is not applied in post-collection circular mode,
                         // where the whole stream is captured and decoded afterwards.
-                        if ((_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS) && (_processorStatus.CollectedBytes >= (long)_collectionLimit ) )
+                        if ((_eCircularBufferMode != ECircularBufferMode.CIRCULAR_BUFFER_MODE_CONTINUOUS) && (_processorStatus.CollectedBytes >= _collectionLimit ) )
                         {
                             break;
                         }
@@ -449,7 +449,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         private uint[] _Construct_AET_Data(byte[] byteArray, int startIndex, int length)
         {
             int blocks = (length - startIndex) / SIZE_BYTES_HEADER_PLUS_PAYLOAD;
-            uint[] ret_arr = new uint[((length - startIndex) / SIZE_BYTES_HEADER_PLUS_PAYLOAD) * SIZE_BYTES_PLUS_FENCE];
+            uint[] ret_arr = new uint[((length - startIndex) / SIZE_BYTES_HEADER_PLUS_PAYLOAD) * SIZE_WORDS_PER_BLOCK];
             int indexIn = startIndex;
             int indexOut = 0;
 
@@ -468,7 +468,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 Buffer.BlockCopy(byteArray, indexIn + SIZE_BYTES_HEADER, ret_arr, (indexOut + SIZE_BYTES_HEADER) * 4, SIZE_BYTES_PAYLOAD);
 
                 indexIn += SIZE_BYTES_HEADER_PLUS_PAYLOAD;
-                indexOut += SIZE_BYTES_PLUS_FENCE;
+                indexOut += SIZE_WORDS_PER_BLOCK;
             }
 
             return ret_arr;
