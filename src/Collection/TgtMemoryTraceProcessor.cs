@@ -165,13 +165,13 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
         /// <summary>
         /// Unwraps the target ring buffer held in _fileStream. It first sends the bytes from
-        /// startAddress up to dataStartIndex, then the bytes from 0 up to startAddress. Example:
+        /// startAddress up to dataEndIndex, then the bytes from 0 up to startAddress. Example:
         /// IOT wrapped with size 1000 and tail offset 300 gives 300..1000 first, then 0..300.
         /// </summary>
         protected void _ProcessCircularBuffer()
         {
             // check if we need to do any wrap around            
-            uint dataStartIndex = 0;
+            uint dataEndIndex = 0;
             int startAddress = 0;
             switch (_traceProtocol)
             {
@@ -182,14 +182,14 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                             // When the buffer has wrapped, the oldest data starts at the tail, so
                             // output begins there and runs to the end of the memory.
                             startAddress = (int)(_tgtMemDetails.IOTTailPointer - _tgtMemDetails.IOTStartAddr);
-                            dataStartIndex = _tgtMemDetails.IOTMemorySize;
+                            dataEndIndex = _tgtMemDetails.IOTMemorySize;
                         }
                         else
                         {
                             startAddress = 0;
                             // When the buffer has not wrapped, valid data runs from 0 up to the
                             // tail, and the second pass reads nothing.
-                            dataStartIndex = (uint)(_tgtMemDetails.IOTTailPointer - _tgtMemDetails.IOTStartAddr);
+                            dataEndIndex = (uint)(_tgtMemDetails.IOTTailPointer - _tgtMemDetails.IOTStartAddr);
                         }
                         break;
                     }
@@ -199,30 +199,30 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                         startAddress = 0;
                         // MOT and PSMI are never unwrapped; the whole start-to-end span is read
                         // linearly.
-                        dataStartIndex = (uint)(_tgtMemDetails.MOTEndAddr - _tgtMemDetails.MOTStartAddr);                        
+                        dataEndIndex = (uint)(_tgtMemDetails.MOTEndAddr - _tgtMemDetails.MOTStartAddr);                        
                         break;
                     }
 
                 case ETraceProtocolType.PSMI:
                     {
                         startAddress = 0;
-                        dataStartIndex = (uint)(_tgtMemDetails.PSMIEndAddress - _tgtMemDetails.PSMIStartAddress);
+                        dataEndIndex = (uint)(_tgtMemDetails.PSMIEndAddress - _tgtMemDetails.PSMIStartAddress);
                         break;
                     }
             }
 
-            byte[] filetempCAPBuf = new byte[COLLECTED_LIMIT];
+            byte[] chunkBuffer = new byte[COLLECTED_LIMIT];
             // The caller's capture stream is reused and closed at the end, so callers must not
             // write to it afterwards.
             FileStream saveCapFileStream = _captureFileStream;
             _fileStream.Seek(startAddress, SeekOrigin.Begin);
             // Range length in bytes. If the span is zero or the protocol matches no case, both
             // passes read nothing.
-            int totalRead = (int)dataStartIndex - startAddress;
+            int bytesToRead = (int)dataEndIndex - startAddress;
             int numBytesRead = 0;
-            while (totalRead > 0)
+            while (bytesToRead > 0)
             {
-                numBytesRead = _fileStream.Read(filetempCAPBuf, 0, totalRead > COLLECTED_LIMIT ? COLLECTED_LIMIT : totalRead);
+                numBytesRead = _fileStream.Read(chunkBuffer, 0, bytesToRead > COLLECTED_LIMIT ? COLLECTED_LIMIT : bytesToRead);
                 if (numBytesRead == 0)
                 {
                     break;
@@ -230,7 +230,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_saveCapturedData == true)
                 {
-                    saveCapFileStream.Write(filetempCAPBuf, 0, numBytesRead);
+                    saveCapFileStream.Write(chunkBuffer, 0, numBytesRead);
                 }
 
                 if (_bOfflineMode == false)
@@ -238,18 +238,18 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     // Rounds up to whole DWORDs, so a read that is not a multiple of 4 ends in a
                     // zero-padded uint.
                     uint[] retData = new uint[(numBytesRead + sizeof(uint) - 1) / sizeof(uint)];
-                    Buffer.BlockCopy(filetempCAPBuf, 0, retData, 0, numBytesRead);
+                    Buffer.BlockCopy(chunkBuffer, 0, retData, 0, numBytesRead);
 
                     _WriteOutputDataStream(retData, retData.Length);
                 }
-                totalRead -= numBytesRead;
+                bytesToRead -= numBytesRead;
             };
 
             _fileStream.Seek(0, SeekOrigin.Begin);
-            totalRead = startAddress;
-            while (totalRead > 0)
+            bytesToRead = startAddress;
+            while (bytesToRead > 0)
             {
-                numBytesRead = _fileStream.Read(filetempCAPBuf, 0, totalRead > COLLECTED_LIMIT ? COLLECTED_LIMIT : totalRead);
+                numBytesRead = _fileStream.Read(chunkBuffer, 0, bytesToRead > COLLECTED_LIMIT ? COLLECTED_LIMIT : bytesToRead);
                 if (numBytesRead == 0)
                 {
                     break;
@@ -257,17 +257,17 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 if (_saveCapturedData == true)
                 {
-                    saveCapFileStream.Write(filetempCAPBuf, 0, numBytesRead);
+                    saveCapFileStream.Write(chunkBuffer, 0, numBytesRead);
                 }
 
                 if (_bOfflineMode == false)
                 {
                     uint[] retData = new uint[(numBytesRead + sizeof(uint) - 1) / sizeof(uint)];
-                    Buffer.BlockCopy(filetempCAPBuf, 0, retData, 0, numBytesRead);
+                    Buffer.BlockCopy(chunkBuffer, 0, retData, 0, numBytesRead);
 
                     _WriteOutputDataStream(retData, retData.Length);
                 }
-                totalRead -= numBytesRead;
+                bytesToRead -= numBytesRead;
             }
 
             if (_saveCapturedData == true && saveCapFileStream != null)
