@@ -84,7 +84,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 {
                     _logger.Info(string.Format("Started Processing LiveTrace for {0} using Channel {1} for protocol {2}", this._deviceType, this._traceChannel.ToString(), this._traceProtocol.ToString()));
                 }
-                bool bCollecting = true;
+                bool isFirstChunk = true;
                 ulong currTgtmemoryAddr;
                 ulong tgtMemoryRegionLength;
                 ulong tgtMemoryReqLength;
@@ -154,9 +154,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // progress always finishes first.
                 while (tgtMemoryRegionLength > 0 && !_stopProcessing)
                 {
-                    if (bCollecting)
+                    if (isFirstChunk)
                     {
-                        bCollecting = false;
+                        isFirstChunk = false;
                         _UpdateCollectionStatusNoError(ETraceStatus.INPROGRESS);
                     }
 
@@ -174,9 +174,9 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     }
 
                     IJob memReadJob = jobService.CreateJob("Trace_Memory_Dump");
-                    IBuilderMemAddr memread1 = jobService.GetBuilder<IBuilderMemAddr>(memReadJob.Main);
+                    IBuilderMemAddr memReadBuilder = jobService.GetBuilder<IBuilderMemAddr>(memReadJob.Main);
                     TargAddr tgtmemaddr = new TargAddrPhysical(currTgtmemoryAddr);
-                    memread1.MemRead(tgtmemaddr, (uint)(tgtMemoryReqLength));
+                    memReadBuilder.MemRead(tgtmemaddr, (uint)(tgtMemoryReqLength));
                     IExecutionReceipt exr = memReadJob.Execute(channel);
                     // Blocks until the JTAG read completes, so reads stay sequential and addresses
                     // stay in order.
