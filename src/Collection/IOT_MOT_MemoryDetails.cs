@@ -127,7 +127,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             // by UInt32.Parse.
             if (null == _configManager)
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
                 IJob dfxJob = _jobService.CreateJob("ReadDfxPSMI");
                 IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob.Main);
@@ -141,30 +141,30 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 IDfxHook dfxHookVCU = _serviceDfxHooks.Find("PSMI.Extraction");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading PSMI StartAddr");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["StartAddr"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["StartAddr"].Value;
                 // PSMI bounds use the same 8 MiB units as IOT. PSMI has no tail or wrap, so its
                 // whole region is dumped.
-                PSMIStartAddress = ((UInt64)DfxValue) << 23;
+                PSMIStartAddress = ((UInt64)rawValue) << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading PSMI EndAddr");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["EndAddr"].Value;
-                PSMIEndAddress = ((UInt64)DfxValue) << 23;
+                rawValue = (UInt32)dfxHookVCU.Parameters["EndAddr"].Value;
+                PSMIEndAddress = ((UInt64)rawValue) << 23;
                 PSMIMemorySize = PSMIEndAddress - PSMIStartAddress;
             }
             else
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
                
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading PSMI StartAddr");
 
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "PSMI_StartAddress"));
-                PSMIStartAddress = ((UInt64)DfxValue) << 23;
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "PSMI_StartAddress"));
+                PSMIStartAddress = ((UInt64)rawValue) << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading PSMI EndAddr");
 
 
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "PSMI_EndAddress"));
-                PSMIEndAddress = ((UInt64)DfxValue) << 23;
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "PSMI_EndAddress"));
+                PSMIEndAddress = ((UInt64)rawValue) << 23;
                 PSMIMemorySize = PSMIEndAddress - PSMIStartAddress;
 
             }
@@ -219,7 +219,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             _GetRegionStartAndNumCL();
             if (null == _configManager)
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
                 IJob dfxJob = _jobService.CreateJob("ReadDfxIOT");
 
@@ -237,14 +237,14 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading MemRegionStartAddr");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["MemRegionStartAddr"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["MemRegionStartAddr"].Value;
                 // Region bounds come in units of 1 << 23 bytes (8 MiB), so a raw value of 2
                 // becomes 0x1000000. Widening to UInt64 before the shift keeps large raw values
                 // from losing their high bits.
-                IOTStartAddr = ((UInt64)DfxValue) << 23;
+                IOTStartAddr = ((UInt64)rawValue) << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading MemRegionEndAddr");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["MemRegionEndAddr"].Value;
-                IOTEndAddr = ((UInt64)DfxValue) << 23;
+                rawValue = (UInt32)dfxHookVCU.Parameters["MemRegionEndAddr"].Value;
+                IOTEndAddr = ((UInt64)rawValue) << 23;
                 // Size is recomputed from the bounds, overriding the IOTMemorySize parameter read
                 // above. If End is below Start, the subtraction wraps, and
                 // ValidateTargetMemoryParameters reports that case separately.
@@ -269,34 +269,34 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading Overflow");
                 IOTBufferWrap = (Boolean)dfxHookVCU.Parameters["BufferWrap"].Value;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading OCLAPointerHI");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["OCLAPointerHI"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["OCLAPointerHI"].Value;
                 // The tail pointer is split across two fields: HI supplies address bits 38 and up,
                 // and LO is shifted by 6, so the pointer always sits on a 64-byte boundary. For
                 // example, HI = 1 and LO = 0x10 give 0x4000000000 | 0x400 = 0x4000000400.
-                IOTTailPointer = (((UInt64)DfxValue) << 38);
+                IOTTailPointer = (((UInt64)rawValue) << 38);
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading OCLAPointerLO");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["OCLAPointerLO"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["OCLAPointerLO"].Value;
 
                 // OR rather than add works because LO shifted by 6 is expected to stay below bit
                 // 38. The pointer must be built after HI has been assigned, because that
                 // assignment resets the value.
-                IOTTailPointer |= ((UInt64)DfxValue << 6);
+                IOTTailPointer |= ((UInt64)rawValue << 6);
             }
             else
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOTMemorySize");
                 IOTMemorySize = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_MemorySize"));
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading MemRegionStartAddr");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_StartAddress"));
-                IOTStartAddr = ((UInt64)DfxValue) << 23;
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_StartAddress"));
+                IOTStartAddr = ((UInt64)rawValue) << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading MemRegionEndAddr");
 
                 
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_EndAddress"));
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_EndAddress"));
                 
-                IOTEndAddr = ((UInt64)DfxValue) << 23;
+                IOTEndAddr = ((UInt64)rawValue) << 23;
                 IOTMemorySize = (UInt32)(IOTEndAddr - IOTStartAddr);
                 
                 if (_logger.IsDebugEnabled)
@@ -311,11 +311,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // counts as wrapped.
                 IOTBufferWrap = (isOverflow != null && (isOverflow == "1" || isOverflow.ToLower() == "true"));
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading OCLAPointerHI");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_OCLAPointerHI"));
-                IOTTailPointer = (((UInt64)DfxValue) << 38);
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_OCLAPointerHI"));
+                IOTTailPointer = (((UInt64)rawValue) << 38);
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading OCLAPointerLO");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_OCLAPointerLO"));
-                IOTTailPointer |= ((UInt64)DfxValue << 6);
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_OCLAPointerLO"));
+                IOTTailPointer |= ((UInt64)rawValue << 6);
 
             }
             if (_logger.IsDebugEnabled)
@@ -343,7 +343,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             if (null == _configManager)
             {
 
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
                 IJob dfxJob2 = _jobService.CreateJob("ReadDfxMOTAddressPointer");
                 IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob2.Main);
@@ -352,12 +352,12 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 IDfxHook dfxHookVCU = _serviceDfxHooks.Find("IOT.Sources.MOT.AddressPointer");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.AddressPointer.Hi");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["Hi"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["Hi"].Value;
                 // The MOT tail uses the same HI << 38 | LO << 6 layout as the IOT tail.
-                MOTTailPointer = (((UInt64)DfxValue) << 38);
+                MOTTailPointer = (((UInt64)rawValue) << 38);
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.AddressPointer.Low");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["Low"].Value;
-                MOTTailPointer |= ((UInt64)DfxValue << 6);
+                rawValue = (UInt32)dfxHookVCU.Parameters["Low"].Value;
+                MOTTailPointer |= ((UInt64)rawValue << 6);
                 if (_logger.IsDebugEnabled)
                 {
                     _logger.DebugFormat("MOT.Addr.HI = {0:X} MOT.ADDr.low = {1:X} ", (UInt32)dfxHookVCU.Parameters["Hi"].Value, (UInt32)dfxHookVCU.Parameters["Low"].Value);
@@ -378,11 +378,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 dfxHookVCU = _serviceDfxHooks.Find("IOT.Sources.MOT.Region");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.STart");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["Start"].Value;
-                MOTStartAddr = (UInt64)DfxValue << 23;
+                rawValue = (UInt32)dfxHookVCU.Parameters["Start"].Value;
+                MOTStartAddr = (UInt64)rawValue << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.End");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["End"].Value;
-                MOTEndAddr = (UInt64)DfxValue << 23;
+                rawValue = (UInt32)dfxHookVCU.Parameters["End"].Value;
+                MOTEndAddr = (UInt64)rawValue << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.MOTMemorySize");
                 MOTMemorySize = (UInt32)dfxHookVCU.Parameters["MOTMemorySize"].Value;
                 // As with IOT, the size is taken from the region bounds rather than from the
@@ -400,15 +400,15 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
             else
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.AddressPointer.Hi");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_PointerHI"));
-                MOTTailPointer = (((UInt64)DfxValue) << 38);
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_PointerHI"));
+                MOTTailPointer = (((UInt64)rawValue) << 38);
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.AddressPointer.Low");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_PointerLO"));
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_PointerLO"));
                 
-                MOTTailPointer |= ((UInt64)DfxValue << 6);
+                MOTTailPointer |= ((UInt64)rawValue << 6);
                 if (_logger.IsDebugEnabled)
                 {
                     _logger.DebugFormat("MOT.Addr.HI = {0:X} MOT.ADDr.low = {1:X} "
@@ -425,11 +425,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.STart");
-                DfxValue =    UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_StartAddress"));
-                MOTStartAddr = (UInt64)DfxValue << 23;
+                rawValue =    UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_StartAddress"));
+                MOTStartAddr = (UInt64)rawValue << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.End");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_EndAddress"));
-                MOTEndAddr = (UInt64)DfxValue << 23;
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_EndAddress"));
+                MOTEndAddr = (UInt64)rawValue << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.MOTMemorySize");
                 MOTMemorySize = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_MemorySize"));
                 MOTMemorySize = (UInt32)(MOTEndAddr - MOTStartAddr);
