@@ -260,10 +260,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 
 
 
-                IJob dfxJob1 = _jobService.CreateJob("ReadDfxStatus");
-                builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob1.Main);
+                IJob statusJob = _jobService.CreateJob("ReadDfxStatus");
+                builder = _jobService.GetBuilder<IBuilderDfxHooks>(statusJob.Main);
                 builder.ReadDfxHook("IOT.Status");
-                dfxJob1.Execute(_deviceUncore).WaitCompletion();
+                statusJob.Execute(_deviceUncore).WaitCompletion();
                 dfxHookVCU = _serviceDfxHooks.Find("IOT.Status");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading Overflow");
@@ -345,10 +345,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                 UInt32 rawValue = 0;
 
-                IJob dfxJob2 = _jobService.CreateJob("ReadDfxMOTAddressPointer");
-                IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob2.Main);
+                IJob pointerJob = _jobService.CreateJob("ReadDfxMOTAddressPointer");
+                IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(pointerJob.Main);
                 builder.ReadDfxHook("IOT.Sources.MOT.AddressPointer");
-                dfxJob2.Execute(_deviceUncore).WaitCompletion();
+                pointerJob.Execute(_deviceUncore).WaitCompletion();
                 IDfxHook dfxHookVCU = _serviceDfxHooks.Find("IOT.Sources.MOT.AddressPointer");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.AddressPointer.Hi");
@@ -363,18 +363,18 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     _logger.DebugFormat("MOT.Addr.HI = {0:X} MOT.ADDr.low = {1:X} ", (UInt32)dfxHookVCU.Parameters["Hi"].Value, (UInt32)dfxHookVCU.Parameters["Low"].Value);
                 }
 
-                IJob dfxJob3 = _jobService.CreateJob("ReadDfxMOTBufferWrap");
-                builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob3.Main);
+                IJob wrapJob = _jobService.CreateJob("ReadDfxMOTBufferWrap");
+                builder = _jobService.GetBuilder<IBuilderDfxHooks>(wrapJob.Main);
                 builder.ReadDfxHook("IOT.Sources.MOT.BufferWrap");
-                dfxJob3.Execute(_deviceUncore).WaitCompletion();
+                wrapJob.Execute(_deviceUncore).WaitCompletion();
                 dfxHookVCU = _serviceDfxHooks.Find("IOT.Sources.MOT.BufferWrap");
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.BufferWrap.Wrap");
                 MOTBufferWrap = (Boolean)dfxHookVCU.Parameters["Wrap"].Value;
 
-                IJob dfxJob4 = _jobService.CreateJob("ReadDfxMOTRegion");
-                builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob4.Main);
+                IJob regionJob = _jobService.CreateJob("ReadDfxMOTRegion");
+                builder = _jobService.GetBuilder<IBuilderDfxHooks>(regionJob.Main);
                 builder.ReadDfxHook("IOT.Sources.MOT.Region");
-                dfxJob4.Execute(_deviceUncore).WaitCompletion();
+                regionJob.Execute(_deviceUncore).WaitCompletion();
                 dfxHookVCU = _serviceDfxHooks.Find("IOT.Sources.MOT.Region");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.STart");
@@ -515,19 +515,19 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         public void CloseVCUDump()
         {
             IDfxHook dfxHookVCU = _serviceDfxHooks.Find("IOT.Extraction.CloseDump");
-            IJob dfxJob1 = null;
+            IJob dfxJob = null;
             // CloseDump is attempted up to three times, pausing 100 ms after each failure. A
             // successful attempt leaves the loop through the break.
             for (int i = 1; i <= 3; i++)
             {
                 try
                 {
-                    dfxJob1 = _jobService.CreateJob("WriteDfx");
-                    IBuilderDfxHooks builder1 = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob1.Main);
-                    builder1.RequestDfxHook(dfxHookVCU.Path);
+                    dfxJob = _jobService.CreateJob("WriteDfx");
+                    IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob.Main);
+                    builder.RequestDfxHook(dfxHookVCU.Path);
                     // The wait is bounded at 2 seconds, so a hung target cannot block the close
                     // indefinitely.
-                    dfxJob1.Execute(_deviceUncore).WaitCompletion(2000);
+                    dfxJob.Execute(_deviceUncore).WaitCompletion(2000);
                 }
                 catch (Exception e)
                 {
@@ -540,17 +540,17 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         }
         public void AbortVCUDump()
         {
-            IJob dfxJob1 = _jobService.CreateJob("WriteDfx");
-            IBuilderDfxHooks builder1 = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob1.Main);
+            IJob dfxJob = _jobService.CreateJob("WriteDfx");
+            IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob.Main);
             // The Collect hook list is requested before Find looks up AbortDump.
             _serviceDfxHooks.GetSupportedDfxHooks(EClass.Collect);
             // Abort failures during execution are only logged and not rethrown, so callers can
             // continue cleanup.
             IDfxHook dfxHookVCU = _serviceDfxHooks.Find("IOT.Extraction.AbortDump");
-            builder1.RequestDfxHook(dfxHookVCU.Path);
+            builder.RequestDfxHook(dfxHookVCU.Path);
             try
             {
-                dfxJob1.Execute(_deviceUncore).WaitCompletion(2000);
+                dfxJob.Execute(_deviceUncore).WaitCompletion(2000);
             }
             catch (Exception e)
             {
