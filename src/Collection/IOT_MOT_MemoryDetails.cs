@@ -598,7 +598,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             IJobService jsKAST = _serviceRegistry.GetService<IJobService>();
             IJob dfxJob = jsKAST.CreateJob("WriteDfx");
             //Get Thread Node so that job can be scheduled on thread node
-            LNode _deviceThread = _serviceRegistry.GetService<IServiceTargetTopology>().LogicalRoot.FindRelatedLNodeThreads(EEnabledType.Enabled)[0];
+            LNode deviceThread = _serviceRegistry.GetService<IServiceTargetTopology>().LogicalRoot.FindRelatedLNodeThreads(EEnabledType.Enabled)[0];
             IBuilderDfxHooks builder = jsKAST.GetBuilder<IBuilderDfxHooks>(dfxJob.Main);
 
             builder.RequestDfxHook("Kast");
@@ -617,7 +617,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             builder.WriteParameter("Kast", "KastStartAddress", new DfxValue(memoryStartAddress));
             builder.WriteParameter("Kast", "KastSize", new DfxValue(sizeOfBuffer));
             builder.WriteParameter("Kast", "StartKastDump", new DfxValue(true));
-            dfxJob.Execute(_deviceThread).WaitCompletion();
+            dfxJob.Execute(deviceThread).WaitCompletion();
         }
 
         public void triggerVCUCacheDump(out IExecutionReceipt JobReceiptVCUTrigger)
