@@ -673,7 +673,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     {
                         // The region size is the cacheline count times 64 bytes, so 4 lines give
                         // 256 bytes. This branch takes precedence over the wrap and tail state.
-                        sizeOfBuffer = (UInt64)(_RegionNumCacheline* REGION_CACHELINE_SIZE_BYTES);
+                        sizeOfBuffer = _RegionNumCacheline* REGION_CACHELINE_SIZE_BYTES;
                     }
                     else
                     {
@@ -687,7 +687,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     startAddress = MOTStartAddr;
                     if (_RegionStartCacheline != 0 || _RegionNumCacheline != 0)
                     {
-                        sizeOfBuffer = (UInt64)(_RegionNumCacheline * REGION_CACHELINE_SIZE_BYTES);
+                        sizeOfBuffer = _RegionNumCacheline * REGION_CACHELINE_SIZE_BYTES;
                     }
                     else
                     {
@@ -698,7 +698,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     startAddress = PSMIStartAddress;
                     if (_RegionStartCacheline != 0 || _RegionNumCacheline != 0)
                     {
-                        sizeOfBuffer = (UInt64)(_RegionNumCacheline * REGION_CACHELINE_SIZE_BYTES);
+                        sizeOfBuffer = _RegionNumCacheline * REGION_CACHELINE_SIZE_BYTES;
                     }
                     else
                     {
