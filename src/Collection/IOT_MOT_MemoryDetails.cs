@@ -127,7 +127,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             // by UInt32.Parse.
             if (null == _configManager)
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
                 IJob dfxJob = _jobService.CreateJob("ReadDfxPSMI");
                 IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob.Main);
@@ -141,30 +141,30 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 IDfxHook dfxHookVCU = _serviceDfxHooks.Find("PSMI.Extraction");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading PSMI StartAddr");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["StartAddr"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["StartAddr"].Value;
                 // PSMI bounds use the same 8 MiB units as IOT. PSMI has no tail or wrap, so its
                 // whole region is dumped.
-                PSMIStartAddress = ((UInt64)DfxValue) << 23;
+                PSMIStartAddress = ((UInt64)rawValue) << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading PSMI EndAddr");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["EndAddr"].Value;
-                PSMIEndAddress = ((UInt64)DfxValue) << 23;
+                rawValue = (UInt32)dfxHookVCU.Parameters["EndAddr"].Value;
+                PSMIEndAddress = ((UInt64)rawValue) << 23;
                 PSMIMemorySize = PSMIEndAddress - PSMIStartAddress;
             }
             else
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
                
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading PSMI StartAddr");
 
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "PSMI_StartAddress"));
-                PSMIStartAddress = ((UInt64)DfxValue) << 23;
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "PSMI_StartAddress"));
+                PSMIStartAddress = ((UInt64)rawValue) << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading PSMI EndAddr");
 
 
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "PSMI_EndAddress"));
-                PSMIEndAddress = ((UInt64)DfxValue) << 23;
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "PSMI_EndAddress"));
+                PSMIEndAddress = ((UInt64)rawValue) << 23;
                 PSMIMemorySize = PSMIEndAddress - PSMIStartAddress;
 
             }
@@ -219,7 +219,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             _GetRegionStartAndNumCL();
             if (null == _configManager)
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
                 IJob dfxJob = _jobService.CreateJob("ReadDfxIOT");
 
@@ -237,14 +237,14 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading MemRegionStartAddr");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["MemRegionStartAddr"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["MemRegionStartAddr"].Value;
                 // Region bounds come in units of 1 << 23 bytes (8 MiB), so a raw value of 2
                 // becomes 0x1000000. Widening to UInt64 before the shift keeps large raw values
                 // from losing their high bits.
-                IOTStartAddr = ((UInt64)DfxValue) << 23;
+                IOTStartAddr = ((UInt64)rawValue) << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading MemRegionEndAddr");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["MemRegionEndAddr"].Value;
-                IOTEndAddr = ((UInt64)DfxValue) << 23;
+                rawValue = (UInt32)dfxHookVCU.Parameters["MemRegionEndAddr"].Value;
+                IOTEndAddr = ((UInt64)rawValue) << 23;
                 // Size is recomputed from the bounds, overriding the IOTMemorySize parameter read
                 // above. If End is below Start, the subtraction wraps, and
                 // ValidateTargetMemoryParameters reports that case separately.
@@ -260,43 +260,43 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 
 
 
-                IJob dfxJob1 = _jobService.CreateJob("ReadDfxStatus");
-                builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob1.Main);
+                IJob statusJob = _jobService.CreateJob("ReadDfxStatus");
+                builder = _jobService.GetBuilder<IBuilderDfxHooks>(statusJob.Main);
                 builder.ReadDfxHook("IOT.Status");
-                dfxJob1.Execute(_deviceUncore).WaitCompletion();
+                statusJob.Execute(_deviceUncore).WaitCompletion();
                 dfxHookVCU = _serviceDfxHooks.Find("IOT.Status");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading Overflow");
                 IOTBufferWrap = (Boolean)dfxHookVCU.Parameters["BufferWrap"].Value;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading OCLAPointerHI");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["OCLAPointerHI"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["OCLAPointerHI"].Value;
                 // The tail pointer is split across two fields: HI supplies address bits 38 and up,
                 // and LO is shifted by 6, so the pointer always sits on a 64-byte boundary. For
                 // example, HI = 1 and LO = 0x10 give 0x4000000000 | 0x400 = 0x4000000400.
-                IOTTailPointer = (((UInt64)DfxValue) << 38);
+                IOTTailPointer = (((UInt64)rawValue) << 38);
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading OCLAPointerLO");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["OCLAPointerLO"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["OCLAPointerLO"].Value;
 
                 // OR rather than add works because LO shifted by 6 is expected to stay below bit
                 // 38. The pointer must be built after HI has been assigned, because that
                 // assignment resets the value.
-                IOTTailPointer |= ((UInt64)DfxValue << 6);
+                IOTTailPointer |= ((UInt64)rawValue << 6);
             }
             else
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOTMemorySize");
                 IOTMemorySize = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_MemorySize"));
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading MemRegionStartAddr");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_StartAddress"));
-                IOTStartAddr = ((UInt64)DfxValue) << 23;
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_StartAddress"));
+                IOTStartAddr = ((UInt64)rawValue) << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading MemRegionEndAddr");
 
                 
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_EndAddress"));
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_EndAddress"));
                 
-                IOTEndAddr = ((UInt64)DfxValue) << 23;
+                IOTEndAddr = ((UInt64)rawValue) << 23;
                 IOTMemorySize = (UInt32)(IOTEndAddr - IOTStartAddr);
                 
                 if (_logger.IsDebugEnabled)
@@ -311,11 +311,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 // counts as wrapped.
                 IOTBufferWrap = (isOverflow != null && (isOverflow == "1" || isOverflow.ToLower() == "true"));
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading OCLAPointerHI");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_OCLAPointerHI"));
-                IOTTailPointer = (((UInt64)DfxValue) << 38);
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_OCLAPointerHI"));
+                IOTTailPointer = (((UInt64)rawValue) << 38);
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading OCLAPointerLO");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_OCLAPointerLO"));
-                IOTTailPointer |= ((UInt64)DfxValue << 6);
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_OCLAPointerLO"));
+                IOTTailPointer |= ((UInt64)rawValue << 6);
 
             }
             if (_logger.IsDebugEnabled)
@@ -343,46 +343,46 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             if (null == _configManager)
             {
 
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
-                IJob dfxJob2 = _jobService.CreateJob("ReadDfxMOTAddressPointer");
-                IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob2.Main);
+                IJob pointerJob = _jobService.CreateJob("ReadDfxMOTAddressPointer");
+                IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(pointerJob.Main);
                 builder.ReadDfxHook("IOT.Sources.MOT.AddressPointer");
-                dfxJob2.Execute(_deviceUncore).WaitCompletion();
+                pointerJob.Execute(_deviceUncore).WaitCompletion();
                 IDfxHook dfxHookVCU = _serviceDfxHooks.Find("IOT.Sources.MOT.AddressPointer");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.AddressPointer.Hi");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["Hi"].Value;
+                rawValue = (UInt32)dfxHookVCU.Parameters["Hi"].Value;
                 // The MOT tail uses the same HI << 38 | LO << 6 layout as the IOT tail.
-                MOTTailPointer = (((UInt64)DfxValue) << 38);
+                MOTTailPointer = (((UInt64)rawValue) << 38);
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.AddressPointer.Low");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["Low"].Value;
-                MOTTailPointer |= ((UInt64)DfxValue << 6);
+                rawValue = (UInt32)dfxHookVCU.Parameters["Low"].Value;
+                MOTTailPointer |= ((UInt64)rawValue << 6);
                 if (_logger.IsDebugEnabled)
                 {
                     _logger.DebugFormat("MOT.Addr.HI = {0:X} MOT.ADDr.low = {1:X} ", (UInt32)dfxHookVCU.Parameters["Hi"].Value, (UInt32)dfxHookVCU.Parameters["Low"].Value);
                 }
 
-                IJob dfxJob3 = _jobService.CreateJob("ReadDfxMOTBufferWrap");
-                builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob3.Main);
+                IJob wrapJob = _jobService.CreateJob("ReadDfxMOTBufferWrap");
+                builder = _jobService.GetBuilder<IBuilderDfxHooks>(wrapJob.Main);
                 builder.ReadDfxHook("IOT.Sources.MOT.BufferWrap");
-                dfxJob3.Execute(_deviceUncore).WaitCompletion();
+                wrapJob.Execute(_deviceUncore).WaitCompletion();
                 dfxHookVCU = _serviceDfxHooks.Find("IOT.Sources.MOT.BufferWrap");
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.BufferWrap.Wrap");
                 MOTBufferWrap = (Boolean)dfxHookVCU.Parameters["Wrap"].Value;
 
-                IJob dfxJob4 = _jobService.CreateJob("ReadDfxMOTRegion");
-                builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob4.Main);
+                IJob regionJob = _jobService.CreateJob("ReadDfxMOTRegion");
+                builder = _jobService.GetBuilder<IBuilderDfxHooks>(regionJob.Main);
                 builder.ReadDfxHook("IOT.Sources.MOT.Region");
-                dfxJob4.Execute(_deviceUncore).WaitCompletion();
+                regionJob.Execute(_deviceUncore).WaitCompletion();
                 dfxHookVCU = _serviceDfxHooks.Find("IOT.Sources.MOT.Region");
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.STart");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["Start"].Value;
-                MOTStartAddr = (UInt64)DfxValue << 23;
+                rawValue = (UInt32)dfxHookVCU.Parameters["Start"].Value;
+                MOTStartAddr = (UInt64)rawValue << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.End");
-                DfxValue = (UInt32)dfxHookVCU.Parameters["End"].Value;
-                MOTEndAddr = (UInt64)DfxValue << 23;
+                rawValue = (UInt32)dfxHookVCU.Parameters["End"].Value;
+                MOTEndAddr = (UInt64)rawValue << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.MOTMemorySize");
                 MOTMemorySize = (UInt32)dfxHookVCU.Parameters["MOTMemorySize"].Value;
                 // As with IOT, the size is taken from the region bounds rather than from the
@@ -400,15 +400,15 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             }
             else
             {
-                UInt32 DfxValue = 0;
+                UInt32 rawValue = 0;
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.AddressPointer.Hi");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_PointerHI"));
-                MOTTailPointer = (((UInt64)DfxValue) << 38);
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_PointerHI"));
+                MOTTailPointer = (((UInt64)rawValue) << 38);
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.AddressPointer.Low");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_PointerLO"));
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_PointerLO"));
                 
-                MOTTailPointer |= ((UInt64)DfxValue << 6);
+                MOTTailPointer |= ((UInt64)rawValue << 6);
                 if (_logger.IsDebugEnabled)
                 {
                     _logger.DebugFormat("MOT.Addr.HI = {0:X} MOT.ADDr.low = {1:X} "
@@ -425,11 +425,11 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.STart");
-                DfxValue =    UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_StartAddress"));
-                MOTStartAddr = (UInt64)DfxValue << 23;
+                rawValue =    UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_StartAddress"));
+                MOTStartAddr = (UInt64)rawValue << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.End");
-                DfxValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_EndAddress"));
-                MOTEndAddr = (UInt64)DfxValue << 23;
+                rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_EndAddress"));
+                MOTEndAddr = (UInt64)rawValue << 23;
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.MOTMemorySize");
                 MOTMemorySize = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_MemorySize"));
                 MOTMemorySize = (UInt32)(MOTEndAddr - MOTStartAddr);
@@ -515,19 +515,19 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         public void CloseVCUDump()
         {
             IDfxHook dfxHookVCU = _serviceDfxHooks.Find("IOT.Extraction.CloseDump");
-            IJob dfxJob1 = null;
+            IJob dfxJob = null;
             // CloseDump is attempted up to three times, pausing 100 ms after each failure. A
             // successful attempt leaves the loop through the break.
             for (int i = 1; i <= 3; i++)
             {
                 try
                 {
-                    dfxJob1 = _jobService.CreateJob("WriteDfx");
-                    IBuilderDfxHooks builder1 = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob1.Main);
-                    builder1.RequestDfxHook(dfxHookVCU.Path);
+                    dfxJob = _jobService.CreateJob("WriteDfx");
+                    IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob.Main);
+                    builder.RequestDfxHook(dfxHookVCU.Path);
                     // The wait is bounded at 2 seconds, so a hung target cannot block the close
                     // indefinitely.
-                    dfxJob1.Execute(_deviceUncore).WaitCompletion(2000);
+                    dfxJob.Execute(_deviceUncore).WaitCompletion(2000);
                 }
                 catch (Exception e)
                 {
@@ -540,17 +540,17 @@ namespace Intel.DAL.Services.Trace.Private.Collection
         }
         public void AbortVCUDump()
         {
-            IJob dfxJob1 = _jobService.CreateJob("WriteDfx");
-            IBuilderDfxHooks builder1 = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob1.Main);
+            IJob dfxJob = _jobService.CreateJob("WriteDfx");
+            IBuilderDfxHooks builder = _jobService.GetBuilder<IBuilderDfxHooks>(dfxJob.Main);
             // The Collect hook list is requested before Find looks up AbortDump.
             _serviceDfxHooks.GetSupportedDfxHooks(EClass.Collect);
             // Abort failures during execution are only logged and not rethrown, so callers can
             // continue cleanup.
             IDfxHook dfxHookVCU = _serviceDfxHooks.Find("IOT.Extraction.AbortDump");
-            builder1.RequestDfxHook(dfxHookVCU.Path);
+            builder.RequestDfxHook(dfxHookVCU.Path);
             try
             {
-                dfxJob1.Execute(_deviceUncore).WaitCompletion(2000);
+                dfxJob.Execute(_deviceUncore).WaitCompletion(2000);
             }
             catch (Exception e)
             {
@@ -598,7 +598,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             IJobService jsKAST = _serviceRegistry.GetService<IJobService>();
             IJob dfxJob = jsKAST.CreateJob("WriteDfx");
             //Get Thread Node so that job can be scheduled on thread node
-            LNode _deviceThread = _serviceRegistry.GetService<IServiceTargetTopology>().LogicalRoot.FindRelatedLNodeThreads(EEnabledType.Enabled)[0];
+            LNode deviceThread = _serviceRegistry.GetService<IServiceTargetTopology>().LogicalRoot.FindRelatedLNodeThreads(EEnabledType.Enabled)[0];
             IBuilderDfxHooks builder = jsKAST.GetBuilder<IBuilderDfxHooks>(dfxJob.Main);
 
             builder.RequestDfxHook("Kast");
@@ -617,7 +617,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
             builder.WriteParameter("Kast", "KastStartAddress", new DfxValue(memoryStartAddress));
             builder.WriteParameter("Kast", "KastSize", new DfxValue(sizeOfBuffer));
             builder.WriteParameter("Kast", "StartKastDump", new DfxValue(true));
-            dfxJob.Execute(_deviceThread).WaitCompletion();
+            dfxJob.Execute(deviceThread).WaitCompletion();
         }
 
         public void triggerVCUCacheDump(out IExecutionReceipt JobReceiptVCUTrigger)
@@ -673,7 +673,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     {
                         // The region size is the cacheline count times 64 bytes, so 4 lines give
                         // 256 bytes. This branch takes precedence over the wrap and tail state.
-                        sizeOfBuffer = (UInt64)(_RegionNumCacheline* REGION_CACHELINE_SIZE_BYTES);
+                        sizeOfBuffer = _RegionNumCacheline* REGION_CACHELINE_SIZE_BYTES;
                     }
                     else
                     {
@@ -687,7 +687,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     startAddress = MOTStartAddr;
                     if (_RegionStartCacheline != 0 || _RegionNumCacheline != 0)
                     {
-                        sizeOfBuffer = (UInt64)(_RegionNumCacheline * REGION_CACHELINE_SIZE_BYTES);
+                        sizeOfBuffer = _RegionNumCacheline * REGION_CACHELINE_SIZE_BYTES;
                     }
                     else
                     {
@@ -698,7 +698,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                     startAddress = PSMIStartAddress;
                     if (_RegionStartCacheline != 0 || _RegionNumCacheline != 0)
                     {
-                        sizeOfBuffer = (UInt64)(_RegionNumCacheline * REGION_CACHELINE_SIZE_BYTES);
+                        sizeOfBuffer = _RegionNumCacheline * REGION_CACHELINE_SIZE_BYTES;
                     }
                     else
                     {
