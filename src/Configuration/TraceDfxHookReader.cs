@@ -272,7 +272,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                         {
                             // Each node gets its own wrapper, so the shared source items are never
                             // given per-node values.
-                            newConfigItem = srcConfigItem.CreateWrapper() as TraceConfigurationWrapper;
+                            newConfigItem = srcConfigItem.CreateWrapper();
                             LoadHookValueForNode(triggerNode, newConfigItem,dictPath2NodeHooks);
                             if (newConfigItem.Value != null)
                             {

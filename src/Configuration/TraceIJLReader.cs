@@ -122,7 +122,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                         {
                             // A fresh wrapper per node keeps values from being shared across
                             // nodes.
-                            oConfig = (TraceConfigurationWrapper)item.CreateWrapper();
+                            oConfig = item.CreateWrapper();
 
                             //The Value attribute for ConfigurationItem is not initialized
                             if(oConfig.Value == null)

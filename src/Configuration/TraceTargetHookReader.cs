@@ -127,7 +127,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     {
                         try
                         {
-                           oConfig = (TraceConfigurationWrapper)item.CreateWrapper();
+                           oConfig = item.CreateWrapper();
                             string path = tempVarPath +".hooks." + oConfig.HookPath;
                             Intel.DAL.Common.BinaryUtilities.BitData val = traceSandbox.GetDialValue(path, oConfig.HookParameter);
                             
