@@ -81,15 +81,15 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     if (!dict2Populate.ContainsKey(n) || dict2Populate[n] == null)
                         throw (new ArgumentException("Dictionary not initialized as expected", "dict2Populate"));
 
-                    string tempVarPath = targetHooksSrvc.GetDevicePath(n);
+                    string devicePath = targetHooksSrvc.GetDevicePath(n);
                     foreach (TraceConfigurationItem item in _dictScope2Config[scope])
                     {
-                        string postFix = tempVarPath + ".hooks." + item.HookPath;
+                        string path = devicePath + ".hooks." + item.HookPath;
                         try
                         {
                             // Missing hooks are only logged here. Their values fail later and fall
                             // back to "0".
-                            traceSandbox.AddHookInstance(postFix);
+                            traceSandbox.AddHookInstance(path);
                         }
                         catch
                         {
@@ -122,13 +122,13 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 foreach (LNode n in _dictScope2LNode[scope])
                 {
                     TraceConfigurationWrapper  oConfig = null;
-                    string tempVarPath = targetHooksSrvc.GetDevicePath(n);
+                    string devicePath = targetHooksSrvc.GetDevicePath(n);
                     foreach (TraceConfigurationItem item in _dictScope2Config[scope])
                     {
                         try
                         {
                            oConfig = item.CreateWrapper();
-                            string path = tempVarPath +".hooks." + oConfig.HookPath;
+                            string path = devicePath +".hooks." + oConfig.HookPath;
                             Intel.DAL.Common.BinaryUtilities.BitData val = traceSandbox.GetDialValue(path, oConfig.HookParameter);
                             
                             try
