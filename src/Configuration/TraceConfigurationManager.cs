@@ -640,22 +640,21 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                             doc.XmlResolver = null;
                             doc.Load(configFilePath);
                             XmlNodeList configList = doc.GetElementsByTagName("ConfigItem");
-                            foreach (object obj in configList)
+                            foreach (XmlNode configNode in configList)
                             {
                                 name = null; value = null; valueType = null;
-                                XmlNodeList xn = ((XmlNode)obj).ChildNodes;
-                                foreach (XmlNode xm in xn)
+                                foreach (XmlNode childNode in configNode.ChildNodes)
                                 {
-                                    switch (xm.Name)
+                                    switch (childNode.Name)
                                     {
                                         case "Name":
-                                            name = xm.InnerText;
+                                            name = childNode.InnerText;
                                             break;
                                         case "Value":
-                                            value = xm.InnerText;
+                                            value = childNode.InnerText;
                                             break;
                                         case "ValueType":
-                                            valueType = xm.InnerText;
+                                            valueType = childNode.InnerText;
                                             break;
                                     }
                                 }
