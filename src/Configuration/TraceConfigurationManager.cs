@@ -540,12 +540,12 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                             // hook can be found by name.
                             TraceDfxHookReader.FlattenTreeToList(oDfxHooks[node], ref flatTree);
 
-                            foreach (ITraceConfigurationItem configItems in traceConfigurationItems)
+                            foreach (ITraceConfigurationItem traceConfigItem in traceConfigurationItems)
                             {
-                                TraceConfigurationItem configItem1 = configItems as TraceConfigurationItem;
-                                if (configItem1 != null)
+                                TraceConfigurationItem srcConfigItem = traceConfigItem as TraceConfigurationItem;
+                                if (srcConfigItem != null)
                                 {
-                                    configItem = configItem1.CreateWrapper();
+                                    configItem = srcConfigItem.CreateWrapper();
                                     TraceDfxHookReader.LoadHookValueForNode(node, configItem, flatTree);
                                     
                                     //Config item may not exists for all processor so ignore it
