@@ -478,11 +478,11 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 Intel.DAL.Services.Trace.Configuration.ITraceConfigurationItem[] aTemplates =
                             TraceConfigurationTemplate.GetTemplate(uncoreContainingTM, _protocol);
 
-                Dictionary<string, List<ITraceConfigurationItem>> dictScope2StaticConfigs =
+                Dictionary<string, List<ITraceConfigurationItem>> dictScope2Configs =
                                                                 new Dictionary<string, List<ITraceConfigurationItem>>();
                 List<ITraceConfigurationItem> traceConfigurationItems = null;
 
-                Dictionary<string, List<TraceConfigurationItem>> dictStaticScope2StaticConfigs =
+                Dictionary<string, List<TraceConfigurationItem>> dictScope2StaticConfigs =
                                                                new Dictionary<string, List<TraceConfigurationItem>>();
                 List<TraceConfigurationItem> traceConfigurationStaticItems = null;
 
@@ -494,12 +494,12 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     if (traceConfigurationItem != null &&
                         traceConfigurationItem.AccessType.ToUpper() != cSTATIC)
                     {
-                        // Despite its name, this dictionary holds the non-static items keyed by
+                        // This dictionary holds the non-static items keyed by
                         // scope. Static ones go to the next dictionary.
-                        if (!dictScope2StaticConfigs.TryGetValue(traceConfigurationItem.Scope, out traceConfigurationItems))
+                        if (!dictScope2Configs.TryGetValue(traceConfigurationItem.Scope, out traceConfigurationItems))
                         {
                             traceConfigurationItems = new List<ITraceConfigurationItem>();
-                            dictScope2StaticConfigs.Add(traceConfigurationItem.Scope, traceConfigurationItems);
+                            dictScope2Configs.Add(traceConfigurationItem.Scope, traceConfigurationItems);
                         }
                         traceConfigurationItems.Add(traceConfigItem);
                     }
@@ -510,10 +510,10 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                         // _addStaticConfigs would later dereference.
                         if (traceConfigurationItem != null)
                         {
-                            if (!dictStaticScope2StaticConfigs.TryGetValue(traceConfigurationItem.Scope, out traceConfigurationStaticItems))
+                            if (!dictScope2StaticConfigs.TryGetValue(traceConfigurationItem.Scope, out traceConfigurationStaticItems))
                             {
                                 traceConfigurationStaticItems = new List<TraceConfigurationItem>();
-                                dictStaticScope2StaticConfigs[traceConfigurationItem.Scope] = traceConfigurationStaticItems;
+                                dictScope2StaticConfigs[traceConfigurationItem.Scope] = traceConfigurationStaticItems;
                             }
                         }
 
@@ -527,7 +527,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 ITraceConfigurationItem configItem = null;
                 foreach (KeyValuePair<string, List<LNode>> scopenodes in scopeList)
                 {
-                    if (dictScope2StaticConfigs.TryGetValue(scopenodes.Key, out traceConfigurationItems))
+                    if (dictScope2Configs.TryGetValue(scopenodes.Key, out traceConfigurationItems))
                     {
                         foreach (LNode node in scopenodes.Value)
                         {
@@ -563,7 +563,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     }
                 }
                 
-                _addStaticConfigs(dictStaticScope2StaticConfigs);
+                _addStaticConfigs(dictScope2StaticConfigs);
             }
         }
 
@@ -589,7 +589,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 Intel.DAL.Services.Trace.Configuration.ITraceConfigurationItem[] aTemplates =
                             TraceConfigurationTemplate.GetTemplate(uncore, _protocol);
 
-                Dictionary<string, List<Intel.DAL.Services.Trace.Configuration.ITraceConfigurationItem>> dictScope2StaticConfigs =
+                Dictionary<string, List<Intel.DAL.Services.Trace.Configuration.ITraceConfigurationItem>> dictScope2Configs =
                                                                 new Dictionary<string, List<Intel.DAL.Services.Trace.Configuration.ITraceConfigurationItem>>();
                 List<Intel.DAL.Services.Trace.Configuration.ITraceConfigurationItem> traceConfigurationItems = null;
 
@@ -599,10 +599,10 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     // here. A template item that is not a TraceConfigurationItem throws
                     // NullReferenceException.
                     string key = (aTemplate as TraceConfigurationItem).Scope;
-                    if (!dictScope2StaticConfigs.TryGetValue(key, out traceConfigurationItems))
+                    if (!dictScope2Configs.TryGetValue(key, out traceConfigurationItems))
                     {
                         traceConfigurationItems = new List<Intel.DAL.Services.Trace.Configuration.ITraceConfigurationItem>();
-                        dictScope2StaticConfigs.Add(key, traceConfigurationItems);
+                        dictScope2Configs.Add(key, traceConfigurationItems);
                     }
                     traceConfigurationItems.Add(aTemplate);
                 }
@@ -666,7 +666,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                             //Assign config values to tree
                             if (node is LNodeThread)
                             {
-                                if (!dictScope2StaticConfigs.TryGetValue(cLNODETHREAD, out traceConfigurationItems))
+                                if (!dictScope2Configs.TryGetValue(cLNODETHREAD, out traceConfigurationItems))
                                 {
                                     // Skipping here also skips the clear below; the values are
                                     // cleared before the next node's file is read.
@@ -675,14 +675,14 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                             }
                             else if (node is LNodeCore)
                             {
-                                if (!dictScope2StaticConfigs.TryGetValue(cLNODECORE, out traceConfigurationItems))
+                                if (!dictScope2Configs.TryGetValue(cLNODECORE, out traceConfigurationItems))
                                 {
                                     continue;
                                 }
                             }
                             else if (node is LNodeUncore)
                             {
-                                if (!dictScope2StaticConfigs.TryGetValue(cLNODEUNCORE, out traceConfigurationItems))
+                                if (!dictScope2Configs.TryGetValue(cLNODEUNCORE, out traceConfigurationItems))
                                 {
                                     continue;
                                 }
