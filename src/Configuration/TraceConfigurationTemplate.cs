@@ -62,7 +62,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 LNode nodeProcessorFactory = null;
                 // If no uncore has the table, nodeProcessorFactory stays null. The domain then
                 // becomes "<Unknown>" and _navToConfigItems throws, which is logged below.
-                foreach (LNodeUncore lnuc in ((LNode)topSrvc.LogicalRoot).FindRelatedLNodeUncores())
+                foreach (LNodeUncore lnuc in topSrvc.LogicalRoot.FindRelatedLNodeUncores())
                 {
                     if (_tdefs.GetTableNames(lnuc.DeviceType).Contains(PROCESSER_FACTORY))
                     {
