@@ -180,14 +180,14 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             }
 
             List<LNodeUncore> nodeUCs = nodePkg.FindRelatedLNodeUncores();
-            LNode nodeProcessorFactory = null;
+            LNode traceUnCore = null;
             foreach (LNodeUncore lnuc in nodeUCs)
             {
                 // This lookup uses the trace_model table, not the traceprocessorfactory table used
                 // by the template loader. If no uncore has it, the uncore scope has no node to read.
                 if (_tdefs.GetTableNames(lnuc.DeviceType).Contains(TRACE_MODEL))
                 {
-                    nodeProcessorFactory = lnuc;
+                    traceUnCore = lnuc;
                     break;
                 }
             }
@@ -203,8 +203,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                 switch (strScopeName)
                 {
                     case cLNODEUNCORE:
-                        if (nodeProcessorFactory != null)
-                            lstLNodes.Add(nodeProcessorFactory);// This scenario is considered for a case like CONFIG_BUS 
+                        if (traceUnCore != null)
+                            lstLNodes.Add(traceUnCore);// This scenario is considered for a case like CONFIG_BUS 
                         break;
                     case cLNODECORE:
                         foreach (LNodeCore lnCore in nodePkg.FindRelatedLNodeCores())
