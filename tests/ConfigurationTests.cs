@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Trace.Tests
 {
-    /// <summary>Job 10: the trace configuration read from the target, saved and loaded.</summary>
+    /// <summary>The trace configuration read from the target, saved and loaded.</summary>
     public class ConfigurationTests
     {
         private const ETraceProtocolType DCI = ETraceProtocolType.PROTOCOL_DCI;

@@ -16,7 +16,7 @@ using Settings = Intel.DAL.Services.Trace.Private.ServiceConfig.TraceServiceConf
 
 namespace Trace.Tests
 {
-    /// <summary>Jobs 3, 4, 7, 8, 9 and 13: live collection through the manager's OBS bucketizer thread, stop, status, clear.</summary>
+    /// <summary>Live collection through the manager's OBS bucketizer thread, stop, status, clear.</summary>
     public class LiveCollectionTests
     {
         private const ETraceProtocolType DCI = ETraceProtocolType.PROTOCOL_DCI;
@@ -74,7 +74,7 @@ namespace Trace.Tests
         }
 
         [Theory]
-        [InlineData("0", "268435456")]  // job 3
+        [InlineData("0", "268435456")]
         [InlineData("1", "268435456")]  // the header word is passed on
         [InlineData("0", "48")]         // FILL_EXIT: the bucketizer stops at 12 words
         public void LiveReplayGivesEachPackagesProcessorItsOwnPackets(string passHeader, string limit)
@@ -91,7 +91,7 @@ namespace Trace.Tests
         }
 
         [Theory]
-        [InlineData(true)]   // job 4
+        [InlineData(true)]
         [InlineData(false)]  // a platform without the pre/post procedures
         public void LiveCollectionFromTheTargetDecodesThePortsCapture(bool procedures)
         {

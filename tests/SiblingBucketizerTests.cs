@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Trace.Tests
 {
-    /// <summary>Job 6 on a copy of the stand-in platform whose package names contain HSX.</summary>
+    /// <summary>The sibling bucketizer on a copy of the stand-in platform whose package names contain HSX.</summary>
     public class SiblingBucketizerTests : IDisposable
     {
         private readonly string _platformFile;

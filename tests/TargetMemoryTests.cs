@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Trace.Tests
 {
-    /// <summary>Job 5: live collection from target memory (TraceCollection_TargetMemory_Mode 1, read through Jtag).</summary>
+    /// <summary>Live collection from target memory (TraceCollection_TargetMemory_Mode 1, read through Jtag).</summary>
     public class TargetMemoryTests
     {
         private const string MODE = "TraceCollection_TargetMemory_Mode";

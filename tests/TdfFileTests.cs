@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Trace.Tests
 {
-    /// <summary>Jobs 11 and 12: save a session to a .tdf archive and open it again.</summary>
+    /// <summary>Save a session to a .tdf archive and open it again.</summary>
     public class TdfFileTests
     {
         private const ETraceProtocolType DCI = ETraceProtocolType.PROTOCOL_DCI;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Trace.Tests
 {
-    /// <summary>Job 2: the factory table reaches each processor, and each decodes its own format.</summary>
+    /// <summary>The factory table reaches each processor, and each decodes its own format.</summary>
     public class TraceProcessorTests
     {
         private static uint Le32(byte[] b, int i) { return BitConverter.ToUInt32(b, i); }
