@@ -111,7 +111,7 @@ namespace Trace.Tests
             {
                 using (TraceHost host = new TraceHost())
                 {
-                    Intel.DAL.Services.TargetTopology.LNode[] pkg0 = { host.Packages[0] };
+                    LNode[] pkg0 = { host.Packages[0] };
                     host.Platform.Registry.GetService<Intel.Composite.Interface.IEventBroker>().GetEvent<TraceCollectionStatusEvent>().Subscribe(s =>
                     {
                         if (s.CollectionStatus == ETraceStatus.INPROGRESS) host.Manager.StopTraceCollection(pkg0, protocol);
