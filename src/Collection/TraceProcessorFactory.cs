@@ -18,7 +18,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 {
     /// <summary>
     /// Picks a trace processor per device from the "TraceProcessorFactory" target definition
-    /// tables, walked as source, then protocol, then memory extract method (skipped for the "Obs"
+    /// tables, walked as source, then protocol, then memory extract method (skipped for the DCI_IC
     /// source), then processor name.
     /// </summary>
     public class TraceProcessorFactory
@@ -161,7 +161,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
         /// <summary>
         /// Throws on the first device whose tables lack the source, the protocol under that source,
-        /// or, for non-"Obs" sources, the configured extract method; returns normally when all are
+        /// or, for sources other than DCI_IC, the configured extract method; returns normally when all are
         /// found.
         /// </summary>
         public void isProtocolAndSourceValid(LNode[] deviceNodeList, ETraceProtocolType traceProtocol,
@@ -271,7 +271,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                                     if (protocolNavIter.Current.Name == protocol.ToString())
                                     {
                                         protocolFound = true;
-                                        // "Obs" sources have no extract-method level in the
+                                        // The DCI_IC source has no extract-method level in the
                                         // tables, so the mode check applies only to the others.
                                         if (nodeName != "DCI_IC" )
                                         {
