@@ -432,14 +432,14 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 _captureFileStream = new FileStream(_captureFileName, System.IO.FileMode.Create, System.IO.FileAccess.Write);
             }
         }
-        protected void _ReverseDWBytes(uint[] dwordArray)
+        protected void _ReverseDWBytes(uint[] dwords)
         {
-            for (int i = 0; i < dwordArray.Length; i++)
+            for (int i = 0; i < dwords.Length; i++)
             {
                 // Reverses the byte order of each 32-bit word in place, e.g. 0x11223344 becomes
                 // 0x44332211. The two masked shifts move the middle bytes, and the unmasked shifts
                 // drop the bits that fall outside the word.
-                dwordArray[i] = (dwordArray[i] >> 24) | ((dwordArray[i] >> 8) & 0xFF00) | (dwordArray[i] << 24) | ((dwordArray[i] << 8) & 0xFF0000);
+                dwords[i] = (dwords[i] >> 24) | ((dwords[i] >> 8) & 0xFF00) | (dwords[i] << 24) | ((dwords[i] << 8) & 0xFF0000);
             }
         }
 
