@@ -74,7 +74,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 _processorStatus.SetCollectionStatusNoError(ETraceStatus.INPROGRESS);
                 _PublishEvent();
                 byte[] dataBuffer;
-                uint endDataPointer = 0;
+                uint bytesWrittenToCaptureFile = 0;
 
                 do
                 {
@@ -89,7 +89,7 @@ namespace Intel.DAL.Services.Trace.Private.Collection
 
                     if (_saveCapturedData)
                     {
-                        _WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD, dataBuffer, ref endDataPointer);
+                        _WriteToCaptureFileStream(SIZE_BYTES_HEADER_PLUS_PAYLOAD, dataBuffer, ref bytesWrittenToCaptureFile);
                     }
                     // Rounds up to whole DWORDs: 10 bytes gives 3 uints, and the last 2 bytes are
                     // zero.
