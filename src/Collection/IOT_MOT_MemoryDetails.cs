@@ -306,10 +306,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 }
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading Overflow");
-                string isOverflow=_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_IsWrapped");
+                string wrappedSetting=_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_IsWrapped");
                 // A missing entry reads as not wrapped. Only "1" or "true" in any letter case
                 // counts as wrapped.
-                IOTBufferWrap = (isOverflow != null && (isOverflow == "1" || isOverflow.ToLower() == "true"));
+                IOTBufferWrap = (wrappedSetting != null && (wrappedSetting == "1" || wrappedSetting.ToLower() == "true"));
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading OCLAPointerHI");
                 rawValue = UInt32.Parse(_configManager.GetTraceConfigurationItemValue(_deviceUncore, "IOT_OCLAPointerHI"));
                 IOTTailPointer = (((UInt64)rawValue) << 38);
@@ -418,10 +418,10 @@ namespace Intel.DAL.Services.Trace.Private.Collection
                 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.BufferWrap.Wrap");
 
-                string isOverflow = _configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_IsWrapped");
+                string wrappedSetting = _configManager.GetTraceConfigurationItemValue(_deviceUncore, "MOT_IsWrapped");
                 // Wrap parsing matches IOT: only "1" or "true" in any letter case counts as
                 // wrapped.
-                MOTBufferWrap = (isOverflow != null && (isOverflow == "1" || isOverflow.ToLower() == "true"));
+                MOTBufferWrap = (wrappedSetting != null && (wrappedSetting == "1" || wrappedSetting.ToLower() == "true"));
 
 
                 if (_logger.IsTraceEnabled()) _logger.Trace("Reading IOT.Sources.MOT.Region.STart");
