@@ -25,7 +25,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
     {
         
 
-        private Dictionary<LNode, SortedDictionary<string, ITraceConfigurationItem>> _dictName2Config;
+        private Dictionary<LNode, SortedDictionary<string, ITraceConfigurationItem>> _dictNode2Config;
         private Dictionary<string, ITraceHookReader> _dictMech2Reader = new Dictionary<string, ITraceHookReader>();
         private IServiceRegistry _serviceRegistry;
         private IServiceTargetTopology _topoSrvc;
@@ -65,7 +65,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             _serviceRegistry = serviceRegistry;
             _topoSrvc = _serviceRegistry.GetService<IServiceTargetTopology>();
             
-            _dictName2Config = new Dictionary<LNode, SortedDictionary<string, ITraceConfigurationItem>>();
+            _dictNode2Config = new Dictionary<LNode, SortedDictionary<string, ITraceConfigurationItem>>();
             _protocol = protocol;
             _tdefs = _serviceRegistry.GetService<IServiceTargetDefinitions>();
             _dictPackageToUncore = new Dictionary<LNode, LNode>();
@@ -101,7 +101,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             
             // The protocol is stored under the same lock as the map, so a concurrent load cannot
             // pick up a half-switched protocol.
-            lock (_dictName2Config)
+            lock (_dictNode2Config)
             {
                 _protocol = protocol;
                 _readConfigurationFromTarget(nodeList);
@@ -116,7 +116,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
         {
             List<TraceConfigurationItem> traceConfigurationItems = null;
 
-            foreach (LNode node in _dictName2Config.Keys)
+            foreach (LNode node in _dictNode2Config.Keys)
             {
 
                 // The items variable is not reset per node. A node that matches none of the three
@@ -141,7 +141,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     {
                         // A static item overwrites any value a reader stored under the same
                         // upper-cased name, so static items always win.
-                        _dictName2Config[node][traceConfigurationItem.Name.ToUpper()] = traceConfigurationItem;
+                        _dictNode2Config[node][traceConfigurationItem.Name.ToUpper()] = traceConfigurationItem;
                     }
                 }
             }
@@ -249,7 +249,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                         if (selectedNode is LNodeThread || selectedNode is LNodeCore || selectedNode is LNodeUncore)
                         {
                             //Add LNode to dictionary
-                            _dictName2Config[selectedNode] = new SortedDictionary<string, ITraceConfigurationItem>();
+                            _dictNode2Config[selectedNode] = new SortedDictionary<string, ITraceConfigurationItem>();
                         }
                     }
                 }
@@ -259,7 +259,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     // Each reader runs once per package and fills the shared map by reference. All
                     // readers therefore act on every package, and tasks queued by earlier calls
                     // run again.
-                    reader.ExecuteJob(nodeList[i],ref _dictName2Config);
+                    reader.ExecuteJob(nodeList[i],ref _dictNode2Config);
                 }
             }
 
@@ -281,14 +281,14 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
         /// </summary>
         public SortedDictionary<string, ITraceConfigurationItem> GetTraceConfigurationItems(LNode node)
         {
-            lock (_dictName2Config)
+            lock (_dictNode2Config)
             {
                 if (node == null)
                 {
                     throw new ArgumentNullException("node");
                 }
                 SortedDictionary<string, ITraceConfigurationItem> traceConfigurationItems = null;
-                if (!(_dictName2Config.TryGetValue(node, out traceConfigurationItems))
+                if (!(_dictNode2Config.TryGetValue(node, out traceConfigurationItems))
                      && _logger.IsInfoEnabled)
                 {
                     _logger.InfoFormat("GetTraceConfigurationItems(LNode): ConfigurationItems for node {0} not available", node.Name);
@@ -425,11 +425,11 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
         /// </summary>
         public void LoadFromOfflineHook(LNode[] aNodePkg, Dictionary<LNode, List<IDfxHook>> oDfxHooks)
         {
-            lock (_dictName2Config)
+            lock (_dictNode2Config)
             {
                 // The map is cleared before anything is read, so an exception partway through
                 // leaves it partly filled.
-                _dictName2Config.Clear();
+                _dictNode2Config.Clear();
 
                 var threadlist = (from node in aNodePkg
                                   from threadNode in node.FindRelatedLNodeThreads(EEnabledType.Enabled)
@@ -534,7 +534,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                             // A node gets an entry only when its scope has non-static template
                             // items. Static items are added only to nodes that got an entry this
                             // way.
-                            _dictName2Config[node] = new SortedDictionary<string, ITraceConfigurationItem>();
+                            _dictNode2Config[node] = new SortedDictionary<string, ITraceConfigurationItem>();
                             SortedDictionary<string, IDfxHook> flatTree = new SortedDictionary<string, IDfxHook>();
                             // Flattens the node's hook tree into a name-sorted map so each item's
                             // hook can be found by name.
@@ -555,7 +555,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                                         {
                                             _logger.InfoFormat("LoadFromOfflineHook: Filling the Value for ConfigurationItem {0} with Value {1}",configItem.Name,configItem.Value);
                                         }
-                                        _dictName2Config[node][configItem.Name.ToUpper()] = configItem;
+                                        _dictNode2Config[node][configItem.Name.ToUpper()] = configItem;
                                     }
                                 }
                             }
@@ -574,14 +574,14 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
         public void LoadConfiguration(string configFolderPath)
         {
 
-            lock (_dictName2Config)
+            lock (_dictNode2Config)
             {
                 if (_logger.IsInfoEnabled)
                 {
                     _logger.InfoFormat("Inside LoadConfiguration({0})", configFolderPath);
                 }
 
-                _dictName2Config.Clear();
+                _dictNode2Config.Clear();
 
                 LNode uncore = _getUncore(_topoSrvc.LogicalRoot.FindDescendants<LNodePkg>(EEnabledType.Enabled)[0]);
 
@@ -628,7 +628,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                     if (node is LNodeThread || node is LNodeUncore || node is LNodeCore)
                     {
                         //Add LNode to dictionary
-                        _dictName2Config[node] = new SortedDictionary<string, ITraceConfigurationItem>();
+                        _dictNode2Config[node] = new SortedDictionary<string, ITraceConfigurationItem>();
                         string configFilePath = Path.Combine(configFolderPath, node.Name + ".xml");
                         if (File.Exists(configFilePath))
                         {
@@ -707,7 +707,7 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
                                 // wrapper already carries a value.
                                 if (traceConfigurationItem.Value != null)
                                 {
-                                    _dictName2Config[node][traceConfigurationItem.Name.ToUpper()] = traceConfigurationItem;
+                                    _dictNode2Config[node][traceConfigurationItem.Name.ToUpper()] = traceConfigurationItem;
                                 }
 
                             }
@@ -742,8 +742,8 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             }
 
             LNode uncore = null;
-            lock (_dictName2Config)
-            foreach (LNode node in _dictName2Config.Keys)
+            lock (_dictNode2Config)
+            foreach (LNode node in _dictNode2Config.Keys)
             {
                 if (node is LNodeUncore)
                 {
@@ -789,12 +789,12 @@ namespace Intel.DAL.Services.Trace.Private.Configuration
             {
                 return;
             }
-            lock (_dictName2Config)
+            lock (_dictNode2Config)
             {
                 if (!_bDisposed)
                 {
-                    _dictName2Config.Clear();
-                    _dictName2Config = null;
+                    _dictNode2Config.Clear();
+                    _dictNode2Config = null;
 
                     _dictMech2Reader.Clear();
                     _dictMech2Reader = null;
