@@ -147,6 +147,11 @@ namespace Trace.Tests
                     host.Manager.StopTraceCollection(new LNode[] { host.Packages[1] }, DCI);
 
                     // From target memory only package 0 collects, and a stop naming package 1 stops it.
+                    // The read is held at its first chunk, so the stop lands before the collection ends.
+                    host.Platform.Registry.GetService<Intel.Composite.Interface.IEventBroker>().GetEvent<TraceCollectionStatusEvent>().Subscribe(s =>
+                    {
+                        if (s.TraceProtocolType == ETraceProtocolType.IOT && s.CollectionStatus == ETraceStatus.INPROGRESS) Thread.Sleep(500);
+                    });
                     host.Manager.StartLiveTraceCollection(host.Packages, ETraceProtocolType.IOT, ETraceSource.TARGET_MEMORY, null);
                     host.Manager.StopTraceCollection(new LNode[] { host.Packages[1] }, ETraceProtocolType.IOT);
                     Assert.All(host.WaitDone(ETraceProtocolType.IOT, host.Packages), s => Assert.Equal(ETraceStatus.STOPPED, s.CollectionStatus));
